@@ -1,0 +1,12 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Automation;
+
+namespace NasDesk;
+
+public sealed partial class FileBrowserView
+{
+    private readonly ContextMenu columnMenu = new();
+    private readonly Dictionary<DataGridColumn, string> columnFields = new();
+    private FileListSort sort = FileListSort.Default;
+}

@@ -1,0 +1,28 @@
+using System.Text.Json;
+
+namespace NasDesk;
+
+/// <summary>Runs low-level API calls over a live session and checks before and after each attempt.</summary>
+internal sealed class SessionOperations : IDsmOperations
+{
+    private readonly DsmClient client;
+    private readonly Action requireSession;
+
+    public SessionOperations(DsmClient client, Action requireSession)
+    {
+        this.client = client;
+        this.requireSession = requireSession;
+    }
+
+    public bool Supports(string api, int version) => client.Supports(api, version);
+
+    public async Task<JsonElement> RequestAsync(
+        string api, string method, int version, Dictionary<string, string> arguments, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        requireSession();
+        var result = await client.RequestAsync(api, method, version, arguments, ct);
+        requireSession();
+        return result;
+    }
+}
