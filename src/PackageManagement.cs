@@ -25,6 +25,26 @@ public sealed class PackageManagement
         bool done=receipt.Remove?!exists:exists&&Json.Text(live!,"version")==receipt.Version&&PackageState.Read(live) is "running" or "stopped";
         if(done)journal.Clear(receipt);return done;
     }
+    /// <summary>Installs a catalog package or removes an installed one after the person confirms the plan:
+    /// true once the change is seen in the inventory, false when it is not seen yet (the journal keeps it
+    /// pending), null when the person declined.</summary>
+    public async Task<bool?> ChangeAsync(PackageManagementItem selected,Func<PackageManagementPlan,string?> confirm,CancellationToken ct)
+    {
+        Require(SafeId(selected.Id),"InvalidList");
+        string? apps=null;Stage? stage=null;
+        if(selected.Installed)apps=await CheckRemoval(selected,ct);
+        else stage=await InspectDownload(selected,await DownloadAsync(selected,await CheckOffer(selected,ct),ct),ct);
+        var volume=confirm(new(selected,stage?.Volumes??[]));
+        if(volume is null)return null;
+        Require(stage is null||stage.Volumes.Contains(volume),"NoVolume");
+        var receipt=new PackageManagementReceipt(Guid.NewGuid(),selected.Id,selected.Name,selected.Version,selected.Installed);
+        journal.Reserve(receipt);
+        if(stage is null)await Call(Remove,"uninstall",1,new(){["id"]=selected.Id,["dsm_apps"]=apps!},ct);
+        else await Call(Install,"install",1,new(){["type"]="0",["check_codesign"]="true",["force"]="false",["installrunpackage"]="true",
+            ["path"]=stage.Path,["volume_path"]=volume,["extra_values"]=JsonSerializer.Serialize("{}")},ct);
+        for(int i=0;i<30;i++){if(await VerifyAsync(receipt,ct))return true;await Pause(ct);}
+        return false;
+    }
     // Never automate EULA acceptance; silent_install is the Wizard boundary.
     private async Task<Source> CheckOffer(PackageManagementItem selected,CancellationToken ct)
     {

@@ -58,7 +58,7 @@ public sealed class NasModulesWindow : Window
         if (busy || closed) return;
         selected = module; offset = 0; previousPages.Clear(); sourceUrl.Clear(); page = null; confirmedRead = false; grid.ItemsSource = null; grid.Columns[1].Header = NasModuleText.Get(module == NasModule.Recordings ? "Size" : "Status");
         foreach (Button button in navigation.Children) button.BorderBrush = Equals(button.Tag, selected) ? Theme.Accent : Theme.Line;
-        bool creating = selected == NasModule.DownloadStation && operations.CanCreateDownload; sourceUrl.Visibility = urlLabel.Visibility = creating ? Visibility.Visible : Visibility.Collapsed;
+        bool creating = selected == NasModule.Downloads && operations.CanCreateDownload; sourceUrl.Visibility = urlLabel.Visibility = creating ? Visibility.Visible : Visibility.Collapsed;
         if (operations.Advertised(module)) await ReloadAsync(0);
         else { status.Text = NasModuleText.Get("Unavailable"); UpdateControls(); }
     }
@@ -102,7 +102,7 @@ public sealed class NasModulesWindow : Window
         if (refresh is null || closed) return; bool valid = !busy && openingSession is not null && ReferenceEquals(client.Session, openingSession);
         navigation.IsEnabled = !busy; grid.IsEnabled = !busy; sourceUrl.IsEnabled = valid && confirmedRead; refresh.IsEnabled = valid && operations.Advertised(selected); previous.IsEnabled = valid && previousPages.Count > 0; next.IsEnabled = valid && page?.HasNext == true;
         actions.Children.Clear();
-        if (selected == NasModule.DownloadStation && operations.CanCreateDownload)
+        if (selected == NasModule.Downloads && operations.CanCreateDownload)
         {
             var create = Command("Create", CreateAsync); create.IsEnabled = valid && confirmedRead && PackageOperations.IsDownloadUrl(sourceUrl.Text); actions.Children.Add(create);
         }

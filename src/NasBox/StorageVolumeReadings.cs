@@ -38,7 +38,7 @@ internal static class StorageVolumeReadings
             var data = await api.CallAsync(CoreApi, 1, "list", new Dictionary<string, string?>(),
                 new[] { "id", "vol_path", "size_total_byte", "size_free_byte" }, ct);
             supplement = ParseControlPanel(data);
-            hasRows = Json.Array(data, "volumes").GetArrayLength() > 0;
+            hasRows = Json.Array(data, "volumes").Any();
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

@@ -51,7 +51,7 @@ public sealed class DashboardEditor : Window
                 DockPanel.SetDock(controls, Dock.Right); row.Children.Add(controls);
                 var text = new StackPanel();
                 text.Children.Add(Theme.Label(card.Title, 15));
-                text.Children.Add(Theme.Label(card.Detail, 11, Theme.Muted));
+                text.Children.Add(Theme.Label(card.Description, 11, Theme.Muted));
                 var check = new CheckBox { Content = text, IsChecked = selected.Contains(id), VerticalContentAlignment = VerticalAlignment.Center };
                 check.Checked += (_, _) => selected.Add(id);
                 check.Unchecked += (_, _) => selected.Remove(id);

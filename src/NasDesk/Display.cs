@@ -21,6 +21,9 @@ public static class Display
         return value.ToString(unit == 0 ? "0" : "0.#", CultureInfo.CurrentCulture) + " " + units[unit];
     }
 
+    /// <summary>A percentage DSM reported, or null when it is missing or outside 0–100.</summary>
+    public static double? ValidPercent(double? number) => number is >= 0 and <= 100 ? number : null;
+
     public static bool Healthy(string value) => value.ToLowerInvariant() is
         "normal" or "healthy" or "good" or "initialized";
 

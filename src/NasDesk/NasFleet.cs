@@ -42,7 +42,7 @@ public static class NasFleetMonitor
     {
         try
         {
-            await using DsmClient client = new(account.Url);
+            await using DsmClient client = new(account.Address, account.Fingerprint) { Session = account.GetSession() };
             DsmClient.Result r = await client.GetAsync(
                 "SYNO.Core.System", 1, "utilization", false, ct).ConfigureAwait(false);
             if (!r.Ok || !r.Success)

@@ -241,7 +241,7 @@ public static class SynologyDiscovery
       });
       var candidates = collected.SelectMany(c => c.Replies).DistinctBy(c => c.Description).Take(32).ToArray();
       List<SynologyDiscoveryItem> found =
-          [.. bonjour.SelectMany(b => b.Devices)];
+          [.. bonjour.SelectMany(b => b.Items)];
       IEnumerable<SynologyDiscoveryWindows.Reply> windowsTargets =
           [.. windows.SelectMany(w => w.Replies).DistinctBy(r => r.Metadata).Take(32)];
       foreach (var group in windowsTargets.Chunk(8))
@@ -256,14 +256,14 @@ public static class SynologyDiscovery
 
       var identified = found.Select(d => IPAddress.Parse(new Uri(d.Address).Host)).ToHashSet();
       var nearby = SynologyDiscoveryNeighbors.Candidates(subnets);
-      var bonjourAddresses = bonjour.SelectMany(b => b.Addresses);
+      var bonjourAddresses = bonjour.SelectMany(b => b.FactoryNameAnswered);
       var confirmed = await factoryQuery.ConfigureAwait(false);
       IEnumerable<IPAddress> targets = [.. bonjourAddresses, .. confirmed, .. nearby];
       IPAddress[] neighbours = [.. targets.Distinct().Where(ip => !identified.Contains(ip)).Take(64)];
 
       var working = new HashSet<int>();
       for (var i = 0; i < multicast.Length; i++)
-         if (collected[i].Sent || bonjour[i].Responded || windows[i].Responded) working.Add(multicast[i].Index);
+         if (collected[i].Sent || bonjour[i].Sent || windows[i].Sent) working.Add(multicast[i].Index);
 
       foreach (var group in neighbours.Chunk(8))
       {

@@ -59,6 +59,66 @@ public static class SynologyDiscoveryBonjour
         throw new InvalidDataException();
     }
 
+    // Reads one mDNS response to query id into records: PTR for the service, SRV targets, A addresses and
+    // TXT metadata. A malformed packet, another id or a query changes nothing and reads as false.
+    static bool ReadPacket(byte[] bytes, int id, Records records)
+    {
+        var found = new List<Action>();
+        try
+        {
+            if (bytes.Length < 12 || UInt16(bytes, 0) != id || (bytes[2] & 0x80) == 0 || (bytes[3] & 0x0F) != 0)
+                return false;
+            int pos = 12, questions = UInt16(bytes, 4), answers = UInt16(bytes, 6) + UInt16(bytes, 8) + UInt16(bytes, 10);
+            for (int i = 0; i < questions; i++)
+            {
+                Name(bytes, ref pos);
+                pos += 4;
+            }
+            for (int i = 0; i < answers && i < 256; i++)
+            {
+                string owner = Name(bytes, ref pos);
+                int type = UInt16(bytes, pos), length = UInt16(bytes, pos + 8), data = pos + 10;
+                if (length > bytes.Length - data) return false;
+                pos = data + length;
+                int at = data;
+                switch (type)
+                {
+                    case Ptr when string.Equals(owner, Service, StringComparison.OrdinalIgnoreCase):
+                        string instance = Name(bytes, ref at);
+                        if (instance.EndsWith("." + Service, StringComparison.OrdinalIgnoreCase))
+                            found.Add(() => records.Services.Add(instance));
+                        break;
+                    case Srv when length > 6:
+                        at += 6;
+                        string target = Name(bytes, ref at);
+                        found.Add(() => records.Targets[owner] = target);
+                        break;
+                    case A when length == 4:
+                        IPAddress address = new(bytes.AsSpan(data, 4));
+                        found.Add(() => records.Addresses[owner] = address);
+                        break;
+                    case Txt:
+                        Dictionary<string, string> pairs = new(StringComparer.OrdinalIgnoreCase);
+                        for (int next = data; next < pos; next += 1 + bytes[next])
+                        {
+                            if (bytes[next] > pos - next - 1) return false;
+                            string entry = Utf8.GetString(bytes, next + 1, bytes[next]);
+                            int equals = entry.IndexOf('=');
+                            if (equals > 0) pairs.TryAdd(entry[..equals], entry[(equals + 1)..]);
+                        }
+                        found.Add(() => records.Metadata[owner] = pairs);
+                        break;
+                }
+            }
+        }
+        catch (Exception ex) when (ex is InvalidDataException or ArgumentException or DecoderFallbackException)
+        {
+            return false;
+        }
+        found.ForEach(apply => apply());
+        return true;
+    }
+
     sealed class Records
     {
         public readonly HashSet<string> Services = new(StringComparer.OrdinalIgnoreCase);

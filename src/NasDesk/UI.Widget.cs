@@ -176,7 +176,7 @@ public static class WidgetStatusReader
     {
         async Task<T?> Optional<T>(string name, int version, Func<Task<T>> query) where T : class
         {
-            if (!await HealthService.SupportsAsync(api, name, version, ct))
+            if (!api.Supports(name, version))
             {
                 return null;
             }

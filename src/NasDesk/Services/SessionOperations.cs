@@ -25,4 +25,21 @@ internal sealed class SessionOperations : IDsmOperations
         requireSession();
         return result;
     }
+
+    public Task<JsonElement> CallAsync(string api, int version, string method,
+        Dictionary<string, string?> arguments, string[] additional, CancellationToken ct) =>
+        Checked(() => client.CallAsync(api, version, method, arguments, additional, ct), ct);
+
+    public Task<JsonElement> ReadDataAsync(string api, string method, ClientInterference interference,
+        Dictionary<string, string> arguments, CancellationToken ct) =>
+        Checked(() => client.ReadDataAsync(api, method, interference, arguments, ct), ct);
+
+    private async Task<JsonElement> Checked(Func<Task<JsonElement>> call, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        requireSession();
+        var result = await call();
+        requireSession();
+        return result;
+    }
 }

@@ -25,7 +25,7 @@ public static class Program
         }
 
         Application app = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        Theme.Apply(app);
+        Theme.Apply(app, settings.Appearance);
         app.DispatcherUnhandledException += (_, e) =>
         {
             MessageBox.Show(PreferencesText.Format("UnexpectedError", e.Exception.Message),

@@ -2,19 +2,6 @@ using System.Text.Json;
 
 namespace NasDesk;
 
-public sealed record Disk(
-    string Name, string Model, string Status, string Health,
-    double? Temperature, double? SizeBytes, string Pool)
-{
-    public IReadOnlyList<double> AdapterTemperatures { get; init; } = [];
-    // 生JSON(詳細UI用)
-    public JsonElement Details { get; init; }
-};
-public sealed record Volume(string Path, string State, double? Used, double? Free)
-{
-    // 生JSON(詳細UI用)
-    public JsonElement Details { get; init; }
-};
 public sealed record Pool(string Name, string State, string Raid);
 public sealed record Network(string Name, double? Receive, double? Send);
 

@@ -1,0 +1,4 @@
+namespace NasDesk;
+
+/// <summary>How a backup started from NasBox stands.</summary>
+public enum BackupRunState { Unknown, Running, Successful, Failed }

@@ -1,0 +1,4 @@
+namespace NasDesk;
+
+/// <summary>The colour scheme the person chose.</summary>
+public enum AppearanceMode { Light, Dark, System }

@@ -1,0 +1,4 @@
+namespace NasDesk;
+
+/// <summary>The NAS modules, in tab order.</summary>
+public enum NasModule { Downloads, Machines, Cameras, Recordings }
