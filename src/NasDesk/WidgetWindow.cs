@@ -21,7 +21,7 @@ public sealed class WidgetWindow : Window
     private readonly DockPanel full = new() { Margin = new Thickness(18) };
     private readonly ContentControl body = new();
     private DsmClient? client;
-    private bool hideOnLoad, signingIn, exiting;
+    private bool hideOnLoad, started, signingIn, exiting;
 
     static WidgetWindow() => EventManager.RegisterClassHandler(typeof(Window), LoadedEvent,
         new RoutedEventHandler((sender, _) => NasDialogContext.Attach((Window)sender)));
@@ -68,15 +68,19 @@ public sealed class WidgetWindow : Window
         if (background) { WindowState = WindowState.Minimized; ShowInTaskbar = false; }
         Loaded += (_, _) =>
         {
-            if (!hideOnLoad) return;
-            hideOnLoad = false;
-            Hide();
-            (WindowState, ShowInTaskbar) = (WindowState.Normal, true);
+            if (hideOnLoad)
+            {
+                hideOnLoad = false;
+                Hide();
+                (WindowState, ShowInTaskbar) = (WindowState.Normal, true);
+            }
+            if (started) return;
+            started = true;
+            _ = ResumeAsync();
         };
-        IsVisibleChanged += async (_, _) => { if (IsVisible && client is null && !hideOnLoad) await SignInAsync(); };
+        IsVisibleChanged += async (_, _) => { if (IsVisible && client is null && started) await SignInAsync(); };
         LocationChanged += (_, _) => { if (settings.Locked && IsLoaded) (Left, Top) = (settings.Left, settings.Top); };
         Closing += OnClosing;
-        _ = ResumeAsync();
     }
 
     /// <summary>The signed-in NAS that owned dialogs name in their titles, when more than one NAS is saved.</summary>
@@ -91,24 +95,26 @@ public sealed class WidgetWindow : Window
     }
 
     // The remembered session of the saved account is used as it stands; DSM says when it has expired.
+    // Without one, a visible window asks for a sign-in; a hidden one waits until it is shown.
     private async Task ResumeAsync()
     {
-        if (settings.ReadSession() is not { } saved || NasAccount.Capture(settings, saved).GetSession() is not { } session)
-            return;
-        signingIn = true;
-        var resumed = new DsmClient(settings.Address, settings.Fingerprint);
-        try
+        if (settings.ReadSession() is { } saved && NasAccount.Capture(settings, saved).GetSession() is { } session)
         {
-            await resumed.DiscoverAsync(lifetime.Token);
-            resumed.Session = session;
-            Use(resumed);
+            signingIn = true;
+            var resumed = new DsmClient(settings.Address, settings.Fingerprint);
+            try
+            {
+                await resumed.DiscoverAsync(lifetime.Token);
+                resumed.Session = session;
+                Use(resumed);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException || !lifetime.IsCancellationRequested)
+            {
+                resumed.Dispose();
+                notice.Text = ConnectionWindow.Friendly(ex);
+            }
+            finally { signingIn = false; }
         }
-        catch (Exception ex) when (ex is not OperationCanceledException || !lifetime.IsCancellationRequested)
-        {
-            resumed.Dispose();
-            notice.Text = ConnectionWindow.Friendly(ex);
-        }
-        finally { signingIn = false; }
         if (client is null && IsVisible) await SignInAsync();
     }
 
