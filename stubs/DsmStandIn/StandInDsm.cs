@@ -2,7 +2,8 @@
 // it speaks only the calls and reply fields NasBox uses (notes/client.md), keeps its state in memory, and
 // serves HTTPS on 127.0.0.1 with a self-signed certificate made at start. Tests start it in-process
 // (StandInDsm.StartAsync on port 0); people run it with `dotnet run --project stubs/DsmStandIn`.
-// Adding a DSM API: Api("SYNO.X", 1, 2); On("SYNO.X", "list", call => new { ... });
+// Adding a DSM API: Api("SYNO.X", 1, 2); On("SYNO.X", "list", call => new { ... }). Each area of NasBox keeps
+// its APIs and their state in a file of its own (a part of this class) whose Add method the constructor calls.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -14,7 +15,7 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 namespace DsmStandIn;
 
 /// <summary>An in-memory DSM Web API on https://127.0.0.1:port/webapi/, with its own self-signed certificate.</summary>
-public sealed class StandInDsm : IAsyncDisposable
+public sealed partial class StandInDsm : IAsyncDisposable
 {
     private const string InfoApi = "SYNO.API.Info";
     private const string AuthApi = "SYNO.API.Auth";
