@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 
@@ -16,13 +17,13 @@ public static class HighAvailabilityReader
     internal static async Task<HaCluster?> ReadAsync(DsmClient api, Task<JsonElement> localMeasurement, bool previouslyClustered, CancellationToken ct)
     {
         var owner = api.Session;
-        if (owner is null || !api.Supports(OverviewApi, maxVersion: 1)) return null;
+        if (owner is null || !api.Supports(OverviewApi, 1)) return null;
         var overview = await ReadOptional(api, OverviewApi, "load", new Dictionary<string, string>(), ct);
         var ha = Json.Child(overview, "ha");
         var clusterStatus = Text(ha, "status");
         var left = Json.Child(overview, "lnode");
         var right = Json.Child(overview, "rnode");
-        if (Json.Child(overview, "success").ValueKind != JsonValueKind.True) return previouslyClustered ? Unavailable() : null;
+        if (overview.ValueKind != JsonValueKind.Object) return previouslyClustered ? Unavailable() : null;
         if (clusterStatus == "standalone") return null;
         var name = Text(ha, "host");
         var address = Text(ha, "ha_ip_main");
@@ -42,8 +43,8 @@ public static class HighAvailabilityReader
         if (!ReferenceEquals(owner, api.Session)) return null;
         if (active is not null || passive is not null)
         {
-            if (IsPresent(peer) && Text(peer, "status") != "offline" && api.Supports(PeerApi, maxVersion: 1)
-                && api.Supports(UtilizationApi, maxVersion: 1))
+            if (IsPresent(peer) && Text(peer, "status") != "offline" && api.Supports(PeerApi, 1)
+                && api.Supports(UtilizationApi, 1))
             {
                 // Some releases forward the top-level argument names as already-encoded strings. A peer failure leaves local HA data available.
                 var jsonPeerArguments = api.UsesJsonArguments(PeerApi);

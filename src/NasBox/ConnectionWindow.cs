@@ -178,21 +178,5 @@ public sealed class ConnectionWindow : Window
         }
     }
 
-    public static string Friendly(Exception e) => e switch
-    {
-        OperationCanceledException => DesktopText.Get("ConnectionWindow.Interrupted"),
-        HttpRequestException { StatusCode: { } code } =>
-            DesktopText.Format("ConnectionWindow.Http", (int)code, code),
-        HttpRequestException { HttpRequestError: HttpRequestError.SecureConnectionError } =>
-            DesktopText.Get("ConnectionWindow.TlsRefused"),
-        HttpRequestException { HttpRequestError: HttpRequestError.NameResolutionError } =>
-            DesktopText.Get("ConnectionWindow.Dns"),
-        HttpRequestException { HttpRequestError: HttpRequestError.ResponseEnded } =>
-            DesktopText.Get("ConnectionWindow.Incomplete"),
-        HttpRequestException => DesktopText.Get("ConnectionWindow.Lost"),
-        SocketException => DesktopText.Get("ConnectionWindow.Unreachable"),
-        AuthenticationException => DesktopText.Get("ConnectionWindow.TlsFailed"),
-        System.Text.Json.JsonException => DesktopText.Get("ConnectionWindow.Unreadable"),
-        _ => e.Message
-    };
+    public static string Friendly(Exception e) => ConnectionErrors.Friendly(e);
 }

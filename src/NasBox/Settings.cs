@@ -33,7 +33,7 @@ public sealed class Settings
     public bool ShowUpdates { get; set; } = true;
     public bool ShowServices { get; set; } = true;
     public bool ShowPackages { get; set; } = true;
-    public string[] DashboardCards { get; set; } = [];
+    public string[]? DashboardCards { get; set; }
     public bool UpdateNotifications { get; set; } = true;
     public PendingUpdate? PendingUpdate { get; set; }
     public string[] AnnouncedUpdates { get; set; } = [];

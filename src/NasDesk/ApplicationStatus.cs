@@ -26,7 +26,7 @@ public static class MonitorReader
         if (Json.Child(storage, "data").ValueKind == JsonValueKind.Object)
             storage = Json.Child(storage, "data");
         Volume[]? volumes = owner is not null
-            ? await StorageVolumeReadings.SupplementAsync(new(client, EnsureCurrent), storage, ct)
+            ? await StorageVolumeReadings.SupplementAsync(new SessionOperations(client, EnsureCurrent), storage, ct)
             : null;
         if (owner is not null) EnsureCurrent();
         IEnumerable<(JsonElement Data, string? Error)> failed = results.Where(

@@ -77,7 +77,7 @@ public sealed class AlertTracker
                 present[$"pool:{pool.Name}"] = MonitoringText.Format("PoolAlert",
                     pool.Name, Display.State(pool.State));
 
-        MostImportant = present.OrderBy(pair => pair.Key.StartsWith("heat:", StringComparison.Ordinal) ? 1
+        MostImportant = present.Where(pair => !previous.Contains(pair.Key)).OrderBy(pair => pair.Key.StartsWith("heat:", StringComparison.Ordinal) ? 1
             : pair.Key.StartsWith("space:", StringComparison.Ordinal) ? 2 : 0).Select(pair => pair.Value).FirstOrDefault();
         string[] appeared = [.. present.Where(x => !previous.Contains(x.Key)).Select(x => x.Value)];
         if (snapshot.Storage.ValueKind == JsonValueKind.Undefined) previous.UnionWith(present.Keys);

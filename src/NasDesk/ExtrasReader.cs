@@ -23,7 +23,7 @@ public static class ExtrasReader
             }
             catch (Exception e) when (e is HttpRequestException or JsonException)
             {
-                return new ExtraResult(default, ConnectionWindow.Friendly(e));
+                return new ExtraResult(default, ConnectionErrors.Friendly(e));
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {

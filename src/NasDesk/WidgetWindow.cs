@@ -1,7 +1,9 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 
 namespace NasDesk;
@@ -22,6 +24,27 @@ public sealed class WidgetWindow : Window
     private readonly ContentControl body = new();
     private DsmClient? client;
     private bool hideOnLoad, started, signingIn, exiting;
+
+    // The dashboard: its element stays here while another view may take body, and its readings with it.
+    private static readonly (DashboardTab Tab, string Title, string Glyph)[] Tabs =
+    [
+        (DashboardTab.Home, "DashboardTab.Home", "\uE80F"), (DashboardTab.Resources, "DashboardTab.Resources", "\uE9D9"),
+        (DashboardTab.Ram, "DashboardTab.Ram", "\uE950"), (DashboardTab.Dsm, "DashboardTab.Dsm", "\uE770"),
+        (DashboardTab.Disks, "DashboardTab.Disks", "\uEDA2"), (DashboardTab.Packages, "DashboardTab.Packages", "\uE7B8"),
+        (DashboardTab.Services, "DashboardTab.Services", "\uE968"),
+    ];
+    private readonly DispatcherTimer readTimer = new();
+    private readonly DockPanel dashboard = new();
+    private readonly WrapPanel tabStrip = new() { Margin = new Thickness(0, 0, 0, 10) };
+    private readonly ContentControl page = new();
+    private readonly List<double?> cpu = [], ram = [], rx = [], tx = [];
+    private TelemetryTimeline timeline = new();
+    private readonly AlertTracker alerts = new();
+    private Snapshot? snapshot;
+    private ExtrasSnapshot? extras;
+    private string extrasError = "", readFailure = "";
+    private DashboardTab tab;
+    private bool stale, reading;
 
     static WidgetWindow() => EventManager.RegisterClassHandler(typeof(Window), LoadedEvent,
         new RoutedEventHandler((sender, _) => NasDialogContext.Attach((Window)sender)));
@@ -52,6 +75,11 @@ public sealed class WidgetWindow : Window
         DockPanel.SetDock(header, Dock.Top);
         full.Children.Add(header);
         full.Children.Add(body);
+        DockPanel.SetDock(tabStrip, Dock.Top);
+        dashboard.Children.Add(tabStrip);
+        dashboard.Children.Add(new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        readTimer.Tick += async (_, _) => await ReadAsync();
+        SizeChanged += (_, e) => { if (e.WidthChanged && ReferenceEquals(body.Content, dashboard)) ShowDashboard(); };
         ApplyLock();
         ShowState();
 
@@ -138,6 +166,7 @@ public sealed class WidgetWindow : Window
     {
         if (client is not { } leaving) return;
         client = null;
+        readTimer.Stop();
         try
         {
             await leaving.LogoutAsync(lifetime.Token);
@@ -154,7 +183,117 @@ public sealed class WidgetWindow : Window
     private void Use(DsmClient connected)
     {
         client = connected;
+        (snapshot, extras, extrasError, stale, timeline) = (null, null, "", false, new());
+        timeline.Plot(DateTimeOffset.UtcNow, settings.Interval, cpu, ram, rx, tx);
+        alerts.Reset();
         ShowState();
+        readTimer.Interval = TimeSpan.FromSeconds(settings.Interval);
+        readTimer.Start();
+        _ = ReadAsync();
+    }
+
+    // One reading: system and storage with the updates and services, the Pro telemetry when due, then the alerts,
+    // the dashboard and the storage history. A failed reading keeps the last one, marked stale.
+    private async Task ReadAsync()
+    {
+        if (client is not { } owner || reading) return;
+        reading = true;
+        var expired = false;
+        try
+        {
+            var system = MonitorReader.ReadAsync(owner, lifetime.Token, snapshot?.HighAvailability is not null);
+            var more = ExtrasReader.ReadAsync(owner, lifetime.Token);
+            Exception? failure = null;
+            Snapshot? read = null;
+            ExtrasSnapshot? readExtras = null;
+            try { read = await system; } catch (Exception ex) { failure = ex; }
+            try { readExtras = await more; } catch (Exception ex) { failure ??= ex; extrasError = ConnectionWindow.Friendly(ex); }
+            if (client != owner || lifetime.IsCancellationRequested) return;
+            if (failure is DsmException { SessionExpired: true })
+            {
+                readTimer.Stop();
+                client = null;
+                owner.Dispose();
+                notice.Text = failure.Message;
+                ShowState();
+                expired = true;
+                return;
+            }
+            if (failure is not null) notice.Text = readFailure = ConnectionWindow.Friendly(failure);
+            else if (notice.Text == readFailure) notice.Text = "";
+            stale = read is null;
+            var now = DateTimeOffset.UtcNow;
+            if (read is not null)
+                timeline.Record(new TelemetryPoint(now.ToUnixTimeSeconds(), read.Cpu, read.Memory, read.TotalNetwork?.Receive, read.TotalNetwork?.Send));
+            if (now >= timeline.NextRead)
+            {
+                timeline.NextRead = now.AddSeconds(TelemetryDocument.SampleSeconds);
+                try { timeline.ReplacePackage(await owner.ReadTelemetryAsync(lifetime.Token)); }
+                catch (Exception ex) when (!lifetime.IsCancellationRequested) { timeline.RecordFailure(ex); }
+                if (client != owner) return;
+            }
+            if ((read ?? snapshot) is { } latest)
+                snapshot = latest with { PackageReading = timeline.UsesPackage(now) ? timeline.LatestPackage : null };
+            timeline.Plot(now, settings.Interval, cpu, ram, rx, tx);
+            if (readExtras is not null) (extras, extrasError) = (readExtras, "");
+            if (read is not null && alerts.Evaluate(read, settings).Length > 0 && settings.Notifications)
+                tray.ShowBalloonTip(10_000, ProductInfo.Name, alerts.MostImportant!, Forms.ToolTipIcon.Warning);
+            string[] updates = [];
+            if (readExtras is not null) Save(() => updates = UpdateAlerts.Evaluate(readExtras, settings, owner.Address.AbsoluteUri));
+            if (updates.Length > 0 && settings.UpdateNotifications)
+                tray.ShowBalloonTip(10_000, ProductInfo.Name, string.Join(Environment.NewLine, updates), Forms.ToolTipIcon.Info);
+            if (ReferenceEquals(body.Content, dashboard)) ShowDashboard();
+            if (read is not null) await StorageHistory.RecordAsync(owner, settings, read, lifetime.Token);
+        }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+        finally { reading = false; }
+        if (expired && IsVisible) await SignInAsync();
+    }
+
+    // Shows the dashboard in body, rebuilt for the chosen tab; a view that took body comes back through here.
+    private void ShowDashboard()
+    {
+        double width = ActualWidth > 0 ? ActualWidth : settings.Width;
+        tabStrip.Children.Clear();
+        foreach (var (target, title, glyph) in Tabs)
+        {
+            var button = new Button();
+            button.Click += (_, _) => { tab = target; ShowDashboard(); };
+            NavigationTabVisual.Update(button, UiText.Get(title), glyph, target == tab, target == DashboardTab.Packages
+                ? extras?.Packages.Length ?? 0 : target == DashboardTab.Dsm && extras?.DsmAvailable == true ? 1 : 0, width);
+            tabStrip.Children.Add(button);
+        }
+        page.Content = DashboardView.Build(snapshot, settings, cpu, ram, rx, tx, width - 56, stale, extras, extrasError, tab,
+            canUpdate: client is not null, updatePackage: null, updateDsm: null,
+            changeService: service => _ = ChangeServiceAsync(service), openDsm: OpenDsm,
+            openDisk: disk => { if (client is not null) new DiskDetailsWindow(client, disk) { Owner = this }.Show(); },
+            diagnoseVolume: null, openStorage: null);
+        body.Content = dashboard;
+    }
+
+    private async Task ChangeServiceAsync(ServiceState service)
+    {
+        if (client is not { } owner) return;
+        var controller = new ServiceController(owner);
+        try
+        {
+            var plan = await controller.PrepareAsync(service, service.Enabled != true, lifetime.Token);
+            var title = DesktopText.Get(plan.Desired ? "AdministrationVisuals.EnablePrefix" : "AdministrationVisuals.DisablePrefix") + service.Name;
+            if (MessageBox.Show(this, plan.Desired ? plan.Definition.Description : plan.Definition.Consequence, title,
+                MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+            notice.Text = (await controller.ApplyAsync(plan, lifetime.Token)).Message;
+        }
+        catch (Exception ex) when (!lifetime.IsCancellationRequested)
+        {
+            notice.Text = ConnectionWindow.Friendly(ex);
+        }
+        await ReadAsync();
+    }
+
+    private void OpenDsm()
+    {
+        try { Process.Start(new ProcessStartInfo(client?.Address.AbsoluteUri ?? settings.Address) { UseShellExecute = true })?.Dispose(); }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { notice.Text = ex.Message; }
     }
 
     private void ShowState()
@@ -164,7 +303,8 @@ public sealed class WidgetWindow : Window
         if (settings.CompactMode) ShowCompact();
         else
         {
-            body.Content = Theme.Label(UiText.Get(client is null ? "Ops.SignIn" : "WaitingForData"), 13, Theme.Muted);
+            if (client is null) body.Content = Theme.Label(UiText.Get("Ops.SignIn"), 13, Theme.Muted);
+            else ShowDashboard();
             Content = full;
         }
     }
@@ -210,7 +350,12 @@ public sealed class WidgetWindow : Window
     private void EditDashboard()
     {
         var editor = new DashboardEditor(settings, client) { Owner = this };
-        if (editor.ShowDialog() != true || !editor.ShowCompactShortcut) return;
+        if (editor.ShowDialog() != true) return;
+        if (!editor.ShowCompactShortcut)
+        {
+            ShowState();
+            return;
+        }
         StorePlacement();
         settings.CompactMode = true;
         Save(settings.Save);
@@ -221,6 +366,7 @@ public sealed class WidgetWindow : Window
     {
         if (new PreferencesWindow(settings) { Owner = this }.ShowDialog() != true) return;
         Theme.Apply(Application.Current, settings.Appearance);
+        readTimer.Interval = TimeSpan.FromSeconds(settings.Interval);
         ApplyLock();
         ShowState();
     }

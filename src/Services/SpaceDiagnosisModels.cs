@@ -15,15 +15,3 @@ internal sealed record SpaceUsage(string Key, long? Bytes);
 
 /// <summary>Complete overview of usage categories and shares.</summary>
 internal sealed record SpaceDiagnosis(SpaceUsage[] Usage, ManagedShare[] Shares, bool SharesKnown, SpaceUsageStatus Status = SpaceUsageStatus.Unavailable);
-
-internal static class SpaceDiagnosisText
-{
-    private static readonly ResourceManager Strings = new("NasDesk.Resources.SpaceDiagnosis", typeof(SpaceDiagnosisText).Assembly);
-
-    internal static string Get(string key) => Strings.GetString(key, CultureInfo.CurrentUICulture) ?? throw new InvalidOperationException(key);
-
-    /// <summary>Localized text for a usage category key.</summary>
-    internal static string Category(string key) => Get("Usage." + key);
-
-    internal static string Format(string key, params object[] values) => string.Format(CultureInfo.CurrentCulture, Get(key), values);
-}

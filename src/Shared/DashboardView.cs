@@ -511,7 +511,7 @@ public static class DashboardView
         return root;
     }
 
-    private static Border Updates(ExtrasSnapshot? data, string error, bool stale)
+    internal static Border Updates(ExtrasSnapshot? data, string error, bool stale, Action<PackageUpdate>? update = null)
     {
         StackPanel stack = Section(UiText.Get("UpdatesLabel").ToUpper(CultureInfo.CurrentUICulture), MonitoringText.Get("DsmAndPackages"));
         if (data is null)
@@ -527,6 +527,7 @@ public static class DashboardView
         {
             stack.Children.Add(Theme.Label(package.Name, 13, Theme.Accent));
             stack.Children.Add(Theme.Label($"{package.Installed} → {package.Available}", 11, Theme.Muted));
+            if (update is not null) stack.Children.Add(Theme.Button(DesktopText.Get("DashboardHome.UpdatePackage"), DesktopText.Format("DashboardHome.UpdatePackageTip", package.Name, package.Available), (_, _) => update(package)));
         }
         if (data.PackageError.Length > 0) stack.Children.Add(Theme.Label(data.PackageError, 11, Theme.Warning));
         stack.Children.Add(Theme.Label(MonitoringText.Format("ComparedPackages", data.ComparedPackages, data.InstalledPackages), 11, Theme.Muted));

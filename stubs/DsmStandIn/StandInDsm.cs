@@ -42,6 +42,7 @@ public sealed partial class StandInDsm : IAsyncDisposable
             sessions.TryRemove(call.Args["_sid"], out _);
             return null;
         });
+        AddDashboard();
     }
 
     /// <summary>The base address, https://127.0.0.1:port/.</summary>

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text.Json;
 
 namespace NasDesk;
@@ -31,6 +32,26 @@ public sealed class ServiceController
         if (previous != initialState) throw new InvalidOperationException(DesktopText.Get("ServiceControl.ReviewChangedState"));
         if (previous == desired) throw new InvalidOperationException(DesktopText.Get("ServiceControl.AlreadyInRequestedState"));
         return new ServicePlan(definition, previous, desired, before.Clone());
+    }
+
+    /// <summary>Sends the planned setting with the other write fields as read, then reads the service back.</summary>
+    public async Task<ServiceChangeResult> ApplyAsync(ServicePlan plan, CancellationToken ct)
+    {
+        var definition = plan.Definition;
+        var arguments = definition.WriteFields.ToDictionary(field => field, field => field == definition.Field
+            ? (plan.Desired ? "true" : "false") : Json.Child(plan.Configuration, field).GetRawText());
+        var lost = false;
+        try { await api.RequestAsync(definition.Api, "set", definition.Version, arguments, ct); }
+        catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException && !ct.IsCancellationRequested)
+        {
+            lost = true;
+        }
+        await (pause?.Invoke(ct) ?? Task.Delay(TimeSpan.FromSeconds(2), ct));
+        var after = ExtrasReader.Boolean(await Read(definition, ct), definition.Field);
+        var state = DesktopText.Get(after == true ? "AdministrationVisuals.OnState" : after == false ? "AdministrationVisuals.OffState" : "AdministrationVisuals.NoState");
+        return after == plan.Desired
+            ? new(true, lost, DesktopText.Format("ServiceControl.Changed", definition.Name, state))
+            : new(false, lost, DesktopText.Format(lost ? "ServiceControl.ResponseLost" : "ServiceControl.NotConfirmed", definition.Name, state));
     }
 
     private static void Validate(ServiceDefinition definition, JsonElement data)

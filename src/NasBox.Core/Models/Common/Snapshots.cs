@@ -9,9 +9,9 @@ public sealed record Snapshot(
     DateTime Time, JsonElement System, JsonElement Utilization,
     JsonElement Storage, IReadOnlyList<string> Errors)
 {
-    public HaCluster? HighAvailability { get; init; }
+    public HaCluster? HighAvailability { get; set; }
     internal TelemetryPoint? PackageReading { get; init; }
-    internal Volume[]? SupplementalVolumes { get; init; }
+    internal Volume[]? SupplementalVolumes { get; set; }
 
     // null=DSMが値を返さない(データなし)。0.0=取れて0%。
     public double? Cpu
