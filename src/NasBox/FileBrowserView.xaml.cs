@@ -344,6 +344,14 @@ public sealed partial class FileBrowserView
         return (DataGridRow)node;
     }
 
+    private static T Ancestor<T>(DependencyObject node) where T : DependencyObject
+    {
+        while (node is not null and not T)
+            node = node is Visual or System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node);
+        return node as T;
+    }
+
     private Window Owner => Window.GetWindow(this);
 
     private NasFile[] Selected => files.SelectedItems.Cast<NasFile>().ToArray();

@@ -47,7 +47,7 @@ public sealed class Settings
     public bool CompactMode { get; set; }
     public WidgetShortcut Shortcut { get; set; }
     public AppearanceMode Appearance { get; set; }
-    public string[] FileColumns { get; set; } = [];
+    public string[]? FileColumns { get; set; }
     public ContainerRestartReceipt[] PendingContainerRestarts { get; set; } = [];
 
     [JsonPropertyName(LanguageModeKey)]

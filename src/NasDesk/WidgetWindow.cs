@@ -12,7 +12,7 @@ namespace NasDesk;
 /// </summary>
 public sealed class WidgetWindow : Window
 {
-    private static readonly ShortcutTarget[] OpenTargets = [ShortcutTarget.Packages];
+    private static readonly ShortcutTarget[] OpenTargets = [ShortcutTarget.Overview, ShortcutTarget.Folder, ShortcutTarget.FileTools, ShortcutTarget.Packages];
     private readonly Settings settings;
     private readonly Forms.NotifyIcon tray = new();
     private readonly CancellationTokenSource lifetime = new();
@@ -20,6 +20,7 @@ public sealed class WidgetWindow : Window
     private readonly Button signInOut;
     private readonly DockPanel full = new() { Margin = new Thickness(18) };
     private readonly ContentControl body = new();
+    private readonly FileBrowserView files;
     private DsmClient? client;
     private bool hideOnLoad, started, signingIn, exiting;
 
@@ -35,6 +36,9 @@ public sealed class WidgetWindow : Window
         MinWidth = 240;
         MinHeight = 120;
         notice.Text = autoStartWarning;
+        // The file browser takes the place of the main content; Overview brings that back.
+        files = new FileBrowserView(() => client!, () => client?.Session is not null, settings, () => null);
+        files.ActivityChanged += (_, _) => tray.Text = files.ActivityText is { } activity ? ProductInfo.Name + " · " + activity : ProductInfo.Name;
 
         var header = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
         header.Children.Add(identity);
@@ -167,6 +171,7 @@ public sealed class WidgetWindow : Window
             body.Content = Theme.Label(UiText.Get(client is null ? "Ops.SignIn" : "WaitingForData"), 13, Theme.Muted);
             Content = full;
         }
+        files.UpdateAvailability();
     }
 
     // The compact window is one button for the chosen shortcut and one back to the full window.
@@ -185,6 +190,7 @@ public sealed class WidgetWindow : Window
     {
         if (target == ShortcutTarget.Overview)
         {
+            StorePlacement();
             settings.CompactMode = false;
             SizeToContent = SizeToContent.Manual;
             (Width, Height) = (settings.Width, settings.Height);
@@ -195,6 +201,15 @@ public sealed class WidgetWindow : Window
         if (client is null)
         {
             _ = SignInAsync();
+            return;
+        }
+        if (target is ShortcutTarget.Folder or ShortcutTarget.FileTools)
+        {
+            // The compact shortcut opens its own folder; the full window's button the browser's current one.
+            string folder = settings.CompactMode && settings.Shortcut?.Target == ShortcutTarget.Folder ? settings.Shortcut.Path : files.CurrentFolder;
+            if (settings.CompactMode) Open(ShortcutTarget.Overview);
+            body.Content = files;
+            _ = target == ShortcutTarget.Folder ? files.OpenFolderAsync(folder) : files.OpenToolsAsync();
             return;
         }
         Window? window = target switch
@@ -209,7 +224,7 @@ public sealed class WidgetWindow : Window
 
     private void EditDashboard()
     {
-        var editor = new DashboardEditor(settings, client) { Owner = this };
+        var editor = new DashboardEditor(settings, client, files.CurrentFolder) { Owner = this };
         if (editor.ShowDialog() != true || !editor.ShowCompactShortcut) return;
         StorePlacement();
         settings.CompactMode = true;
@@ -266,6 +281,7 @@ public sealed class WidgetWindow : Window
         Close();
         lifetime.Cancel();
         tray.Dispose();
+        files.Dispose();
         client?.Dispose();
         Application.Current.Shutdown();
     }

@@ -42,6 +42,7 @@ public sealed partial class StandInDsm : IAsyncDisposable
             sessions.TryRemove(call.Args["_sid"], out _);
             return null;
         });
+        AddFiles();
     }
 
     /// <summary>The base address, https://127.0.0.1:port/.</summary>
@@ -106,6 +107,7 @@ public sealed partial class StandInDsm : IAsyncDisposable
             await app.DisposeAsync();
         }
         certificate.Dispose();
+        DeleteFiles();
     }
 
     private async Task HandleAsync(HttpContext http)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 
 namespace NasDesk;
@@ -12,4 +13,16 @@ public sealed record NasFile(string Name, string Path, bool IsDirectory, long? S
 
     /// <summary>The type column: a file's extension in capitals; folders have none and sort first.</summary>
     public string Kind => IsDirectory ? "" : System.IO.Path.GetExtension(Name).TrimStart('.').ToUpperInvariant();
+
+    // Bound from the browser's grid and its templates.
+    public bool IsImage => !IsDirectory && ImagePreview.CanOpen(Path);
+    public bool NeedsDirectorySize => IsDirectory && Size is null;
+    public bool IsMeasuringDirectory => DirectorySizeState == DirectorySizeState.Calculating;
+    public string SizeText => IsMeasuringDirectory ? FileToolsText.Get("Working") : Size is null ? "" : Display.Bytes(Size);
+    public string ModifiedText => Text(Modified);
+    public string CreatedText => Text(Created);
+    public string AccessedText => Text(Accessed);
+    public string MetadataChangedText => Text(MetadataChanged);
+
+    private static string Text(DateTimeOffset? time) => time?.LocalDateTime.ToString("g", CultureInfo.CurrentCulture) ?? "";
 }

@@ -1,6 +1,5 @@
 using System.Resources;
 using System.IO;
-using NasKit;
 
 namespace NasDesk;
 
