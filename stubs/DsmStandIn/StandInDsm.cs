@@ -43,6 +43,7 @@ public sealed partial class StandInDsm : IAsyncDisposable
             return null;
         });
         AddDashboard();
+        AddFiles();
     }
 
     /// <summary>The base address, https://127.0.0.1:port/.</summary>
@@ -107,6 +108,7 @@ public sealed partial class StandInDsm : IAsyncDisposable
             await app.DisposeAsync();
         }
         certificate.Dispose();
+        DeleteFiles();
     }
 
     private async Task HandleAsync(HttpContext http)

@@ -89,7 +89,7 @@ public sealed class FileStation(IDsmOperations api,IDsmOperations? searchCleanup
   catch(OperationCanceledException) when(ct.IsCancellationRequested)
   {using var stop=new CancellationTokenSource(TimeSpan.FromSeconds(8));try{await Call(apiName,"stop",new Dictionary<string,string>{["taskid"]=Encode(task)},stop.Token,version);}catch(Exception){}
    throw;}}
- public static string ErrorText(Exception e)=>e is DsmException ex? DesktopText.Format("FileStation.ActionRejected",ex.Code,ex.DetailCode is null?"":"/"+ex.DetailCode,(ex.Code==1000&&ex.DetailCode is int detail?detail:ex.Code) switch{105 or 407=>DesktopText.Get("FileStation.AccessDenied"),408=>DesktopText.Get("FileStation.ItemMissing"),414 or 1003 or 1805=>DesktopText.Get("FileStation.NameConflict"),106 or 107 or 119=>DesktopText.Get("FileStation.SignInAgain"),1000=>DesktopText.Get("FileStation.ItemsFailed"),_=>DesktopText.Get("FileStation.CheckPath")}):ConnectionWindow.Friendly(e);
+ public static string ErrorText(Exception e)=>e is DsmException ex? DesktopText.Format("FileStation.ActionRejected",ex.Code,ex.DetailCode is null?"":"/"+ex.DetailCode,(ex.Code==1000&&ex.DetailCode is int detail?detail:ex.Code) switch{105 or 407=>DesktopText.Get("FileStation.AccessDenied"),408=>DesktopText.Get("FileStation.ItemMissing"),414 or 1003 or 1805=>DesktopText.Get("FileStation.NameConflict"),106 or 107 or 119=>DesktopText.Get("FileStation.SignInAgain"),1000=>DesktopText.Get("FileStation.ItemsFailed"),_=>DesktopText.Get("FileStation.CheckPath")}):ConnectionErrors.Friendly(e);
 }
 public sealed record FileBackgroundTask(string Id,string Api,bool?Finished,double?Progress)
 {
