@@ -125,7 +125,7 @@ public sealed class NasModulesWindow : Window
     private async Task CreateAsync()
     {
         string url = sourceUrl.Text; if (!PackageOperations.IsDownloadUrl(url) || !Confirm("Create", NasModuleText.Format("Confirm.Create", new Uri(url).Host))) return;
-        sourceUrl.Clear(); await MutateAsync("SYNO.DownloadStation.Task", "create", ct => operations.CreateDownloadAsync(url, ct));
+        sourceUrl.Clear(); await MutateAsync("SYNO.DownloadStation.Task", NasModuleText.Get("Create"), ct => operations.CreateDownloadAsync(url, ct));
     }
 
     private Task MutateAsync(string api, string name, Func<CancellationToken, Task<bool>> change)

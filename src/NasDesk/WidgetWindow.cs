@@ -14,7 +14,7 @@ namespace NasDesk;
 /// </summary>
 public sealed class WidgetWindow : Window
 {
-    private static readonly ShortcutTarget[] OpenTargets = [ShortcutTarget.Packages];
+    private static readonly ShortcutTarget[] OpenTargets = [ShortcutTarget.Modules, ShortcutTarget.Packages];
     private readonly Settings settings;
     private readonly Forms.NotifyIcon tray = new();
     private readonly CancellationTokenSource lifetime = new();
@@ -45,6 +45,7 @@ public sealed class WidgetWindow : Window
     private string extrasError = "", readFailure = "";
     private DashboardTab tab;
     private bool stale, reading;
+    private bool updating;
 
     static WidgetWindow() => EventManager.RegisterClassHandler(typeof(Window), LoadedEvent,
         new RoutedEventHandler((sender, _) => NasDialogContext.Attach((Window)sender)));
@@ -236,6 +237,8 @@ public sealed class WidgetWindow : Window
                 snapshot = latest with { PackageReading = timeline.UsesPackage(now) ? timeline.LatestPackage : null };
             timeline.Plot(now, settings.Interval, cpu, ram, rx, tx);
             if (readExtras is not null) (extras, extrasError) = (readExtras, "");
+            if (settings.PendingUpdate is { } pending && pending.Address == owner.Address.AbsoluteUri && UpdateEngine.IsVerified(pending, read, readExtras))
+                Save(() => { settings.PendingUpdate = null; settings.Save(); });
             if (read is not null && alerts.Evaluate(read, settings).Length > 0 && settings.Notifications)
                 tray.ShowBalloonTip(10_000, ProductInfo.Name, alerts.MostImportant!, Forms.ToolTipIcon.Warning);
             string[] updates = [];
@@ -264,7 +267,7 @@ public sealed class WidgetWindow : Window
             tabStrip.Children.Add(button);
         }
         page.Content = DashboardView.Build(snapshot, settings, cpu, ram, rx, tx, width - 56, stale, extras, extrasError, tab,
-            canUpdate: client is not null, updatePackage: null, updateDsm: null,
+            canUpdate: client is not null, updatePackage: package => _ = UpdateAsync(package), updateDsm: () => _ = UpdateAsync(null),
             changeService: service => _ = ChangeServiceAsync(service), openDsm: OpenDsm,
             openDisk: disk => { if (client is not null) new DiskDetailsWindow(client, disk) { Owner = this }.Show(); },
             diagnoseVolume: null, openStorage: null);
@@ -287,6 +290,47 @@ public sealed class WidgetWindow : Window
         {
             notice.Text = ConnectionWindow.Friendly(ex);
         }
+        await ReadAsync();
+    }
+
+    // A package upgrade (package) or the DSM update (null), confirmed first. Settings.PendingUpdate holds it from the moment
+    // it is handed to DSM until the new version is seen: here for a package, at a later reading for DSM, which restarts.
+    private async Task UpdateAsync(PackageUpdate? package)
+    {
+        if (client is not { } owner || updating) return;
+        updating = true;
+        var engine = new UpdateEngine(owner);
+        void Pending(string kind, string id, string version) =>
+            Save(() => { settings.PendingUpdate = new(owner.Address.AbsoluteUri, kind, id, version, DateTime.Now); settings.Save(); });
+        try
+        {
+            if (package is not null)
+            {
+                if (!UpdateConfirmationWindow.Ask(this, DesktopText.Format("Updates.ConfirmPackageTitle", package.Name), DesktopText.Format("Updates.ConfirmPackage",
+                    package.Name, owner.Address.Authority, package.Installed, package.Available), DesktopText.Get("Updates.UpdateNow"))) return;
+                await engine.UpdatePackageAsync(package, text => notice.Text = text, () => Pending("package", package.Id, package.Available), lifetime.Token);
+                Save(() => { settings.PendingUpdate = null; settings.Save(); });
+                notice.Text = DesktopText.Format("Updates.PackageUpdated", package.Name, package.Available);
+            }
+            else if (extras?.DsmAvailable == true && extras.DsmVersion is { Length: > 0 } version)
+            {
+                var plan = await engine.PrepareDsmAsync(version, text => notice.Text = text, lifetime.Token);
+                notice.Text = "";
+                if (!UpdateConfirmationWindow.Ask(this, DesktopText.Format("Updates.ConfirmDsmTitle", version), plan.Notice, DesktopText.Get("Updates.InstallDsm"))) return;
+                await engine.StartDsmAsync(plan, () => Pending("dsm", "", version), lifetime.Token);
+                notice.Text = DesktopText.Format("Updates.DsmStarted", version);
+            }
+        }
+        catch (InstallationRejectedException ex)
+        {
+            Save(() => { settings.PendingUpdate = null; settings.Save(); });
+            notice.Text = ex.Message;
+        }
+        catch (Exception ex) when (!lifetime.IsCancellationRequested)
+        {
+            notice.Text = ConnectionWindow.Friendly(ex);
+        }
+        finally { updating = false; }
         await ReadAsync();
     }
 
@@ -339,6 +383,7 @@ public sealed class WidgetWindow : Window
         }
         Window? window = target switch
         {
+            ShortcutTarget.Modules => new NasModulesWindow(client),
             ShortcutTarget.Packages => new PackageManagementWindow(client, settings),
             _ => null,
         };

@@ -23,6 +23,7 @@ public sealed class PackageOperations
  public const string CameraApi = "SYNO.SurveillanceStation.Camera";
  public const string RecordingApi = "SYNO.SurveillanceStation.Recording";
  public const int PageSize = 50;
+ const int VerifyAttempts = 30;
 
  public PackageOperations(IDsmOperations api) { this.api = api; }
 
@@ -126,6 +127,44 @@ public sealed class PackageOperations
    },
    _=>false,
   };
+ }
+
+ // Pauses or resumes a download, or starts or shuts down a machine; true once the item reads back in the state the
+ // action leads to, false when it has not got there after a while.
+ public async Task<bool> ChangeAsync(NasModule module,NasModuleItem item,NasModuleAction action,CancellationToken ct)
+ {
+  if(!Allows(module,item,action))throw new InvalidOperationException();
+  if(module==NasModule.Machines)
+   await api.RequestAsync(MachineActionApi,action==NasModuleAction.Start?"poweron":"shutdown",1,new(){["guest_id"]=item.Id},ct);
+  else
+   await api.RequestAsync(DownloadApi,action==NasModuleAction.Pause?"pause":"resume",1,new(){["id"]=item.Id},ct);
+  for(int attempt=0;;attempt++)
+  {
+   var state=(await ReadTargetAsync(module,item.Id,ct)).State;
+   if(action switch
+   {
+    NasModuleAction.Pause=>state=="paused",
+    NasModuleAction.Resume=>state is "waiting" or "downloading" or "seeding" or "finished",
+    NasModuleAction.Start=>state=="running",
+    _=>state=="shutdown",
+   })return true;
+   if(attempt==VerifyAttempts)return false;
+   await Task.Delay(TimeSpan.FromSeconds(2),ct);
+  }
+ }
+
+ // A new download task from a URL; true once a task for that URL is listed that was not there before.
+ public async Task<bool> CreateDownloadAsync(string url,CancellationToken ct)
+ {
+  if(!CanCreateDownload||!IsDownloadUrl(url))throw new InvalidOperationException();
+  var before=await JobIdsAsync(null,ct);
+  await api.RequestAsync(DownloadApi,"create",3,new(){["uri"]=url},ct);
+  for(int attempt=0;;attempt++)
+  {
+   if((await JobIdsAsync(url,ct)).Except(before).Any())return true;
+   if(attempt==VerifyAttempts)return false;
+   await Task.Delay(TimeSpan.FromSeconds(2),ct);
+  }
  }
 
  async Task<NasModuleItem> ReadTargetAsync(NasModule module,string id,CancellationToken ct)

@@ -50,6 +50,7 @@ public sealed partial class StandInDsm
         new() { Id = "HyperBackup", Name = "Hyper Backup", Version = "4.1.0-3718" },
         new() { Id = "TextEditor", Name = "Text Editor", Version = "2.0.1-0084" },
         new() { Id = "ContainerManager", Name = "Container Manager", Version = "24.0.2-1535" },
+        new() { Id = "SurveillanceStation", Name = "Surveillance Station", Version = "9.2.0-11289", Silent = false },
     ];
 
     /// <summary>Each service API's settings, as get answers them and set changes them.</summary>
@@ -77,7 +78,7 @@ public sealed partial class StandInDsm
         Api("SYNO.Core.System", 1, 3);
         On("SYNO.Core.System", "info", _ => new
         {
-            model = Model, firmware_ver = $"DSM {DsmVersion} Update {DsmNano}", sys_temp = SystemTemperature,
+            model = Model, firmware_ver = $"DSM {DsmVersion}" + (DsmNano > 0 ? $" Update {DsmNano}" : ""), sys_temp = SystemTemperature,
             up_time = $"{(int)(DateTime.Now - started).TotalHours}:{DateTime.Now - started:mm\\:ss}", hostname = HostName,
             serial = Serial, time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), time_zone = TimeZone,
             cpu_cores = CpuCores.ToString(), cpu_vendor = CpuVendor, cpu_family = CpuFamily, cpu_series = CpuSeries,
@@ -124,16 +125,14 @@ public sealed partial class StandInDsm
             var packages = InstalledPackages.Select(p => new Dictionary<string, object>
             {
                 ["id"] = p.Id, ["name"] = p.Name, ["version"] = p.Version,
-                ["additional"] = additional.Contains("installed_info")
-                    ? new { status = p.State, installed_info = new { path = "/volume1/@appstore/" + p.Id } }
-                    : new { status = p.State },
+                ["additional"] = PackageAdditional(p, additional),
             }).ToArray();
             return new { packages, total = packages.Length };
         });
         Api("SYNO.Core.Package.Server", 1, 2);
         On("SYNO.Core.Package.Server", "list", _ => new
         {
-            packages = CatalogPackages.Select(p => new { id = p.Id, dname = p.Name, version = p.Version }),
+            packages = CatalogPackages.Select(CatalogEntry),
             total = CatalogPackages.Count,
         });
 
@@ -257,6 +256,7 @@ public sealed partial class StandInDsm
         public required string Name { get; init; }
         public required string Version { get; set; }
         public string State { get; set; } = "running";
+        public bool Silent { get; init; } = true;
     }
 
     internal sealed record NetworkPort(string Device, long Received, long Sent);
