@@ -138,7 +138,8 @@ public static class SynologyDiscoveryNeighbors
                 }
                 if (total == 0) return null;
                 using var json = JsonDocument.Parse(body.AsMemory(0, total));
-                return IsDsmCatalog(json.RootElement) ? new SynologyDiscoveryItem(sender.ToString(), $"http://{sender}:5000", true) : null;
+                // Found over plain HTTP, but sign-in is HTTPS only: hand on DSM's default HTTPS port, marked as suggested.
+                return IsDsmCatalog(json.RootElement) ? new SynologyDiscoveryItem(sender.ToString(), $"https://{sender}:5001", true) : null;
             }
             finally { ArrayPool<byte>.Shared.Return(body, clearArray: true); }
         }

@@ -46,6 +46,11 @@ public sealed class WidgetWindow : Window
     private DashboardTab tab;
     private bool stale, reading;
 
+    // The fleet strip over the saved NAS units, each card described by its last NasFleetMonitor reading.
+    private readonly ContentControl fleetStrip = new();
+    private readonly Dictionary<(string Address, string User), FleetReading> fleetReadings = [];
+    private bool readingFleet;
+
     static WidgetWindow() => EventManager.RegisterClassHandler(typeof(Window), LoadedEvent,
         new RoutedEventHandler((sender, _) => NasDialogContext.Attach((Window)sender)));
 
@@ -60,6 +65,7 @@ public sealed class WidgetWindow : Window
         notice.Text = autoStartWarning;
 
         var header = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
+        header.Children.Add(fleetStrip);
         header.Children.Add(identity);
         header.Children.Add(notice);
         var actions = new WrapPanel();
@@ -67,6 +73,7 @@ public sealed class WidgetWindow : Window
         actions.Children.Add(signInOut);
         foreach (var target in OpenTargets)
             actions.Children.Add(Command(WidgetShortcut.ActionName(target), () => Open(target)));
+        actions.Children.Add(Command(UiText.Get("Fleet.Title"), () => _ = OpenFleetAsync()));
         actions.Children.Add(Command(UiText.Get("DashboardEditorTitle"), EditDashboard));
         actions.Children.Add(Command(UiText.Get("Ops.Preferences"), EditPreferences));
         actions.Children.Add(Command(DesktopText.Get("Support.Help"), () => new WidgetSupportWindow(false) { Owner = this }.ShowDialog()));
@@ -124,9 +131,9 @@ public sealed class WidgetWindow : Window
 
     // The remembered session of the saved account is used as it stands; DSM says when it has expired.
     // Without one, a visible window asks for a sign-in; a hidden one waits until it is shown.
-    private async Task ResumeAsync()
+    private async Task ResumeAsync(Session? held = null)
     {
-        if (settings.ReadSession() is { } saved && NasAccount.Capture(settings, saved).GetSession() is { } session)
+        if ((held ?? settings.ReadSession()) is { } saved && NasAccount.Capture(settings, saved).GetSession() is { } session)
         {
             signingIn = true;
             var resumed = new DsmClient(settings.Address, settings.Fingerprint);
@@ -169,7 +176,9 @@ public sealed class WidgetWindow : Window
         readTimer.Stop();
         try
         {
-            await leaving.LogoutAsync(lifetime.Token);
+            // A session the saved list still holds stays open for its fleet card and for switching back.
+            if (!Array.Exists(settings.OtherNas, saved => saved.TemporarySession == leaving.Session))
+                await leaving.LogoutAsync(lifetime.Token);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -197,6 +206,7 @@ public sealed class WidgetWindow : Window
     private async Task ReadAsync()
     {
         if (client is not { } owner || reading) return;
+        _ = ReadFleetAsync();
         reading = true;
         var expired = false;
         try
@@ -296,8 +306,60 @@ public sealed class WidgetWindow : Window
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { notice.Text = ex.Message; }
     }
 
+    // Each saved NAS's card is read with its own pin and session, and refreshed alone as its reading comes.
+    private async Task ReadFleetAsync()
+    {
+        if (readingFleet || fleetStrip.Content is null) return;
+        readingFleet = true;
+        try
+        {
+            await Task.WhenAll(settings.OtherNas.Prepend(NasAccount.Capture(settings, client?.Session)).Where(account => account.IsValid())
+                .Select(async account =>
+                {
+                    fleetReadings[(account.Address, account.User)] = await NasFleetMonitor.ReadAsync(account, lifetime.Token);
+                    if (fleetStrip.Content is FrameworkElement shown) FleetOverview.Refresh(shown, account);
+                }));
+        }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+        finally { readingFleet = false; }
+    }
+
+    private string DescribeFleet(NasAccount account) =>
+        fleetReadings.TryGetValue((account.Address, account.User), out var read) ? read.Display() : UiText.Get("WaitingForData");
+
+    // The strip shows once more than one NAS is saved.
+    private void ShowFleet() => fleetStrip.Content = settings.OtherNas.Length == 0 ? null
+        : FleetOverview.Build(NasAccount.Capture(settings, client?.Session), settings.OtherNas, DescribeFleet, SwitchAsync,
+            account => fleetReadings.GetValueOrDefault((account.Address, account.User))?.Hostname ?? "");
+
+    private async Task OpenFleetAsync()
+    {
+        var fleet = new NasFleetWindow(settings, NasAccount.Capture(settings, client?.Session), DescribeFleet) { Owner = this };
+        var chosen = fleet.ShowDialog() == true;
+        ShowFleet();
+        if (!chosen) return;
+        if (fleet.Choice == FleetChoice.UseSaved && fleet.Chosen is { } saved) await SwitchAsync(saved);
+        else await SignInAsync(addNas: fleet.Choice == FleetChoice.Add);
+    }
+
+    // A saved NAS becomes the current one with its own settings; its held or remembered session resumes, else sign-in asks.
+    private async Task SwitchAsync(NasAccount saved)
+    {
+        if (signingIn) return;
+        try { NasAccounts.Select(settings, saved, client?.Session!); }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
+        {
+            notice.Text = ex is InvalidOperationException ? ex.Message : UiText.Get("Ops.SaveFailed");
+            return;
+        }
+        await SignOutAsync(forget: false);
+        ShowState();
+        await ResumeAsync(saved.GetSession());
+    }
+
     private void ShowState()
     {
+        ShowFleet();
         identity.Text = client?.Session is { } session ? new Uri(session.Address).Authority + " · " + session.User : ProductInfo.Name;
         signInOut.Content = client is null ? DesktopText.Get("ConnectionWindow.SignIn") : UiText.Get("Ops.SignOut");
         if (settings.CompactMode) ShowCompact();

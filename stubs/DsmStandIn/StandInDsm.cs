@@ -43,6 +43,7 @@ public sealed partial class StandInDsm : IAsyncDisposable
             return null;
         });
         AddDashboard();
+        AddFleet();
     }
 
     /// <summary>The base address, https://127.0.0.1:port/.</summary>
