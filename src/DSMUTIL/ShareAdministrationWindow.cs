@@ -86,8 +86,8 @@ public sealed class ShareAdministrationWindow : Window
     private void SetEnabled()
     {
         reload.IsEnabled = shares.IsEnabled = !busy && Current();
-        manage.IsEnabled = !busy && Current() && (client.Supports("SYNO.Core.Share") || client.Supports("SYNO.Core.Group"));
-        membership.IsEnabled = !busy && Current() && client.Supports("SYNO.Core.Group") && client.Supports("SYNO.Core.Group.Member");
+        manage.IsEnabled = !busy && Current() && (client.Supports("SYNO.Core.Share", 1) || client.Supports("SYNO.Core.Group", 1));
+        membership.IsEnabled = !busy && Current() && client.Supports("SYNO.Core.Group", 1) && client.Supports("SYNO.Core.Group.Member", 1);
         inspect.IsEnabled = properties.IsEnabled = !busy && Current() && shares.SelectedItem is ShareAdministrationItem;
     }
 

@@ -72,8 +72,8 @@ public sealed partial class NasAdministrationWindow : Window
     {
         table.Columns[1].Header = T(page == AdministrationPage.Calendar ? "Start" : "State");
         table.Columns[1].Visibility = page == AdministrationPage.Drive ? Visibility.Collapsed : Visibility.Visible;
-        table.Columns[2].Header = T(page == AdministrationPage.Docker ? "Image" : "Detail");
-        table.Columns[2].Visibility = page is AdministrationPage.Docker or AdministrationPage.Schedule ? Visibility.Visible : Visibility.Collapsed;
+        table.Columns[2].Header = T(page == AdministrationPage.Containers ? "Image" : "Detail");
+        table.Columns[2].Visibility = page is AdministrationPage.Containers or AdministrationPage.Schedule ? Visibility.Visible : Visibility.Collapsed;
         foreach (Button button in navigation.Children.OfType<Button>())
         {
             button.IsEnabled = SameSession && !busy;
@@ -89,17 +89,17 @@ public sealed partial class NasAdministrationWindow : Window
         string taskLabel = T(taskState);
         toggleTask.Content = toggleTask.ToolTip = taskLabel;
         AutomationProperties.SetName(toggleTask, taskLabel);
-        action.Visibility = page is AdministrationPage.Docker or AdministrationPage.Schedule
+        action.Visibility = page is AdministrationPage.Containers or AdministrationPage.Schedule
             ? Visibility.Visible : Visibility.Collapsed;
         string label = T(page == AdministrationPage.Schedule ? "History" : "Restart");
         action.Content = action.ToolTip = label; AutomationProperties.SetName(action, label);
-        ContainerRestartReceipt? receipt = page == AdministrationPage.Docker && selected is not null
+        ContainerRestartReceipt? receipt = page == AdministrationPage.Containers && selected is not null
             ? Receipt(selected) : null;
         resolve.Visibility = receipt is null ? Visibility.Collapsed : Visibility.Visible;
         resolve.IsEnabled = !busy && SameSession && loadedRows;
         action.IsEnabled = !busy && loadedRows && SameSession && selected is not null &&
             (page == AdministrationPage.Schedule ? client.Supports("SYNO.Core.TaskScheduler", 1) :
-            page == AdministrationPage.Docker && NasAdministration.CanRestart(selected) && receipt is null);
+            page == AdministrationPage.Containers && NasAdministration.CanRestart(selected) && receipt is null);
     }
     private ContainerRestartReceipt? Receipt(AdministrationRow row) => ownerSession is null ? null :
         ContainerRestartReceipt.Get(settings, client.Address, ownerSession.User, row.Id);
@@ -136,6 +136,43 @@ public sealed partial class NasAdministrationWindow : Window
         }
         finally { busy = writing = false; if (!closed) UpdateButtons(); }
     }
+    private async Task ActAsync()
+    {
+        if (!action.IsEnabled || !SameSession || table.SelectedItem is not AdministrationRow row) return;
+        if (page == AdministrationPage.Schedule)
+        {
+            busy = true; UpdateButtons(); status.Text = T("Loading");
+            try { string lastRun = await service.LastRunAsync(row.Id, lifetime.Token); if (!closed && SameSession) status.Text = lastRun; }
+            catch (Exception exception) when (!closed) { status.Text = Error(exception); }
+            catch (Exception) when (closed) { }
+            finally { busy = false; if (!closed) UpdateButtons(); }
+            return;
+        }
+        string user = ownerSession!.User;
+        if (MessageBox.Show(this, UiText.Format("Ops.RestartConfirm", row.Name, client.Address.Authority + " · " + user),
+                NasDialogContext.Caption(this, T("Restart")), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation,
+                MessageBoxResult.Cancel) != MessageBoxResult.OK || !SameSession || closed) return;
+        busy = writing = true; UpdateButtons(); status.Text = T("Working");
+        bool reserved = false, restarted;
+        try
+        {
+            restarted = await service.RestartAsync(row, lifetime.Token, () =>
+            { ContainerRestartReceipt.Reserve(settings, client.Address, user, row); reserved = true; });
+        }
+        catch (Exception exception)
+        {
+            // A DSM refusal proves the container was not restarted, so its receipt need not wait.
+            if (exception is DsmException { Code: not 0 } && reserved && Receipt(row) is { } refused)
+                try { ContainerRestartReceipt.Release(settings, refused); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+            status.Text = exception is IOException or UnauthorizedAccessException ? T("SaveFailed")
+                : exception is InvalidOperationException ? exception.Message : Error(exception);
+            return;
+        }
+        finally { busy = writing = false; if (!closed) UpdateButtons(); }
+        // The receipt stays until a listing shows the new start time (ShowRows); until then Resolve is offered.
+        await RefreshAsync();
+        if (!restarted && Receipt(row) is not null) status.Text = T("RestartUnknown");
+    }
     private void ResolveManually()
     {
         if (busy || !SameSession || !loadedRows || table.SelectedItem is not AdministrationRow row
@@ -151,7 +188,7 @@ public sealed partial class NasAdministrationWindow : Window
     {
         table.ItemsSource = rows;
         loadedRows = true;
-        if (page == AdministrationPage.Docker)
+        if (page == AdministrationPage.Containers)
             foreach (AdministrationRow row in rows)
                 if (Receipt(row) is { } receipt && NasAdministration.CanRestart(row) &&
                     row.Started is { } started && started > receipt.Started)

@@ -5,4 +5,4 @@ using System.Text.Json;
 
 namespace NasDesk;
 
-internal sealed record UserRoleGrant(string RoleId, string Group);
+internal sealed record UserRoleGrant(string RoleId, string? Group);

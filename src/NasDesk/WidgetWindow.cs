@@ -14,7 +14,7 @@ namespace NasDesk;
 /// </summary>
 public sealed class WidgetWindow : Window
 {
-    private static readonly ShortcutTarget[] OpenTargets = [ShortcutTarget.Overview, ShortcutTarget.Folder, ShortcutTarget.FileTools, ShortcutTarget.Packages];
+    private static readonly ShortcutTarget[] OpenTargets = [ShortcutTarget.Overview, ShortcutTarget.Folder, ShortcutTarget.FileTools, ShortcutTarget.Packages, ShortcutTarget.Administration];
     private readonly Settings settings;
     private readonly Forms.NotifyIcon tray = new();
     private readonly CancellationTokenSource lifetime = new();
@@ -355,6 +355,7 @@ public sealed class WidgetWindow : Window
         Window? window = target switch
         {
             ShortcutTarget.Packages => new PackageManagementWindow(client, settings),
+            ShortcutTarget.Administration => new NasAdministrationWindow(client, settings),
             _ => null,
         };
         if (window is null) return;

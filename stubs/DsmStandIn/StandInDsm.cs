@@ -44,6 +44,7 @@ public sealed partial class StandInDsm : IAsyncDisposable
         });
         AddDashboard();
         AddFiles();
+        AddAdmin();
     }
 
     /// <summary>The base address, https://127.0.0.1:port/.</summary>

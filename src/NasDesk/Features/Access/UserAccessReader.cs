@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace NasDesk;
 
-internal sealed record UserRoleInfo(string Title, string Description);
+internal sealed record UserRoleInfo(string? Title, string? Description);
 
 internal sealed record UserShareAccess(string Name, ShareRight? Direct, ShareRight? Inherited);
 
