@@ -14,7 +14,7 @@ namespace NasDesk;
 /// </summary>
 public sealed class WidgetWindow : Window
 {
-    private static readonly ShortcutTarget[] OpenTargets = [ShortcutTarget.Overview, ShortcutTarget.Folder, ShortcutTarget.FileTools, ShortcutTarget.Modules, ShortcutTarget.Packages];
+    private static readonly ShortcutTarget[] OpenTargets = [ShortcutTarget.Overview, ShortcutTarget.Folder, ShortcutTarget.FileTools, ShortcutTarget.Modules, ShortcutTarget.Packages, ShortcutTarget.Administration];
     private readonly Settings settings;
     private readonly Forms.NotifyIcon tray = new();
     private readonly CancellationTokenSource lifetime = new();
@@ -462,6 +462,7 @@ public sealed class WidgetWindow : Window
         {
             ShortcutTarget.Modules => new NasModulesWindow(client),
             ShortcutTarget.Packages => new PackageManagementWindow(client, settings),
+            ShortcutTarget.Administration => new NasAdministrationWindow(client, settings),
             _ => null,
         };
         if (window is null) return;

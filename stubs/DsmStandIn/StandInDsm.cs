@@ -46,6 +46,7 @@ public sealed partial class StandInDsm : IAsyncDisposable
         AddFiles();
         AddPackages();
         AddFleet();
+        AddAdmin();
     }
 
     /// <summary>The base address, https://127.0.0.1:port/.</summary>
