@@ -66,7 +66,7 @@ public sealed class WidgetWindow : Window
         MinHeight = 120;
         notice.Text = autoStartWarning;
         // The file browser takes the place of the main content; Overview brings that back.
-        files = new FileBrowserView(() => client!, () => client?.Session is not null, settings, () => null);
+        files = new FileBrowserView(() => client!, () => client?.Session is not null, settings, () => AuthenticatedHostname);
         files.ActivityChanged += (_, _) => tray.Text = files.ActivityText is { } activity ? ProductInfo.Name + " · " + activity : ProductInfo.Name;
 
         var header = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
@@ -126,6 +126,10 @@ public sealed class WidgetWindow : Window
     /// <summary>The signed-in NAS that owned dialogs name in their titles, when more than one NAS is saved.</summary>
     public string? DialogNasIdentity => client?.Session is not null && settings.OtherNas.Length > 0
         ? NasAccount.Capture(settings).DisplayName : null;
+
+    // The signed-in NAS's own name, once its fleet card has read it.
+    private string? AuthenticatedHostname => client?.Session is null ? null
+        : fleetReadings.GetValueOrDefault((settings.Address, settings.User))?.Hostname;
 
     private Button Command(string text, Action run)
     {
@@ -487,7 +491,7 @@ public sealed class WidgetWindow : Window
 
     private void EditPreferences()
     {
-        if (new PreferencesWindow(settings) { Owner = this }.ShowDialog() != true) return;
+        if (new PreferencesWindow(settings, null, AuthenticatedHostname) { Owner = this }.ShowDialog() != true) return;
         Theme.Apply(Application.Current, settings.Appearance);
         readTimer.Interval = TimeSpan.FromSeconds(settings.Interval);
         ApplyLock();
