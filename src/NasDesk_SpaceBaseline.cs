@@ -176,10 +176,10 @@ internal sealed class SpaceAnalyzerReports
         }
         if (latest.NasTime is null) return latest;
 
-        string name = latest.NasTime.Value.ToString(TimestampFormat, CultureInfo.InvariantCulture);
+        string name = latest.NasTime.Value.ToString(latest.IncludesTime ? TimestampFormat : DateFormat, CultureInfo.InvariantCulture);
         JsonElement analyses = Json.Child(await ReadDataAsync(Details, "list_share", new()
         {
-            ["profile_name"] = profileArgument(Details),
+            ["profile_name"] = usesJson(Details) ? JsonSerializer.Serialize(profile.Name) : profile.Name,
             ["time"] = usesJson(Details) ? JsonSerializer.Serialize(name) : name
         }, ct), "analyses");
         if (analyses.ValueKind != JsonValueKind.Array) return latest;

@@ -10,8 +10,8 @@ internal static class SpaceReclamation
 {
     internal static async Task<SpaceReclaimInfo> ReadAsync(IDsmOperations client, CancellationToken ct)
     {
-        Task<JsonElement> status = client.RequestAsync("SYNO.Storage.CGI.SpaceReclaim", "get_space_reclaim_status", 0, null, ct);
-        Task<JsonElement> schedule = client.RequestAsync("SYNO.Storage.CGI.SpaceReclaim", "get_space_reclaim_schedule", 0, null, ct);
+        Task<JsonElement> status = client.RequestAsync("SYNO.Storage.CGI.SpaceReclaim", "get_space_reclaim_status", 1, [], ct);
+        Task<JsonElement> schedule = client.RequestAsync("SYNO.Storage.CGI.SpaceReclaim", "get_space_reclaim_schedule", 1, [], ct);
         await Task.WhenAll(status, schedule).ConfigureAwait(false);
         return Parse(await status.ConfigureAwait(false), await schedule.ConfigureAwait(false));
     }

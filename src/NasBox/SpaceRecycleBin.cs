@@ -120,6 +120,31 @@ internal sealed class SpaceRecycleBin
         return await ReadBinAsync(share, ct);
     }
 
+    /// <summary>Empties the inspected bin once, only while DSM still shows what was inspected. A refused request needs no
+    /// verification; any other failure leaves the preview marked for it. Empty or Pending tells what a read after the request saw.</summary>
+    public async Task<SpaceRecycleResult> EmptyAsync(SpaceRecyclePreview preview, CancellationToken ct)
+    {
+        if (!CanEmpty(preview)) throw Changed();
+        SpaceRecyclePreview now = await InspectAsync(preview.Share, ct);
+        if (now.Total != preview.Total || !now.Names.SequenceEqual(preview.Names) || !CanEmpty(preview) || !preview.Consume()) throw Changed();
+        preview.MarkSubmitted();
+        try
+        {
+            await api.RequestAsync(RecycleApi, "start", 1, new Dictionary<string, string> { ["id"] = Encode(RecycleApi, preview.Share.Name) }, ct);
+        }
+        catch (DsmException)
+        {
+            preview.MarkRejected();
+            throw;
+        }
+        return await VerifyAsync(preview, ct) switch
+        {
+            SpaceRecycleResult.Cleaned => SpaceRecycleResult.Empty,
+            SpaceRecycleResult.Rejected => SpaceRecycleResult.Pending,
+            _ => SpaceRecycleResult.Unknown
+        };
+    }
+
     public async Task<SpaceRecycleResult> VerifyAsync(SpaceRecyclePreview preview, CancellationToken ct)
     {
         if (!ReferenceEquals(preview.Owner, this) || !preview.NeedsVerification || !current() || ct.IsCancellationRequested) return SpaceRecycleResult.Unknown;

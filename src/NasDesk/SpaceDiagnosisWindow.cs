@@ -752,17 +752,18 @@ sealed class SpaceDiagnosisWindow : System.Windows.Window {
 
   async Task AfterBinAsync(SpaceRecycleResult result,
       Threading.CancellationToken ct) {
-    if (result == SpaceRecycleResult.Empty) {
+    var clean = result is SpaceRecycleResult.Empty or SpaceRecycleResult.Cleaned;
+    // A verification's answer is final: the bin is clean, or it still holds items and can be inspected again.
+    if (clean || result == SpaceRecycleResult.Rejected) {
       submitted = null; preview = null; binBytes = null;
     }
-    var outcome = T(result switch {
-      SpaceRecycleResult.Empty => "BinEmpty",
-      SpaceRecycleResult.Pending => "BinRemaining",
+    var outcome = T(clean ? "BinEmpty" : result switch {
+      SpaceRecycleResult.Pending or SpaceRecycleResult.Rejected => "BinRemaining",
       _ => "BinUnknown"
     });
     try {
       await FreshAsync(ct);
-      Status(outcome, result != SpaceRecycleResult.Empty);
+      Status(outcome, !clean);
     } catch (Exception error) when (
         error is not OperationCanceledException && binding.IsCurrent) {
       Status(outcome + " " + T("AfterFailed"), true);

@@ -14,7 +14,7 @@ namespace NasDesk;
 /// </summary>
 public sealed class WidgetWindow : Window
 {
-    private static readonly ShortcutTarget[] OpenTargets = [ShortcutTarget.Overview, ShortcutTarget.Folder, ShortcutTarget.FileTools, ShortcutTarget.Modules, ShortcutTarget.Packages, ShortcutTarget.Administration];
+    private static readonly ShortcutTarget[] OpenTargets = [ShortcutTarget.Overview, ShortcutTarget.Folder, ShortcutTarget.FileTools, ShortcutTarget.Health, ShortcutTarget.Modules, ShortcutTarget.Packages, ShortcutTarget.Administration];
     private readonly Settings settings;
     private readonly Forms.NotifyIcon tray = new();
     private readonly CancellationTokenSource lifetime = new();
@@ -284,7 +284,8 @@ public sealed class WidgetWindow : Window
             canUpdate: client is not null, updatePackage: package => _ = UpdateAsync(package), updateDsm: () => _ = UpdateAsync(null),
             changeService: service => _ = ChangeServiceAsync(service), openDsm: OpenDsm,
             openDisk: disk => { if (client is not null) new DiskDetailsWindow(client, disk) { Owner = this }.Show(); },
-            diagnoseVolume: null, openStorage: null);
+            diagnoseVolume: volume => { if (client is { Session: not null } owner) new SpaceDiagnosisWindow(owner, settings, () => client == owner, volume) { Owner = this }.Show(); },
+            openStorage: health => Open(ShortcutTarget.Health, health));
         body.Content = dashboard;
     }
 
@@ -432,7 +433,7 @@ public sealed class WidgetWindow : Window
         SizeToContent = SizeToContent.WidthAndHeight;
     }
 
-    private void Open(ShortcutTarget target)
+    private void Open(ShortcutTarget target, HealthPage health = HealthPage.History)
     {
         if (target == ShortcutTarget.Overview)
         {
@@ -463,8 +464,10 @@ public sealed class WidgetWindow : Window
             ShortcutTarget.Modules => new NasModulesWindow(client),
             ShortcutTarget.Packages => new PackageManagementWindow(client, settings),
             ShortcutTarget.Administration => new NasAdministrationWindow(client, settings),
+            ShortcutTarget.Health => new HealthOperationsWindow(client, settings),
             _ => null,
         };
+        (window as HealthOperationsWindow)?.SelectPage(health);
         if (window is null) return;
         window.Owner = this;
         window.Show();

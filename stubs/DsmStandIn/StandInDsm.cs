@@ -47,6 +47,7 @@ public sealed partial class StandInDsm : IAsyncDisposable
         AddPackages();
         AddFleet();
         AddAdmin();
+        AddStorage();
     }
 
     /// <summary>The base address, https://127.0.0.1:port/.</summary>
