@@ -113,7 +113,11 @@ public class FleetTests
         Assert.Equal((FleetHealthState.Denied, FleetHealthState.Unsupported, FleetHealthState.Ready),
             (health.BackupsState, health.DsmState, health.PackagesState));
 
-        var late = await new FleetHealthReader(limited, api => limited.ProfileFor(api).Maximum, TimeSpan.Zero).ReadAsync(None);
+        // A NAS slower than the reader's deadline: every part ends Unavailable.
+        foreach (var (api, method) in new[] { ("SYNO.Backup.Task", "list"), ("SYNO.Core.Upgrade.Server", "check"),
+                     ("SYNO.Core.Package", "list"), ("SYNO.Core.Package.Server", "list") })
+            viewer.On(api, method, _ => { Thread.Sleep(3000); return null; });
+        var late = await new FleetHealthReader(limited, api => limited.ProfileFor(api).Maximum, TimeSpan.FromMilliseconds(200)).ReadAsync(None);
         Assert.Equal((FleetHealthState.Unavailable, FleetHealthState.Unavailable, FleetHealthState.Unavailable),
             (late.BackupsState, late.DsmState, late.PackagesState));
 
