@@ -9,14 +9,6 @@ public class AdminTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
 
-    private static async Task<DsmClient> SignedIn(StandInDsm nas)
-    {
-        var client = new DsmClient(nas.Address.AbsoluteUri, nas.Fingerprint);
-        await client.DiscoverAsync(None);
-        await client.LoginAsync(nas.User, nas.Password, "", None);
-        return client;
-    }
-
     [Fact]
     public async Task EveryTabListsWhatTheNasHolds()
     {

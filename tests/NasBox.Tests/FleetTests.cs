@@ -14,14 +14,6 @@ public class FleetTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
 
-    private static async Task<DsmClient> SignedIn(StandInDsm nas)
-    {
-        var client = new DsmClient(nas.Address.AbsoluteUri, nas.Fingerprint);
-        await client.DiscoverAsync(None);
-        await client.LoginAsync(nas.User, nas.Password, "", None);
-        return client;
-    }
-
     // As ConnectionWindow signs in: the first NAS, then a second one added, which moves the first into the saved list.
     private static Settings SignInToBoth(DsmClient first, string firstPin, DsmClient second, string secondPin, Action<Settings> onFirst)
     {

@@ -11,14 +11,6 @@ public class PackagesTests
     private static readonly CancellationToken None = CancellationToken.None;
     private static readonly Func<CancellationToken, Task> NoWait = _ => Task.CompletedTask;
 
-    private static async Task<DsmClient> SignedIn(StandInDsm nas)
-    {
-        var client = new DsmClient(nas.Address.AbsoluteUri, nas.Fingerprint);
-        await client.DiscoverAsync(None);
-        await client.LoginAsync(nas.User, nas.Password, "", None);
-        return client;
-    }
-
     // The window's service: the journal beside the storage history of this NAS and account.
     private static (PackageManagement Service, PackageManagementJournal Journal) PackageCenter(StandInDsm nas, DsmClient client)
     {

@@ -11,14 +11,6 @@ public class StorageTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
 
-    private static async Task<DsmClient> SignedIn(StandInDsm nas)
-    {
-        var client = new DsmClient(nas.Address.AbsoluteUri, nas.Fingerprint);
-        await client.DiscoverAsync(None);
-        await client.LoginAsync(nas.User, nas.Password, "", None);
-        return client;
-    }
-
     private static Settings For(StandInDsm nas) => new() { Address = nas.Address.AbsoluteUri, User = nas.User, Fingerprint = nas.Fingerprint };
 
     private static async Task<(SpaceDiagnosisService, SpaceVolume)> DiagnosisAsync(FileOperationBinding binding)
