@@ -46,6 +46,7 @@ public sealed class WidgetWindow : Window
     private string extrasError = "", readFailure = "";
     private DashboardTab tab;
     private bool stale, reading;
+    private WidgetStatus? status;
     private bool updating;
 
     // The fleet strip over the saved NAS units, each card described by its last NasFleetMonitor reading.
@@ -264,6 +265,13 @@ public sealed class WidgetWindow : Window
             if (updates.Length > 0 && settings.UpdateNotifications)
                 tray.ShowBalloonTip(10_000, ProductInfo.Name, string.Join(Environment.NewLine, updates), Forms.ToolTipIcon.Info);
             if (ReferenceEquals(body.Content, dashboard)) ShowDashboard();
+            if (settings.CompactMode)
+            {
+                // The compact window's status line: a running file job or backup, or the UPS on battery.
+                try { status = await WidgetStatusReader.ReadAsync(new SessionOperations(owner, () => { if (client != owner) throw new OperationCanceledException(); }), lifetime.Token); }
+                catch (Exception ex) when (ex is not OperationCanceledException) { status = null; }
+                if (client == owner && settings.CompactMode) ShowCompact();
+            }
             if (read is not null) await StorageHistory.RecordAsync(owner, settings, read, lifetime.Token);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
@@ -433,11 +441,15 @@ public sealed class WidgetWindow : Window
         panel.Children.Add(Command(WidgetShortcut.ActionName(target), () => Open(target)));
         if (target != ShortcutTarget.Overview)
             panel.Children.Add(Command(UiText.Get("Overview"), () => Open(ShortcutTarget.Overview)));
+        if (status?.RunningBackup is { } job)
+            panel.Children.Add(Command(HealthOperationsText.Get("Backup") + ": " + job.Name, () => Open(ShortcutTarget.Health, backupJob: job.Id)));
+        foreach (var line in new[] { status?.FileJob, status?.PowerWarning }.OfType<string>())
+            panel.Children.Add(Theme.Label(line, 12, Theme.Muted));
         Content = panel;
         SizeToContent = SizeToContent.WidthAndHeight;
     }
 
-    private void Open(ShortcutTarget target, HealthPage health = HealthPage.History)
+    private void Open(ShortcutTarget target, HealthPage health = HealthPage.History, int? backupJob = null)
     {
         if (target == ShortcutTarget.Overview)
         {
@@ -471,7 +483,11 @@ public sealed class WidgetWindow : Window
             ShortcutTarget.Health => new HealthOperationsWindow(client, settings),
             _ => null,
         };
-        (window as HealthOperationsWindow)?.SelectPage(health);
+        if (window is HealthOperationsWindow healthWindow)
+        {
+            if (backupJob is { } id) healthWindow.SelectBackupJob(id);
+            else healthWindow.SelectPage(health);
+        }
         if (window is null) return;
         window.Owner = this;
         window.Show();

@@ -152,7 +152,7 @@ public class StorageTests
     }
 
     [Fact]
-    public async Task ARunningBackupCannotStartAgainAndADisabledRecycleBinIsNotInspected()
+    public async Task ARunningBackupCannotStartAgainShowsInTheStatusAndADisabledRecycleBinIsNotInspected()
     {
         using var folder = new DataFolder();
         await using var nas = await StandInDsm.StartAsync();
@@ -163,6 +163,10 @@ public class StorageTests
         await run.StartAsync(job, () => true, None);
         await Assert.ThrowsAsync<InvalidOperationException>(() => run.StartAsync(job, () => true, None));
         Assert.False(BackupRun.CanStart(await BackupStatusReader.ReadAsync(client, job, None)));
+        // The compact window's status line names the running backup and a UPS on battery.
+        nas.UpsStatus = "OB";
+        var status = await WidgetStatusReader.ReadAsync(new SessionOperations(client, () => { }), None);
+        Assert.Equal((job.Id, null, HealthOperationsText.Get("OnBattery")), (status.RunningBackup?.Id, status.FileJob, status.PowerWarning));
 
         var binding = new FileOperationBinding(client, () => true);
         var (service, volume) = await DiagnosisAsync(binding);
