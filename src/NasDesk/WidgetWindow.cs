@@ -22,6 +22,7 @@ public sealed class WidgetWindow : Window
     private readonly Button signInOut;
     private readonly DockPanel full = new() { Margin = new Thickness(18) };
     private readonly ContentControl body = new();
+    private readonly NasApiProfile profile = new();
     private readonly FileBrowserView files;
     private DsmClient? client;
     private bool hideOnLoad, started, signingIn, exiting;
@@ -87,6 +88,8 @@ public sealed class WidgetWindow : Window
         header.Children.Add(actions);
         DockPanel.SetDock(header, Dock.Top);
         full.Children.Add(header);
+        DockPanel.SetDock(profile, Dock.Bottom);
+        full.Children.Add(profile);
         full.Children.Add(body);
         DockPanel.SetDock(tabStrip, Dock.Top);
         dashboard.Children.Add(tabStrip);
@@ -431,6 +434,7 @@ public sealed class WidgetWindow : Window
             Content = full;
         }
         files.UpdateAvailability();
+        profile.SetSource(client);
     }
 
     // The compact window is one button for the chosen shortcut and one back to the full window.
