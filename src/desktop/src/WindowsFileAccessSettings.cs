@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -38,7 +36,7 @@ internal sealed class WindowsFileAccessSettings : StackPanel, IDisposable
     /// <summary>The host name as entered; empty when the NAS address itself is used.</summary>
     internal string FileHost => host.Text.Trim();
 
-    // Files are only opened from a private-network host, so the check shows whether the name qualifies.
+    // Files are only opened from a private-network host: the check is the one opening a file makes.
     private async Task CheckAsync()
     {
         if (FileHost.Length == 0 || Uri.CheckHostName(FileHost) == UriHostNameType.Unknown)
@@ -49,13 +47,12 @@ internal sealed class WindowsFileAccessSettings : StackPanel, IDisposable
         BusyChanged?.Invoke(true);
         try
         {
-            IPAddress[] addresses = await Dns.GetHostAddressesAsync(FileHost, lifetime.Token);
-            status.Text = addresses.Any(LocalFileAccess.IsPrivateAddress)
-                ? UiText.Format("LocalHostPrivate", FileHost) : UiText.Get("LocalHostNotPrivate");
+            await LocalFileAccess.EnsurePrivateHostAsync(FileHost, lifetime.Token);
+            status.Text = UiText.Format("LocalHostPrivate", FileHost);
         }
-        catch (SocketException)
+        catch (InvalidOperationException refused)
         {
-            status.Text = UiText.Get("LocalHostUnknown");
+            status.Text = refused.Message;
         }
         catch (OperationCanceledException)
         {
