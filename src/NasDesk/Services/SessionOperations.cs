@@ -16,15 +16,9 @@ internal sealed class SessionOperations : IDsmOperations
 
     public bool Supports(string api, int version) => client.Supports(api, version);
 
-    public async Task<JsonElement> RequestAsync(
-        string api, string method, int version, Dictionary<string, string> arguments, CancellationToken ct)
-    {
-        ct.ThrowIfCancellationRequested();
-        requireSession();
-        var result = await client.RequestAsync(api, method, version, arguments, ct);
-        requireSession();
-        return result;
-    }
+    public Task<JsonElement> RequestAsync(
+        string api, string method, int version, Dictionary<string, string> arguments, CancellationToken ct) =>
+        Checked(() => client.RequestAsync(api, method, version, arguments, ct), ct);
 
     public Task<JsonElement> CallAsync(string api, int version, string method,
         Dictionary<string, string?> arguments, string[] additional, CancellationToken ct) =>

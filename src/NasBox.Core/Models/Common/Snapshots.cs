@@ -80,7 +80,7 @@ public sealed record Snapshot(
     // device=="total"の合算行。
     public Network? TotalNetwork => PackageReading is { } package
         ? new("total", package.Received, package.Sent)
-        : Networks.FirstOrDefault(n => n.Name == "total");
+        : Json.NetworkTotal(Utilization);
 
     static double? Positive(double? value) => value is > 0 ? value : null;
     static string First(string a, string b) =>
