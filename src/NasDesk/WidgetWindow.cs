@@ -272,14 +272,17 @@ public sealed class WidgetWindow : Window
             {
                 // The compact window's status line: a running file job or backup, or the UPS on battery.
                 try { status = await WidgetStatusReader.ReadAsync(new SessionOperations(owner, () => { if (client != owner) throw new OperationCanceledException(); }), lifetime.Token); }
-                catch (Exception ex) when (ex is not OperationCanceledException) { status = null; }
+                catch (Exception) when (!lifetime.IsCancellationRequested) { status = null; }
                 if (client == owner && settings.CompactMode) ShowCompact();
             }
             if (read is not null) await StorageHistory.RecordAsync(owner, settings, read, lifetime.Token);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
-        finally { reading = false; }
-        if (expired && IsVisible) await SignInAsync();
+        finally
+        {
+            reading = false;
+            if (expired && IsVisible) await SignInAsync();
+        }
     }
 
     // Shows the dashboard in body, rebuilt for the chosen tab; a view that took body comes back through here.
@@ -373,7 +376,7 @@ public sealed class WidgetWindow : Window
     // Each saved NAS's card is read with its own pin and session, and refreshed alone as its reading comes.
     private async Task ReadFleetAsync()
     {
-        if (readingFleet || fleetStrip.Content is null) return;
+        if (readingFleet) return;
         readingFleet = true;
         try
         {
@@ -447,13 +450,15 @@ public sealed class WidgetWindow : Window
             panel.Children.Add(Command(UiText.Get("Overview"), () => Open(ShortcutTarget.Overview)));
         if (status?.RunningBackup is { } job)
             panel.Children.Add(Command(HealthOperationsText.Get("Backup") + ": " + job.Name, () => Open(ShortcutTarget.Health, backupJob: job.Id)));
-        foreach (var line in new[] { status?.FileJob, status?.PowerWarning }.OfType<string>())
-            panel.Children.Add(Theme.Label(line, 12, Theme.Muted));
+        if (status?.FileJob is { } fileJob)
+            panel.Children.Add(Command(fileJob, () => Open(ShortcutTarget.FileTools, activities: true)));
+        if (status?.PowerWarning is { } power)
+            panel.Children.Add(Theme.Label(power, 12, Theme.Muted));
         Content = panel;
         SizeToContent = SizeToContent.WidthAndHeight;
     }
 
-    private void Open(ShortcutTarget target, HealthPage health = HealthPage.History, int? backupJob = null)
+    private void Open(ShortcutTarget target, HealthPage health = HealthPage.History, int? backupJob = null, bool activities = false)
     {
         if (target == ShortcutTarget.Overview)
         {
@@ -476,7 +481,7 @@ public sealed class WidgetWindow : Window
             string folder = settings.CompactMode && settings.Shortcut?.Target == ShortcutTarget.Folder ? settings.Shortcut.Path : files.CurrentFolder;
             if (settings.CompactMode) Open(ShortcutTarget.Overview);
             body.Content = files;
-            _ = target == ShortcutTarget.Folder ? files.OpenFolderAsync(folder) : files.OpenToolsAsync();
+            _ = target == ShortcutTarget.Folder ? files.OpenFolderAsync(folder) : activities ? files.OpenActivitiesAsync() : files.OpenToolsAsync();
             return;
         }
         Window? window = target switch

@@ -170,4 +170,23 @@ public class DashboardTests
         Assert.Equal(["health", "cpu", "memory", "network", "storage", "updates"], DashboardLayout.Get(new Settings()));
         Assert.Empty(DashboardLayout.Get(new Settings { DashboardCards = [] }));
     }
+
+    [Fact]
+    public async Task TheEditorsChoiceComesBackInItsOrderAndTheFolderShortcutOpensOnlyForItsAccount()
+    {
+        using var folder = new DataFolder();
+        await using var nas = await StandInDsm.StartAsync();
+        await using var other = await StandInDsm.StartAsync();
+        using var client = await SignedIn(nas);
+        using var otherClient = await SignedIn(other);
+        var settings = new Settings { Address = nas.Address.AbsoluteUri, User = nas.User, Fingerprint = nas.Fingerprint };
+        settings.Shortcut = WidgetShortcut.Create(ShortcutTarget.Folder, client, settings, "/docs/reports")!;
+        settings.DashboardCards = ["storage", "cpu", "disks"];
+        settings.Save();
+
+        var saved = Settings.Load();
+        Assert.Equal(["storage", "cpu", "disks"], DashboardLayout.Get(saved));
+        Assert.Equal(ShortcutTarget.Folder, WidgetShortcut.Resolve(saved.Shortcut, client, saved));
+        Assert.Equal(ShortcutTarget.Overview, WidgetShortcut.Resolve(saved.Shortcut, otherClient, saved));
+    }
 }

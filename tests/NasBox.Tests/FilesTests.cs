@@ -200,6 +200,25 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task AMoveIntoItselfOrItsParentABadNameAndAPublicMappedHostAreRefused()
+    {
+        NasFile[] folder = [new("b", "/docs/a/b", true, null, null)];
+        Assert.False(FileDropRules.CanTransfer(folder, "/docs/a/b"));
+        Assert.False(FileDropRules.CanTransfer(folder, "/docs/a/b/c"));
+        Assert.False(FileDropRules.CanTransfer(folder, "/docs/a"));
+        Assert.False(FileDropRules.CanTransfer([new("docs", "/docs", true, null, null)], "/photos"));
+        Assert.True(FileDropRules.CanTransfer(folder, "/docs/a/sibling"));
+        Assert.Throws<ArgumentException>(() => FileStation.ValidateName(""));
+        Assert.Throws<ArgumentException>(() => FileStation.ValidateName("a/b"));
+
+        var nas = new Uri("https://192.168.1.20:5001/");
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            LocalFileAccess.ResolveMappedAsync("/docs/a.txt", "/docs=\\\\203.0.113.5\\docs", nas, "https://192.168.1.20:5001", None));
+        Assert.Equal(@"\\192.168.1.5\docs\a.txt",
+            await LocalFileAccess.ResolveMappedAsync("/docs/a.txt", "/docs=\\\\192.168.1.5\\docs", nas, "https://192.168.1.20:5001", None));
+    }
+
+    [Fact]
     public void BackAndForwardFollowTheVisitedFolders()
     {
         var history = new FileNavigationHistory();
