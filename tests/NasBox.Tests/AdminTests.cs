@@ -34,7 +34,7 @@ public class AdminTests
         using var folder = new DataFolder();
         await using var nas = await StandInDsm.StartAsync();
         using var client = await SignedIn(nas);
-        var settings = new Settings { Address = nas.Address.AbsoluteUri, User = nas.User, Fingerprint = nas.Fingerprint };
+        var settings = For(nas);
         var service = new NasAdministration(client);
         var rows = await service.ListAsync(AdministrationPage.Containers, None);
         var web = rows.Single(row => row.Name == "web");

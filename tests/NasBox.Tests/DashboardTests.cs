@@ -125,7 +125,7 @@ public class DashboardTests
         using var folder = new DataFolder();
         await using var nas = await StandInDsm.StartAsync();
         using var client = await SignedIn(nas);
-        var settings = new Settings { Address = nas.Address.AbsoluteUri, User = nas.User, Fingerprint = nas.Fingerprint };
+        var settings = For(nas);
         var hour = DateTime.Now.Date.AddHours(DateTime.Now.Hour - 2);
         var first = await MonitorReader.ReadAsync(client, None);
         await StorageHistory.RecordAsync(client, settings, first with { Time = hour.AddMinutes(5) }, None);
@@ -179,7 +179,7 @@ public class DashboardTests
         await using var other = await StandInDsm.StartAsync();
         using var client = await SignedIn(nas);
         using var otherClient = await SignedIn(other);
-        var settings = new Settings { Address = nas.Address.AbsoluteUri, User = nas.User, Fingerprint = nas.Fingerprint };
+        var settings = For(nas);
         settings.Shortcut = WidgetShortcut.Create(ShortcutTarget.Folder, client, settings, "/docs/reports")!;
         settings.DashboardCards = ["storage", "cpu", "disks"];
         settings.Save();

@@ -14,7 +14,7 @@ public class PackagesTests
     // The window's service: the journal beside the storage history of this NAS and account.
     private static (PackageManagement Service, PackageManagementJournal Journal) PackageCenter(StandInDsm nas, DsmClient client)
     {
-        var settings = new Settings { Address = nas.Address.AbsoluteUri, User = nas.User, Fingerprint = nas.Fingerprint };
+        var settings = For(nas);
         var journal = new PackageManagementJournal(StorageHistory.ProfileFile(client, settings)!);
         return (new PackageManagement(new SessionOperations(client, () => { }), journal, NoWait), journal);
     }

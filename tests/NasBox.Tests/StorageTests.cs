@@ -11,8 +11,6 @@ public class StorageTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
 
-    private static Settings For(StandInDsm nas) => new() { Address = nas.Address.AbsoluteUri, User = nas.User, Fingerprint = nas.Fingerprint };
-
     private static async Task<(SpaceDiagnosisService, SpaceVolume)> DiagnosisAsync(FileOperationBinding binding)
     {
         var service = new SpaceDiagnosisService(binding.Operations, binding.Client.UsesJsonArguments);

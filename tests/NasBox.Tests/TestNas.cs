@@ -13,4 +13,7 @@ internal static class TestNas
         await client.LoginAsync(nas.User, nas.Password, "", CancellationToken.None);
         return client;
     }
+
+    /// <summary>The settings of the account signed in to <paramref name="nas"/>.</summary>
+    internal static Settings For(StandInDsm nas) => new() { Address = nas.Address.AbsoluteUri, User = nas.User, Fingerprint = nas.Fingerprint };
 }
