@@ -34,6 +34,9 @@ public sealed class BackupRun(IDsmOperations api, string profileFile)
             or "failed"
             or "cancel"
             or "interrupt"
+            or "cksum_failed"
+            or "dest_missing"
+            or "failed_checking"
       )
     );
   public async System.Threading.Tasks.Task<PendingBackup> ReadPendingAsync(

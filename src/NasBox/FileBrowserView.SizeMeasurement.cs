@@ -90,6 +90,8 @@ public sealed partial class FileBrowserView
                 if (!Busy)
                     message.Text = ExplorerText.Format("MeasuredFolder", item.Name, Display.Bytes(bytes));
             }
+            else if (OwnsRows())
+                SetDirectorySize(view, item.Path, null, DirectorySizeState.None);
         }
         catch (OperationCanceledException)
         {

@@ -157,8 +157,8 @@ public sealed partial class FileBrowserView
             if (Keyboard.Modifiers == ModifierKeys.Alt &&
                 e.SystemKey == Key.Up)
             {
-                await Navigate(FileStation.Parent(folder));
                 e.Handled = true;
+                await Navigate(FileStation.Parent(folder));
             }
             if (Keyboard.Modifiers == ModifierKeys.Alt && e.SystemKey is Key.Left or Key.Right)
             {

@@ -40,6 +40,7 @@ public sealed class DiskDetailsWindow : Window
                 status.Text = ConnectionWindow.Friendly(ex);
                 status.Foreground = Theme.Warning;
             }
+            catch (OperationCanceledException) when (closing.IsCancellationRequested) { }
         };
 
         void Add(string label, string value)

@@ -806,7 +806,7 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
     {
         var key = package.Id + "\n" + package.Version;
         packageIcons ??= new();
-        if (packageIcons.TryGetValue(key, out var pending))
+        if (packageIcons.TryGetValue(key, out var pending) && !pending.IsFaulted && !pending.IsCanceled)
         {
             return pending;
         }

@@ -177,21 +177,30 @@ public static class SynologyDiscovery
    {
       using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
       deadline.CancelAfter(3000);
-      using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token)
-                                     .ConfigureAwait(false);
-      if (response.StatusCode != HttpStatusCode.OK) return null;
-      await using var source = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
-      using var bounded = new MemoryStream();
-      var input = new byte[8192];
-      while (true)
+      // A responder that refuses, is late or sends no XML gives nothing; the other responders stay.
+      try
       {
-         var n = await source.ReadAsync(input, deadline.Token).ConfigureAwait(false);
-         if (n == 0) break;
-         if (bounded.Length + n > MaxDocument) return null;
-         await bounded.WriteAsync(input.AsMemory(0, n), deadline.Token).ConfigureAwait(false);
+         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token)
+                                        .ConfigureAwait(false);
+         if (response.StatusCode != HttpStatusCode.OK) return null;
+         await using var source = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
+         using var bounded = new MemoryStream();
+         var input = new byte[8192];
+         while (true)
+         {
+            var n = await source.ReadAsync(input, deadline.Token).ConfigureAwait(false);
+            if (n == 0) break;
+            if (bounded.Length + n > MaxDocument) return null;
+            await bounded.WriteAsync(input.AsMemory(0, n), deadline.Token).ConfigureAwait(false);
+         }
+         bounded.Position = 0;
+         return ParseXml(bounded);
       }
-      bounded.Position = 0;
-      return ParseXml(bounded);
+      catch (Exception e) when (!ct.IsCancellationRequested &&
+          e is HttpRequestException or OperationCanceledException or IOException or XmlException)
+      {
+         return null;
+      }
    }
 
    private static async Task<SynologyDiscoveryItem?> ReadAsync(

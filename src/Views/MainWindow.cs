@@ -189,6 +189,7 @@ namespace NasDesk
           pending = await run.ReadPendingAsync(job.Id, lifetime.Token);
           if (pending != null)
           { state.Text = T("RunUnverified"); timer.Start(); }
+          else start.IsEnabled = canChange() && BackupRun.CanStart(job);
         }
         catch (Exception inspectionError) when (Expected(inspectionError))
         { if (Current()) Failure(inspectionError); }

@@ -49,7 +49,7 @@ public sealed class ShareManagement(IDsmOperations api) {
 			foreach (var row in users.EnumerateArray()) {
 				string name = Required(row, "name");
 				if (string.IsNullOrWhiteSpace(name) || name.Any(char.IsControl) ||
-					!byName.TryAdd(name, new(name, inGroup))) throw Invalid();
+					!byName.TryAdd(name, new(name, inGroup)) && (inGroup || !byName[name].IsMember)) throw Invalid();
 			}
 		}
 		return [.. byName.Values.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase)];

@@ -263,7 +263,8 @@ public sealed partial class StandInDsm
             {
                 var members = Members(One(call, "group"));
                 bool inGroup = call.Args.GetValueOrDefault("ingroup") != "false";
-                var users = localUsers.Where(u => members.Contains(u) == inGroup).Select(name => new { name }).ToArray();
+                // As DSM does, the built-in accounts are listed on the non-member page as well, members or not.
+                var users = localUsers.Where(u => members.Contains(u) == inGroup || !inGroup && u is "admin" or "guest").Select(name => new { name }).ToArray();
                 return new { users, total = users.Length };
             }
         });

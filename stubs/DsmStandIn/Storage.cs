@@ -1,7 +1,7 @@
 // Part of the stand-in DSM (see StandInDsm.cs): storage and health. A volume's space usage by category and its
 // btrfs space reclamation, the shares' recycle bins (real `#recycle` folders inside the shares of Files.cs, emptied
 // through SYNO.Core.RecycleBin, which frees their bytes on the volume), Storage Analyzer reports, running a Hyper
-// Backup task of Fleet.cs (it runs for BackupDuration, then ends "done") and the UPS.
+// Backup task of Fleet.cs (it runs for BackupDuration, then ends with BackupResult) and the UPS.
 using System.Text.Json;
 
 namespace DsmStandIn;
@@ -14,8 +14,11 @@ public sealed partial class StandInDsm
     private readonly bool[] reclaimHours = [.. Enumerable.Range(0, 168).Select(hour => hour % 24 is >= 1 and < 5)];
     private readonly List<(int Id, string Name, string[] Shares, List<(string Time, bool Ready)> Runs)> reports = [];
 
-    /// <summary>How long a started backup runs before it ends with the result "done".</summary>
+    /// <summary>How long a started backup runs before it ends with BackupResult.</summary>
     public TimeSpan BackupDuration { get; set; } = TimeSpan.FromSeconds(1);
+
+    /// <summary>The result a backup run ends with: "done", or a failure such as "cksum_failed".</summary>
+    public string BackupResult { get; set; } = "done";
 
     /// <summary>The UPS's status flags as DSM gives them ("OL", "OB", "OB LB") and its charge in percent.</summary>
     public string UpsStatus { get; set; } = "OL";
@@ -111,7 +114,7 @@ public sealed partial class StandInDsm
                 job.Status = "backingup";
                 _ = Task.Delay(BackupDuration).ContinueWith(_ =>
                 {
-                    lock (BackupJobs) (job.Status, job.LastResult, job.LastEnd, job.LastSuccess) = ("none", "done", DateTime.Now, DateTime.Now);
+                    lock (BackupJobs) (job.Status, job.LastResult, job.LastEnd, job.LastSuccess) = ("none", BackupResult, DateTime.Now, BackupResult == "done" ? DateTime.Now : job.LastSuccess);
                 });
                 return null;
             }

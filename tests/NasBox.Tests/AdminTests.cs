@@ -130,6 +130,7 @@ public class AdminTests
         Assert.True(await service.ChangeMembershipAsync(family, bob with { IsMember = true }, nas.User, None));
         Assert.Contains(new GroupAccount("bob", false), await service.MembershipAsync(family, None));
         var administrators = groups.Single(group => group.Name == "administrators");
+        Assert.Contains(new GroupAccount(nas.User, true), await service.MembershipAsync(administrators, None)); // on both pages
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.ChangeMembershipAsync(administrators, new(nas.User, true), nas.User, None));
 
         var photos = (await service.SharesAsync(None)).Single(share => share.Name == "photos");

@@ -126,7 +126,7 @@ public class DiscoveryTests
     private static readonly IPAddress Sender = IPAddress.Loopback;
 
     [Fact]
-    public void AnSsdpReplyLeadsToADescriptionThatNamesTheNas()
+    public async Task AnSsdpReplyLeadsToADescriptionThatNamesTheNas()
     {
         var location = SynologyDiscovery.ParseLocation(
             "HTTP/1.1 200 OK\r\nLOCATION: http://127.0.0.1:5000/description.xml\r\nST: urn:schemas-upnp-org:device:Basic:1\r\n\r\n", Sender);
@@ -143,6 +143,14 @@ public class DiscoveryTests
         var suggested = SynologyDiscovery.ParseDescription(Description(""), Sender)!;
         Assert.Equal(("https://127.0.0.1:5001", true), (suggested.Address, suggested.SuggestedPort));
         Assert.NotNull(DsmClient.ReadAddress(suggested.Address));
+
+        // A responder that refuses the description's fetch gives nothing, and the other devices found stay.
+        var closed = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        using var http = new HttpClient();
+        Assert.Null(await SynologyDiscovery.ReadDocumentAsync(http, new(HttpMethod.Get, $"http://127.0.0.1:{port}/description.xml"), CancellationToken.None));
     }
 
     [Fact]

@@ -101,16 +101,29 @@ public class StorageTests
         var pending = await run.ReadPendingAsync(job.Id, None);
         Assert.Equal((job.Id, job.LastFinish), (pending!.JobId, pending.PreviousEnd));
         Assert.Equal(BackupRunState.Running, await run.CheckAsync(pending, None));
-        var state = BackupRunState.Running;
-        for (int i = 0; i < 50 && state == BackupRunState.Running; i++)
+        async Task<BackupRunState> EndAsync(PendingBackup pending)
         {
-            await Task.Delay(100);
-            state = await run.CheckAsync(pending, None);
+            var state = BackupRunState.Running;
+            for (int i = 0; i < 50 && state == BackupRunState.Running; i++)
+            {
+                await Task.Delay(100);
+                state = await run.CheckAsync(pending, None);
+            }
+            return state;
         }
-        Assert.Equal(BackupRunState.Successful, state);
+        Assert.Equal(BackupRunState.Successful, await EndAsync(pending));
         await run.ClearAsync(pending, None);
         Assert.Null(await run.ReadPendingAsync(job.Id, None));
-        Assert.True(BackupRun.CanStart(await BackupStatusReader.ReadAsync(client, job, None)));
+        job = await BackupStatusReader.ReadAsync(client, job, None);
+        Assert.True(BackupRun.CanStart(job));
+
+        // A run that ends with a checksum failure is acknowledged, and the job can run again.
+        nas.BackupResult = "cksum_failed";
+        await run.StartAsync(job, () => true, None);
+        pending = await run.ReadPendingAsync(job.Id, None);
+        Assert.NotEqual(BackupRunState.Running, await EndAsync(pending!)); // Failed, or Unknown if it ends in the first run's minute
+        Assert.True(BackupRun.CanStart(await run.AcknowledgeAsync(pending!, () => true, None)));
+        Assert.Null(await run.ReadPendingAsync(job.Id, None));
     }
 
     [Fact]

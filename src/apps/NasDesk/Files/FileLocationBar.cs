@@ -138,13 +138,13 @@ public sealed class FileLocationBar : UserControl
         {
             if (e.Key == Key.Enter)
             {
-                await find(false);
                 e.Handled = true;
+                await find(false);
             }
             if (e.Key == Key.Escape)
             {
-                await find(true);
                 e.Handled = true;
+                await find(true);
             }
         };
         AutomationProperties.SetName(address, DesktopText.Get("FileChrome.FileStationPath"));
@@ -222,10 +222,10 @@ public sealed class FileLocationBar : UserControl
             e.Handled = true;
         }
         if (e.Key != Key.Enter) return;
+        e.Handled = true;
         var requested = address.Text.Trim();
         await navigate(requested);
         if (path == requested) EndEdit();
-        e.Handled = true;
     }
 
     private void EndEdit()
