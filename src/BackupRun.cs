@@ -104,7 +104,7 @@ public sealed class BackupRun(IDsmOperations api, string profileFile)
       fresh.LastSuccess,
       System.Guid.NewGuid()
     );
-    string file = (FileFor(fresh.Id));
+    string file = FileFor(fresh.Id);
     await System.Threading.Tasks.Task.Run(() =>
     {
       System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));

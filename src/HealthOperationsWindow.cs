@@ -21,7 +21,7 @@ public sealed class HealthOperationsWindow : Window
     private CancellationTokenSource? load;
     private CancellationTokenSource? jobLoad;
     private int page;
-    private const int ForecastPage = 3;
+    private const int ForecastPage = (int)HealthPage.Forecast;
     private int? selectedJobId;
     private bool closed;
     private bool UsesLocalHistory => page is 0 or ForecastPage;
@@ -83,7 +83,7 @@ public sealed class HealthOperationsWindow : Window
     public void SelectBackupJob(int jobId)
     {
         selectedJobId = jobId;
-        page = 1;
+        page = (int)HealthPage.Backup;
     }
 
     private static string T(string key) => HealthOperationsText.Get(key);
@@ -229,7 +229,7 @@ public sealed class HealthOperationsWindow : Window
     private void ShowForecast(StorageHistoryPoint[] points, DateTimeOffset now)
     {
         info.Text = points.Length == 0 ? T("NoHistory") :
-            HealthOperationsText.Format("ForecastHint", Display.Percent(settings.SpaceWarning), 30);
+            HealthOperationsText.Format("ForecastHint", Display.Percent(settings.SpaceWarning), StorageForecast.WindowDays);
         if (points.Length != 0)
         {
             view.Children.Add(StorageForecastView.Build(

@@ -29,8 +29,8 @@ internal static class SpaceBaselineStore
         if (profileKey.Length != 64 || !profileKey.All(char.IsAsciiHexDigit)
             || string.IsNullOrWhiteSpace(volumeId) || volumeId.Length > 1024)
             throw new ArgumentException(nameof(volumeId));
-        string volume = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(volumeId)));
-        return Path.Combine(Settings.Folder, "space-baselines", profileKey.ToUpperInvariant(), volume + ".json");
+        string volumeHash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(volumeId)));
+        return Path.Combine(Settings.Folder, "space-baselines", profileKey.ToUpperInvariant(), volumeHash + ".json");
     }
 
     private static bool Valid(SpaceBaseline value) =>
@@ -152,10 +152,10 @@ internal sealed class SpaceAnalyzerReports
     public async Task<SpaceAnalyzerReport> ReadAsync(SpaceAnalyzerProfile profile, string volumePath,
         IReadOnlyCollection<ManagedShare> currentShares, CancellationToken ct)
     {
-        string profileArgument(string endpoint) => !profile.NumericId && usesJson(endpoint)
+        string ProfileArgument(string endpoint) => !profile.NumericId && usesJson(endpoint)
             ? JsonSerializer.Serialize(profile.Id) : profile.Id;
         JsonElement histories = Json.Child(await ReadDataAsync(History, "get",
-            new() { ["id"] = profileArgument(History) }, ct), "histories");
+            new() { ["id"] = ProfileArgument(History) }, ct), "histories");
         if (histories.ValueKind != JsonValueKind.Array) return new(null);
 
         SpaceAnalyzerReport latest = new(false);

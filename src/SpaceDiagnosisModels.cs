@@ -1,6 +1,3 @@
-using System.Globalization;
-using System.Resources;
-
 namespace NasDesk;
 
 /// <summary>Volume identity, capacity and the time the values were read.</summary>
@@ -10,7 +7,7 @@ internal sealed record SpaceVolume(string Id, string Path, string Identity, long
     internal string FileSystem { get; init; } = "";
 }
 
-/// <summary>Directory space snapshot.</summary>
+/// <summary>One usage category: its resource key and the bytes it takes.</summary>
 internal sealed record SpaceUsage(string Key, long? Bytes);
 
 /// <summary>Complete overview of usage categories and shares.</summary>

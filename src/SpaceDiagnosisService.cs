@@ -56,7 +56,7 @@ sealed class SpaceDiagnosisService(IDsmOperations api, Func<string, bool>? usesJ
                 ct);
             var inner = Json.Child(raw, "data");
             var root = inner.ValueKind == JsonValueKind.Object
-                ? Json.Child(raw, "data") : raw;
+                ? inner : raw;
             return ParseVolumes(root, false);
         }
         catch (Exception e) when (
@@ -110,9 +110,9 @@ sealed class SpaceDiagnosisService(IDsmOperations api, Func<string, bool>? usesJ
                 ? Bytes(row, "size_total_byte")
                 : Bytes(size, "total");
             var used = fromControlPanel
-                ? total is { } total2 &&
+                ? total is { } reportedTotal &&
                   Bytes(row, "size_free_byte") is { } free
-                    ? total2 - free : (long?)null
+                    ? reportedTotal - free : (long?)null
                 : Bytes(size, "used");
             if (total is <= 0) total = null;
             if (total is not { } capacity ||
@@ -232,7 +232,7 @@ sealed class SpaceDiagnosisService(IDsmOperations api, Func<string, bool>? usesJ
                     {
                         ["offset"] = offset.ToString(
                             CultureInfo.InvariantCulture),
-                        ["limit"] = "200",
+                        ["limit"] = FileStation.PageSize.ToString(CultureInfo.InvariantCulture),
                         ["additional"] = "[\"real_path\"]",
                     },
                     ct);

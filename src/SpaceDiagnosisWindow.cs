@@ -703,8 +703,7 @@ sealed class SpaceDiagnosisWindow : System.Windows.Window {
       Status("");
       return;
     }
-    var bytes = await service.MeasureAsync(volume!, share, true, ct);
-    binBytes = bytes;
+    binBytes = await service.MeasureAsync(volume!, share, true, ct);
     Status("");
   }
 

@@ -78,16 +78,16 @@ internal static class StorageForecast {
             return new VolumeForecast(latest, days, ForecastState.Collecting, null, null);
         }
 
-        var continuous = 0;
+        var runStart = 0;
         for (var i = 1; i < days.Length; i++) {
             var day = days[i].Time.UtcDateTime.Date;
             var previous = days[i - 1].Time.UtcDateTime.Date;
             if ((day - previous).Days > 2) {
-                continuous = i;
+                runStart = i;
             }
         }
 
-        var pattern = days.AsSpan(continuous);
+        var pattern = days.AsSpan(runStart);
         if (pattern.Length < MinimumDays) {
             return new VolumeForecast(latest, days, ForecastState.Collecting, null, null);
         }
