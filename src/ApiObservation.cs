@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Net.Security;
-using System.Text.Json;
-
 namespace NasDesk;
 
 public sealed record ApiObservation(string Method, DateTimeOffset Time, int? ErrorCode);

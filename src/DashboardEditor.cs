@@ -1,5 +1,4 @@
 using System.IO;
-using System.Resources;
 using System.Windows;
 using System.Windows.Controls;
 

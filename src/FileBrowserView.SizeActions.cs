@@ -1,9 +1,5 @@
 using System.Linq;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 
 namespace NasDesk;
 

@@ -1,6 +1,3 @@
-using System.Windows;
-using Microsoft.Win32;
-
 namespace NasDesk;
 
 public sealed partial class FileBrowserView

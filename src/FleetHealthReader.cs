@@ -1,4 +1,3 @@
-using NasDesk;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.Json;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
 

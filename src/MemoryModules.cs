@@ -1,18 +1,11 @@
 using System;
-using System.Buffers;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Security;
 using System.Resources;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Security.Cryptography;
-using System.Net.Sockets;
-using Microsoft.Win32;
 
 namespace NasDesk;
 

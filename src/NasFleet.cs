@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;

@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace NasDesk;
 /// <summary>Product identity derived from the one application assembly version.</summary>
 public static class ProductInfo

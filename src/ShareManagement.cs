@@ -1,13 +1,10 @@
 namespace NasDesk;
 
-using System.Buffers.Binary;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 public enum SharePrincipal { User, Group }
 public enum ShareRight { Unassigned, ReadOnly, ReadWrite, Deny, Custom }

@@ -1,11 +1,9 @@
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Globalization;
 using Diagnostics = System.Diagnostics;
 using Threading = System.Threading;

@@ -1,6 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-
 namespace NasDesk;
 
 public sealed record SynologyDiscoveryItem(string Name, string Address, bool SuggestedPort);
