@@ -130,8 +130,7 @@ public sealed class NasAdministration
             {
                 break;
             }
-            var totalValue = Require(data, "total", JsonValueKind.Number);
-            total = totalValue.GetInt32();
+            total = Require(data, "total", JsonValueKind.Number).GetInt32();
             if (total < 0 || result.Count > total
                 || (result.Count < total && result.Count == previous))
             {

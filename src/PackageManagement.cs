@@ -83,16 +83,16 @@ public sealed class PackageManagement
         var cold=ExtrasReader.Boolean(summary,"install_on_cold_storage");
         if(!CleanDownloadPath(path,selected.Id)||type.ValueKind!=JsonValueKind.String||cold is null
             ||type.GetString()!=""&&!UpdateEngine.IsSystemInstallType(type.GetString())) throw new PackageManagementException("InvalidOffer");
-        var request=await Call(Install,"check",2,new(){["id"]=selected.Id,["install_type"]=type.GetString()!,
+        var check=await Call(Install,"check",2,new(){["id"]=selected.Id,["install_type"]=type.GetString()!,
             ["install_on_cold_storage"]=cold.Value?"true":"false",["blCheckDep"]="false",["breakpkgs"]="null",["replacepkgs"]="null"},ct);
-        if(ExtrasReader.Boolean(request,"is_occupied")!=false) throw new PackageManagementException("Dependencies");
-        var preferred=Json.Text(request,"volume_path");
+        if(ExtrasReader.Boolean(check,"is_occupied")!=false) throw new PackageManagementException("Dependencies");
+        var preferred=Json.Text(check,"volume_path");
         if(UpdateEngine.IsSystemInstallType(type.GetString()))
         {
             if(preferred is not ("" or "/usr/local/packages")) throw new PackageManagementException("NoVolume");
             return new(path,[preferred]);
         }
-        var storage=Json.Child(request,"volume_list").ValueKind!=JsonValueKind.Undefined?request:(await Call("SYNO.Core.Package.Setting","get",1,
+        var storage=Json.Child(check,"volume_list").ValueKind!=JsonValueKind.Undefined?check:(await Call("SYNO.Core.Package.Setting","get",1,
             new(){["option"]=cold.Value?"include_cold_storage":""},ct));
         var volumes=Json.Array(storage,"volume_list").Select(v=>Json.Text(v,"mount_point")).Where(SafeVolume).Distinct().ToArray();
         if(volumes.Length==0)throw new PackageManagementException("NoVolume");
@@ -101,16 +101,16 @@ public sealed class PackageManagement
     private async Task<string> CheckRemoval(PackageManagementItem selected,CancellationToken ct)
     {
         if(!(await ReadList(true,ct)).TryGetValue(selected.Id,out var live)||Item(live,true)!=selected) throw new PackageManagementException("Changed");
-        var status=Json.Child(live,"additional");
-        if(ExtrasReader.Boolean(status,"ctl_uninstall")!=true&&Json.Text(status,"ctl_uninstall")!="yes"
+        var additional=Json.Child(live,"additional");
+        if(ExtrasReader.Boolean(additional,"ctl_uninstall")!=true&&Json.Text(additional,"ctl_uninstall")!="yes"
             ||PackageState.Read(live)is not("stopped" or "running")) throw new PackageManagementException("Protected");
-        if(ExtrasReader.Boolean(status,"is_uninstall_pages")!=false)throw new PackageManagementException("Wizard");
-        var dependents=Json.Child(status,"dependent_packages");
+        if(ExtrasReader.Boolean(additional,"is_uninstall_pages")!=false)throw new PackageManagementException("Wizard");
+        var dependents=Json.Child(additional,"dependent_packages");
         if(dependents.ValueKind!=JsonValueKind.Null&&!(dependents.ValueKind==JsonValueKind.Object&&!dependents.EnumerateObject().Any()))
             throw new PackageManagementException("Dependencies");
-        var apps=Json.Child(status,"dsm_apps");if(apps.ValueKind!=JsonValueKind.String)throw new PackageManagementException("InvalidList");
+        var apps=Json.Child(additional,"dsm_apps");if(apps.ValueKind!=JsonValueKind.String)throw new PackageManagementException("InvalidList");
         var queue=await Call(Core,"get_queue",1,new(){["operations"]=JsonSerializer.Serialize(new[]
-            {new{id=selected.Id,version=selected.Version,beta=ExtrasReader.Boolean(status,"beta")==true,operation="uninstall"}})},ct);
+            {new{id=selected.Id,version=selected.Version,beta=ExtrasReader.Boolean(additional,"beta")==true,operation="uninstall"}})},ct);
         var steps=Json.Array(queue,"steps").ToArray();
         if(steps.Length!=1||Json.Text(steps[0],"pkg")!=selected.Id||Json.Text(steps[0],"operation")!="uninstall") throw new PackageManagementException("Dependencies");
         await Call(Core,"feasibility_check",1,new(){["type"]="uninstall_check",["packages"]=JsonSerializer.Serialize(new[]{selected.Id})},ct);

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Resources;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -201,7 +200,7 @@ public sealed class PackageManagementWindow : Window
                     _ => T("ReadFailed")
                 };
                 try { pending = journal?.Read(); }
-                catch (Exception resolveFailure) when (resolveFailure is IOException or UnauthorizedAccessException
+                catch (Exception journalFailure) when (journalFailure is IOException or UnauthorizedAccessException
                     or InvalidDataException or JsonException) { message = T("LocalFailed"); }
                 status.Text = pending is null ? message :
                     message + " " + PackageManagementText.Format("Unconfirmed", pending.Name);

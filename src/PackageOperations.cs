@@ -97,10 +97,9 @@ public sealed class PackageOperations
    NasModule.Recordings=>Json.Text(row,"cameraName"),
    _=>throw new ArgumentOutOfRangeException(nameof(module)),
   };
-  long size;
-  long? immutableSize=long.TryParse(Json.Text(row,"sizeByte"),NumberStyles.None,
-   CultureInfo.InvariantCulture,out size)?size:null;
-  return new NasModuleItem(id,name.Length>0?name:id,state,immutableSize);
+  long? size=long.TryParse(Json.Text(row,"sizeByte"),NumberStyles.None,
+   CultureInfo.InvariantCulture,out var bytes)?bytes:null;
+  return new NasModuleItem(id,name.Length>0?name:id,state,size);
  }
 
  static bool IsSingleId(string id) => id.Length is >0 and <=128 &&

@@ -98,11 +98,11 @@ public sealed class ScheduleManagement
         {
             await api.RequestAsync(Api, "set", 4, values, ct);
         }
-        catch (DsmException p) when (p.Code is >= 102 and <= 107 or 119)
+        catch (DsmException error) when (error.Code is >= 102 and <= 107 or 119)
         {
             throw;
         }
-        catch (Exception p) when (ExpectedFailure(p))
+        catch (Exception error) when (ExpectedFailure(error))
         {
         }
         if (ct.IsCancellationRequested) return false;
@@ -115,7 +115,7 @@ public sealed class ScheduleManagement
             fresh = await ReadAsync(fresh.Target, ct);
             return before.Matches(fresh, changed);
         }
-        catch (Exception p) when (ExpectedFailure(p))
+        catch (Exception error) when (ExpectedFailure(error))
         {
             return false;
         }

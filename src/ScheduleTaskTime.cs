@@ -26,7 +26,7 @@ public sealed class ScheduleTaskTime
     internal JsonElement? Extra{get;}
     public TimeOnly Start=>new(Schedule["hour"]!.GetValue<int>(),Schedule["minute"]!.GetValue<int>());
     private bool Repeats=>Schedule["repeat_hour"]!.GetValue<int>()!=0||Schedule["repeat_min"]!.GetValue<int>()!=0;
-    public bool Allows(TimeOnly next)=>next.Ticks%600000000L==0&&(!Repeats||next.Hour<=Schedule["last_work_hour"]!.GetValue<int>());
+    public bool Allows(TimeOnly next)=>next.Ticks%TimeSpan.TicksPerMinute==0&&(!Repeats||next.Hour<=Schedule["last_work_hour"]!.GetValue<int>());
     internal JsonObject WithTime(TimeOnly next)
     {
         if(!Allows(next))throw new ArgumentOutOfRangeException(nameof(next));

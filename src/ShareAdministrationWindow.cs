@@ -62,13 +62,13 @@ public sealed class ShareAdministrationWindow : Window
         content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
         System.Windows.Automation.AutomationProperties.SetName(shares, T("Title"));
         content.Children.Add(shares);
-        var details_panel = new StackPanel();
-        details_panel.Children.Add(details);
+        var detailsPanel = new StackPanel();
+        detailsPanel.Children.Add(details);
         var guide = Theme.Label(T("Guide"), 13, Theme.Muted);
         guide.Margin = new Thickness(0, 12, 0, 8);
-        details_panel.Children.Add(guide);
-        details_panel.Children.Add(access);
-        var scroller = new ScrollViewer { Content = details_panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        detailsPanel.Children.Add(guide);
+        detailsPanel.Children.Add(access);
+        var scroller = new ScrollViewer { Content = detailsPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         Grid.SetColumn(scroller, 1);
         content.Children.Add(scroller);
         root.Children.Add(content);

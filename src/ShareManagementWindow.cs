@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Automation;
@@ -334,12 +333,12 @@ public sealed class ShareManagementWindow : Window
         var folder = shares.SelectedItem as ManagedShare;
         var who = principal.SelectedItem as ShareAssignment;
         var rights = Desired;
-        var who_kind = Kind;
+        var principalKind = Kind;
         var details = mode switch
         {
             Page.NewShare => F("ConfirmShare", target, volume),
             Page.NewGroup => F("ConfirmGroup", target),
-            _ => F("ConfirmRight", folder!.Name, T(who_kind.ToString()),
+            _ => F("ConfirmRight", folder!.Name, T(principalKind.ToString()),
                 who!.Name, T(who.Right.ToString()), T(rights!.Value.ToString()))
         };
         var message = F("Context", client.Address.Authority, ownerSession!.User, details);
@@ -360,7 +359,7 @@ public sealed class ShareManagementWindow : Window
             {
                 Page.NewShare => await service.CreateShareAsync(target, volume, ct),
                 Page.NewGroup => await service.CreateGroupAsync(target, ct),
-                _ => await service.SetRightAsync(folder!, who_kind, who!, rights!.Value, ct)
+                _ => await service.SetRightAsync(folder!, principalKind, who!, rights!.Value, ct)
             };
             if (applied && Current)
             {

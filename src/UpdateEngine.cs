@@ -278,7 +278,7 @@ public sealed class UpdateEngine
         Require(drives.ValueKind is JsonValueKind.False or JsonValueKind.Null,
             DesktopText.Get("Updates.DriveFirmwareCheck"));
         var notice = DesktopText.Get("Updates.DsmRestartWarning");
-        if (Json.Text(patch, "upgradetype") == "dsm")
+        if (kind == "dsm")
         {
             var language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? "enu" : "dan";
             var precheck = await Call("SYNO.Core.Upgrade.PreCheck", "start", 2, ct,

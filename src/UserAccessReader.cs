@@ -28,7 +28,7 @@ internal sealed class UserAccessReader(IDsmOperations api, Func<string, bool> us
                 ["limit"] = "200",
                 ["offset"] = users.Count.ToString(CultureInfo.InvariantCulture)
             }, ct);
-            var item = ArrayField(page, "users");
+            var listed = ArrayField(page, "users");
             var total = Json.Child(page, "total");
             var offset = Json.Child(page, "offset");
             if (offset.ValueKind != JsonValueKind.Undefined && Count(offset) != users.Count)
@@ -38,14 +38,14 @@ internal sealed class UserAccessReader(IDsmOperations api, Func<string, bool> us
 
             var count = Count(total);
             if (expectedTotal is not null && expectedTotal != count ||
-                item.GetArrayLength() > count - users.Count ||
-                item.GetArrayLength() == 0 && users.Count < count)
+                listed.GetArrayLength() > count - users.Count ||
+                listed.GetArrayLength() == 0 && users.Count < count)
             {
                 throw Invalid();
             }
 
             expectedTotal = count;
-            foreach (var row in item.EnumerateArray())
+            foreach (var row in listed.EnumerateArray())
             {
                 if (!users.Add(Identity(Json.Child(row, "name"))))
                 {
