@@ -464,7 +464,7 @@ public sealed partial class FileBrowserView : UserControl, IDisposable
         if (!binding.IsCurrent || Busy || paths.Length == 0 ||
             !binding.Client.Supports("SYNO.FileStation.Upload", 2))
             return;
-        var names = paths.Select(p => System.IO.Path.GetFileName(p)).ToArray();
+        var names = paths.Select(p => Path.GetFileName(p)).ToArray();
         var choice = new UploadConfirmation(
             binding.Client.Address.Authority + " · " + target, names)
         {
@@ -479,7 +479,7 @@ public sealed partial class FileBrowserView : UserControl, IDisposable
                 binding.RequireCurrent();
                 await binding.Client.UploadFileAsync(path, target,
                     choice.Overwrite, UploadProgress(
-                        System.IO.Path.GetFileName(path)), ct);
+                        Path.GetFileName(path)), ct);
                 binding.RequireCurrent();
             }
         });
@@ -553,13 +553,13 @@ public sealed partial class FileBrowserView : UserControl, IDisposable
         if (string.IsNullOrWhiteSpace(mappings))
         {
             string host = settings?.LocalFileHost;
-            string hostBinding = settings?.LocalFileHostAddress;
+            string hostAddress = settings?.LocalFileHostAddress;
             var paths = items
                 .Select(item => LocalFileAccess.BuildAutomaticPath(
-                    item.Path, address, sharedRoots, host, hostBinding))
+                    item.Path, address, sharedRoots, host, hostAddress))
                 .ToArray();
             string server = await WindowsFileHost.ResolveServerRootAsync(
-                address, host, hostBinding, ct, authenticatedHostname?.Invoke());
+                address, host, hostAddress, ct, authenticatedHostname?.Invoke());
             return paths.Select(path => server + path[path.IndexOf('\\', 2)..])
                 .ToArray();
         }
@@ -568,11 +568,11 @@ public sealed partial class FileBrowserView : UserControl, IDisposable
             .Select(item => LocalFileAccess.Resolve(
                 item.Path, mappings, address, settings.LocalShareAddress))
             .ToArray();
-        var fallbacks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var hosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var path in mapped)
-            fallbacks.Add(path[2..path.IndexOf('\\', 2)]);
-        foreach (var fallback in fallbacks)
-            await LocalFileAccess.EnsurePrivateHostAsync(fallback, ct);
+            hosts.Add(path[2..path.IndexOf('\\', 2)]);
+        foreach (var host in hosts)
+            await LocalFileAccess.EnsurePrivateHostAsync(host, ct);
         return mapped;
     }
 
@@ -1067,11 +1067,11 @@ public sealed partial class FileBrowserView : UserControl, IDisposable
         actions["new"].IsEnabled &= bound &&
             activeClient?.Supports("SYNO.FileStation.CreateFolder", 2) == true;
         actions["download"].IsEnabled = bound && !Busy && selected.Length == 1;
-        bool parentSelected = bound && selected.Length > 0 &&
+        bool insideShares = bound && selected.Length > 0 &&
             selected.All(f => FileStation.Parent(f.Path) != "/");
         foreach (var key in new[] { "copy", "move", "delete" })
-            actions[key].IsEnabled = authenticated && !Busy && parentSelected;
-        actions["rename"].IsEnabled = authenticated && !Busy && parentSelected &&
+            actions[key].IsEnabled = authenticated && !Busy && insideShares;
+        actions["rename"].IsEnabled = authenticated && !Busy && insideShares &&
             selected.Length == 1;
         actions["download"].IsEnabled &= activeClient?.Supports("SYNO.FileStation.Download", 2) == true;
         // Images open in the built-in viewer, which needs the download API;
@@ -1419,7 +1419,7 @@ public sealed partial class FileBrowserView : UserControl, IDisposable
 
     private void ShowWindowsOpenError(Exception error, string target)
     {
-        message.Text = UiText.Get(WindowsOpenError.Classify(error).Item1);
+        message.Text = UiText.Get(WindowsOpenError.Classify(error).Key);
         message.Foreground = Theme.Warning;
         actionError.Text = WindowsOpenError.FailureText(error, target);
         actionError.Visibility = Visibility.Visible;
@@ -1445,14 +1445,14 @@ public sealed partial class FileBrowserView : UserControl, IDisposable
             lifetime.Cancel();
             operation?.Cancel();
         }
-        var dispose = listing;
-        var openingDispose = openingListing;
+        var retiredListing = listing;
+        var retiredOpening = openingListing;
         listing = null;
         openingListing = null;
-        if (dispose is not null)
-            _ = RetireListingAsync(dispose);
-        if (openingDispose is not null)
-            _ = RetireListingAsync(openingDispose);
+        if (retiredListing is not null)
+            _ = RetireListingAsync(retiredListing);
+        if (retiredOpening is not null)
+            _ = RetireListingAsync(retiredOpening);
         // Wait for every listing retirement still in progress.
         await Task.WhenAll(listingCleanup.ToArray());
         await sizesStopped;

@@ -55,13 +55,12 @@ public sealed class FileLocationBar : UserControl
         for (var index = 0; index < 3; index++) layout.RowDefinitions.Add(new() { Height = GridLength.Auto });
 
         var panel = new DockPanel();
-        TextBlock unused;
         back = FileChrome.Command(
             "\uE72B",
             "",
             UiText.Get("Files.BackTip"),
             async (_, _) => await goBack(),
-            out unused);
+            out _);
         forward = FileChrome.Command(
             "\uE72A",
             "",
@@ -70,18 +69,18 @@ public sealed class FileLocationBar : UserControl
             {
                 if (goForward != null) await goForward();
             },
-            out unused);
+            out _);
         AutomationProperties.SetName(back, UiText.Get("Files.BackTip"));
         AutomationProperties.SetName(forward, UiText.Get("Files.ForwardTip"));
-        up = FileChrome.Command("\uE74A", "", DesktopText.Get("FileChrome.UpTip"), async (_, _) => await goUp(), out unused);
-        var refreshButton = FileChrome.Command("\uE72C", "", DesktopText.Get("FileChrome.RefreshTip"), async (_, _) => await refresh(), out unused);
+        up = FileChrome.Command("\uE74A", "", DesktopText.Get("FileChrome.UpTip"), async (_, _) => await goUp(), out _);
+        var refreshButton = FileChrome.Command("\uE72C", "", DesktopText.Get("FileChrome.RefreshTip"), async (_, _) => await refresh(), out _);
         foreach (var command in new[] { back, forward, up, refreshButton })
         {
             command.Padding = new(8, 6, 8, 6);
             command.MinHeight = 34;
             panel.Children.Add(command);
         }
-        edit = FileChrome.Command("\uE70F", "", DesktopText.Get("FileChrome.EditPathTip"), (_, _) => FocusAddress(), out unused);
+        edit = FileChrome.Command("\uE70F", "", DesktopText.Get("FileChrome.EditPathTip"), (_, _) => FocusAddress(), out _);
         edit.Padding = new(7);
         DockPanel.SetDock(edit, Dock.Right);
         panel.Children.Add(edit);
@@ -97,15 +96,14 @@ public sealed class FileLocationBar : UserControl
         location.Children.Add(address);
         panel.Children.Add(location);
         address.KeyDown += OnAddressKeyDown;
-        var fileField = FileChrome.Field(panel);
-        layout.Children.Add(fileField);
+        layout.Children.Add(FileChrome.Field(panel));
 
         var searchPanel = new DockPanel();
-        var findButton = FileChrome.Command("\uE721", "", DesktopText.Get("FileChrome.FindTip"), async (_, _) => await find(false), out unused);
+        var findButton = FileChrome.Command("\uE721", "", DesktopText.Get("FileChrome.FindTip"), async (_, _) => await find(false), out _);
         findButton.Padding = new(8);
         DockPanel.SetDock(findButton, Dock.Right);
         searchPanel.Children.Add(findButton);
-        clear = FileChrome.Command("\uE711", "", DesktopText.Get("FileChrome.ClearSearch"), async (_, _) => await find(true), out unused);
+        clear = FileChrome.Command("\uE711", "", DesktopText.Get("FileChrome.ClearSearch"), async (_, _) => await find(true), out _);
         clear.Padding = new(6);
         DockPanel.SetDock(clear, Dock.Right);
         searchPanel.Children.Add(clear);
@@ -273,8 +271,7 @@ public sealed class FileLocationBar : UserControl
             button.Margin = new(0);
             button.Background = Brushes.Transparent;
             button.BorderBrush = Brushes.Transparent;
-            var label = new TextBlock { Text = parts[index], TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = compact ? 110 : 160 };
-            button.Content = label;
+            button.Content = new TextBlock { Text = parts[index], TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = compact ? 110 : 160 };
             crumbs.Children.Add(button);
         }
         crumbScroll?.ScrollToRightEnd();

@@ -19,7 +19,7 @@ public sealed class FileStation(IDsmOperations api,IDsmOperations? searchCleanup
  {var slash=path.LastIndexOf('/');return slash<=0?"/":path[..slash];}
  public static void RequireChild(string path){ValidatePath(path);if(Parent(path)=="/")throw new InvalidOperationException(DesktopText.Get("FileStation.ShareRootProtected"));}
  public static string Child(string parent,string name)=>ValidatePath(parent)+"/"+ValidateName(name);
- static string Encode(object value)=>System.Text.Json.JsonSerializer.Serialize(value);
+ static string Encode(object value)=>JsonSerializer.Serialize(value);
  public Task<FilePage> ListAsync(string folder,int offset,string pattern,CancellationToken ct)=>ListAsync(folder,offset,pattern,FileListSort.Default,ct);
  internal async Task<FilePage> ListAsync(string folder,int offset,string pattern,FileListSort sort,CancellationToken ct)
  {ValidatePath(folder,allowRoot:true);
@@ -42,9 +42,8 @@ public sealed class FileStation(IDsmOperations api,IDsmOperations? searchCleanup
   if(missing.Count==0||!Supports("List"))return;
   JsonElement data;
   try{data=await Call("List","getinfo",new Dictionary<string,string>{["path"]=Encode(missing),["additional"]="[\"size\"]"},ct);}
-  // A selection may disappear or become unreadable between native listing and
-  // this optional metadata pass. Keep the already-listed children rather than
-  // failing the whole page or badge summary for a stale clipboard entry.
+  // An entry may disappear or become unreadable between the listing and this
+  // optional size pass. Keep the already-listed page rather than failing it.
   catch(DsmException ex) when(ex.Code is 104 or 105 or 407 or 408 or 1000) {return;}
   var sizes=new Dictionary<string,long>(StringComparer.Ordinal);
   foreach(var item in Json.Array(data,"files"))
@@ -79,27 +78,27 @@ public sealed class FileStation(IDsmOperations api,IDsmOperations? searchCleanup
  static void ValidateSelection(string[] paths){if(paths.Length==0)throw new ArgumentException(DesktopText.Get("FileStation.NothingSelected"));foreach(var path in paths)RequireChild(path);}
  static string TaskId(JsonElement data){var id=Json.Text(data,"taskid");return id is {Length:>0}?id:throw new InvalidOperationException(DesktopText.Get("FileStation.TaskIdMissing"));}
  async Task RunTask(string apiName,int version,Dictionary<string,string> arguments,Action<string> report,CancellationToken ct)
- {var task=TaskId(await Call(apiName,"start",arguments,ct,version));
+ {var taskId=TaskId(await Call(apiName,"start",arguments,ct,version));
   try
   {for(int i=0;i<7200;i++)
-   {var status=await Call(apiName,"status",new Dictionary<string,string>{["taskid"]=Encode(task)},ct,version);if(ExtrasReader.Boolean(status,"finished")==true)return;
+   {var status=await Call(apiName,"status",new Dictionary<string,string>{["taskid"]=Encode(taskId)},ct,version);if(ExtrasReader.Boolean(status,"finished")==true)return;
     report.Invoke(Json.Number(status,"progress") is double progress?DesktopText.Format("FileStation.TaskProgress",Math.Clamp(progress*100,0,100).ToString("0")):DesktopText.Get("FileStation.TaskRunning"));
     await Task.Delay(1000,ct);}
    throw new TimeoutException(DesktopText.Get("FileStation.TaskStillRunning"));}
   catch(OperationCanceledException) when(ct.IsCancellationRequested)
-  {using var stop=new CancellationTokenSource(TimeSpan.FromSeconds(8));try{await Call(apiName,"stop",new Dictionary<string,string>{["taskid"]=Encode(task)},stop.Token,version);}catch(Exception){}
+  {using var stop=new CancellationTokenSource(TimeSpan.FromSeconds(8));try{await Call(apiName,"stop",new Dictionary<string,string>{["taskid"]=Encode(taskId)},stop.Token,version);}catch(Exception){}
    throw;}}
  public static string ErrorText(Exception e)=>e is DsmException ex? DesktopText.Format("FileStation.ActionRejected",ex.Code,ex.DetailCode is null?"":"/"+ex.DetailCode,(ex.Code==1000&&ex.DetailCode is int detail?detail:ex.Code) switch{105 or 407=>DesktopText.Get("FileStation.AccessDenied"),408=>DesktopText.Get("FileStation.ItemMissing"),414 or 1003 or 1805=>DesktopText.Get("FileStation.NameConflict"),106 or 107 or 119=>DesktopText.Get("FileStation.SignInAgain"),1000=>DesktopText.Get("FileStation.ItemsFailed"),_=>DesktopText.Get("FileStation.CheckPath")}):ConnectionErrors.Friendly(e);
 }
 public sealed record FileBackgroundTask(string Id,string Api,bool?Finished,double?Progress)
 {
- public string Label=>Api switch
+ public string Label=>FileToolsText.Get(Api switch
  {
   "SYNO.FileStation.CopyMove"=>"TaskCopy",
   "SYNO.FileStation.Delete"=>"TaskDelete",
   "SYNO.FileStation.Extract"=>"TaskExtract",
   "SYNO.FileStation.Compress"=>"TaskZip",
   _=>"TaskOther"
- }switch{string key=>FileToolsText.Get(key)};
+ });
 }
 public sealed record FileFavorite(string Name,string Path,bool Accessible);

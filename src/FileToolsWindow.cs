@@ -55,10 +55,10 @@ internal sealed class FileToolsWindow : Window
         var header = new StackPanel();
         header.Children.Add(Theme.Label(T("Title"), 23));
         header.Children.Add(Theme.Label(Target ?? (selection.Length == 0 ? folder : F("Selected", selection.Length)), 12, Theme.Muted));
-        sections = new[] { ("Favorites", service.Supports("Favorite", 2)),
+        sections = new (string Name, bool Supported)[] { ("Favorites", service.Supports("Favorite", 2)),
             ("Operations", service.Supports("DirSize", 2) || service.Supports("Compress", 3) || service.Supports("Extract", 2) || service.Supports("Thumb", 2)),
             ("Tasks", service.Supports("BackgroundTask", 3)) }
-            .Where(item => item.Item2).Select(item => item.Item1).ToArray();
+            .Where(item => item.Supported).Select(item => item.Name).ToArray();
         section = showTasks && sections.Contains("Tasks") ? "Tasks" : sections.FirstOrDefault() ?? "";
         foreach (string item in sections)
         {
@@ -118,9 +118,8 @@ internal sealed class FileToolsWindow : Window
     private bool Confirm(string key, string message)
     {
         if (!current()) return false;
-        var dialog = new UpdateConfirmationWindow(T(key), message, T(key), T("Title"))
-        { Owner = this };
-        return dialog.ShowDialog() == true;
+        return new UpdateConfirmationWindow(T(key), message, T(key), T("Title"))
+        { Owner = this }.ShowDialog() == true;
     }
 
     private async Task Execute(string key, Func<CancellationToken, Task> work, bool write = false)

@@ -30,10 +30,10 @@ public static class ImagePreview
         if (bytes.Length is 0 or > MaxBytes) throw new InvalidDataException(DesktopText.Get("ImagePreview.EmptyOrTooLarge"));
         using var source = new MemoryStream(bytes, writable: false);
         var decoder = BitmapDecoder.Create(source, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-        var information = decoder.Frames[0];
-        int width = information.PixelWidth, height = information.PixelHeight;
+        var frame = decoder.Frames[0];
+        int width = frame.PixelWidth, height = frame.PixelHeight;
         if (width <= 0 || height <= 0 || (long)width * height > MaxPixels) throw new InvalidDataException(DesktopText.Get("ImagePreview.ResolutionTooLarge"));
-        int orientation = Orientation(information.Metadata as BitmapMetadata);
+        int orientation = Orientation(frame.Metadata as BitmapMetadata);
         bool reduce = (long)width * height > 24_000_000;
         source.Position = 0;
         var image = new BitmapImage();
@@ -61,6 +61,6 @@ public static class ImagePreview
         return 1;
     }
 
-    public static string ErrorText(Exception error) => error is InvalidDataException message ? message.Message
+    public static string ErrorText(Exception error) => error is InvalidDataException invalid ? invalid.Message
         : error is NotSupportedException or FileFormatException ? DesktopText.Get("ImagePreview.DecodeFailed") : FileStation.ErrorText(error);
 }

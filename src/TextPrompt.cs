@@ -22,8 +22,7 @@ public static class TextPrompt
         var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
         var confirm = Theme.Button(accept, accept, (_, _) => window.DialogResult = true);
         confirm.IsDefault = true;
-        string cancelText = DesktopText.Get("UpdateConfirmationWindow.Cancel");
-        var cancel = Theme.Button(cancelText, DesktopText.Get("UpdateConfirmationWindow.CancelHint"), (_, _) => window.DialogResult = false);
+        var cancel = Theme.Button(DesktopText.Get("UpdateConfirmationWindow.Cancel"), DesktopText.Get("UpdateConfirmationWindow.CancelHint"), (_, _) => window.DialogResult = false);
         cancel.IsCancel = true;
         buttons.Children.Add(confirm);
         buttons.Children.Add(cancel);
