@@ -6,13 +6,12 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using WText = System.Windows.Controls.TextBlock;
 
 namespace NasDesk;
 
 public static class DashboardView
 {
-    private static readonly Brush Blue = Theme.Secondary;
+    private static readonly Brush Secondary = Theme.Secondary;
     private static readonly HashSet<string> ExpandedSections = [];
 
     private static UIElement DsmPage(Snapshot? data, Settings settings, ExtrasSnapshot? extras, string error, bool stale, double width, bool canUpdate, Action? updateDsm)
@@ -26,12 +25,12 @@ public static class DashboardView
             header.ColumnDefinitions.Add(new());
             if (width >= 500) header.ColumnDefinitions.Add(new ColumnDefinition { Width = new(155) });
             StackPanel text = new();
-            text.Children.Add(Theme.Label("D I S K S T A T I O N   M A N A G E R", 10, Studio.Blue));
+            text.Children.Add(Theme.Label("D I S K S T A T I O N   M A N A G E R", 10, Studio.Secondary));
             text.Children.Add(Theme.Label(data?.Model is { Length: > 0 } model ? model : DesktopText.Get("AdministrationVisuals.YourDiskStation"), width < 450 ? 30 : 40));
             text.Children.Add(Theme.Label(Value("firmware_ver"), 15, Theme.Text));
             WrapPanel badges = new() { Margin = new(0, 15, 0, 0) };
             badges.Children.Add(Studio.Pill(data is null ? DesktopText.Get("AdministrationVisuals.WaitingForConnection") : stale ? DesktopText.Get("AdministrationVisuals.StaleReadings") : DesktopText.Get("AdministrationVisuals.ConnectedToDsm"), data is null ? Theme.Muted : stale ? Theme.Warning : Theme.Success));
-            if (address is not null) badges.Children.Add(Studio.Pill(address, Studio.Blue));
+            if (address is not null) badges.Children.Add(Studio.Pill(address, Studio.Secondary));
             text.Children.Add(badges);
             header.Children.Add(text);
             if (width >= 500)
@@ -44,7 +43,7 @@ public static class DashboardView
             heroSurface.Background = Theme.Card;
             heroSurface.BorderBrush = Theme.Line;
             root.Children.Add(heroSurface);
-            root.Children.Add(Studio.Stats(width, (Display.Temperature(data?.Temperature), DesktopText.Get("AdministrationVisuals.SystemTemperature"), Theme.Warning), (Value("cpu_cores"), DesktopText.Get("AdministrationVisuals.CpuCores"), Theme.Accent), (Value("ram_size", " MB"), DesktopText.Get("AdministrationVisuals.InstalledMemory"), Studio.Blue)));
+            root.Children.Add(Studio.Stats(width, (Display.Temperature(data?.Temperature), DesktopText.Get("AdministrationVisuals.SystemTemperature"), Theme.Warning), (Value("cpu_cores"), DesktopText.Get("AdministrationVisuals.CpuCores"), Theme.Accent), (Value("ram_size", " MB"), DesktopText.Get("AdministrationVisuals.InstalledMemory"), Studio.Secondary)));
         }
         Grid split = new();
         split.ColumnDefinitions.Add(new() { Width = new(1.1, GridUnitType.Star) });
@@ -70,11 +69,11 @@ public static class DashboardView
             stack.Children.Add(statusHeader);
             if (extras?.DsmAvailable == true)
             {
-                WText version = Theme.Label(extras.DsmVersion, 17, Theme.Warning);
+                TextBlock version = Theme.Label(extras.DsmVersion, 17, Theme.Warning);
                 version.Margin = new(0, 19, 0, 4);
                 stack.Children.Add(version);
             }
-            WText explanation = Theme.Label(extras?.DsmAvailable == true ? DesktopText.Get("AdministrationVisuals.PrepareUpdateExplanation") : extras?.DsmAvailable == false ? DesktopText.Get("AdministrationVisuals.NoUpdateLastCheck") : DesktopText.Get("AdministrationVisuals.WaitingForUpdateStatus"), 13, Theme.Muted);
+            TextBlock explanation = Theme.Label(extras?.DsmAvailable == true ? DesktopText.Get("AdministrationVisuals.PrepareUpdateExplanation") : extras?.DsmAvailable == false ? DesktopText.Get("AdministrationVisuals.NoUpdateLastCheck") : DesktopText.Get("AdministrationVisuals.WaitingForUpdateStatus"), 13, Theme.Muted);
             explanation.Margin = new(0, 16, 0, 12);
             stack.Children.Add(explanation);
             if (extras?.DsmError is string { Length: > 0 } dsmError) stack.Children.Add(Theme.Label(dsmError, 12, Theme.Warning));
@@ -112,7 +111,7 @@ public static class DashboardView
     {
         StackPanel root = new();
         StackPanel header = new();
-        header.Children.Add(Theme.Label(width < 450 ? DesktopText.Get("AdministrationVisuals.DsmServices") : DesktopText.Get("AdministrationVisuals.ConnectionsProtocols"), 10, Studio.Blue));
+        header.Children.Add(Theme.Label(width < 450 ? DesktopText.Get("AdministrationVisuals.DsmServices") : DesktopText.Get("AdministrationVisuals.ConnectionsProtocols"), 10, Studio.Secondary));
         header.Children.Add(Theme.Label(DesktopText.Get("AdministrationVisuals.NasConnections"), width < 450 ? 25 : 31));
         header.Children.Add(Theme.Label(DesktopText.Get("AdministrationVisuals.ManageServicesHint"), 12, Theme.Muted));
         Border hero = Studio.Card(header, 24);
@@ -146,8 +145,8 @@ public static class DashboardView
         Grid content = new() { MinHeight = 172 };
         content.RowDefinitions.Add(new() { Height = GridLength.Auto }); content.RowDefinitions.Add(new()); content.RowDefinitions.Add(new() { Height = GridLength.Auto });
         DockPanel identity = new();
-        string type = service.Name is "SSH" or "Telnet" ? "\uE756" : service.Name.StartsWith("DSM") ? "\uE774" : service.Name == "SNMP" ? "\uE9D9" : "\uE8B7";
-        Border icon = Studio.IconTile(type, service.Enabled == true ? Theme.Success : Studio.Blue, 42);
+        string glyph = service.Name is "SSH" or "Telnet" ? "\uE756" : service.Name.StartsWith("DSM") ? "\uE774" : service.Name == "SNMP" ? "\uE9D9" : "\uE8B7";
+        Border icon = Studio.IconTile(glyph, service.Enabled == true ? Theme.Success : Studio.Secondary, 42);
         icon.Margin = new(0, 0, 12, 0);
         DockPanel.SetDock(icon, Dock.Left);
         identity.Children.Add(icon);
@@ -180,7 +179,7 @@ public static class DashboardView
             read.IsEnabled = open is not null;
             read.Margin = new(0);
             read.Foreground = Theme.Muted;
-            read.Background = System.Windows.Media.Brushes.Transparent;
+            read.Background = Brushes.Transparent;
             Grid.SetRow(read, 2); content.Children.Add(read);
         }
         Border card = Studio.Card(content, 20);
@@ -271,7 +270,7 @@ public static class DashboardView
             if (index % columns == 0) grid.RowDefinitions.Add(new() { Height = GridLength.Auto });
             StackPanel header = new() { Margin = new(0, 0, 10, 0) };
             WrapPanel line = new();
-            WText label = Theme.Label(item.Label, 11, Theme.Muted);
+            TextBlock label = Theme.Label(item.Label, 11, Theme.Muted);
             label.Margin = new(0, 2, 8, 2);
             line.Children.Add(label);
             line.Children.Add(Theme.Label(item.Value, 11, item.Color));
@@ -296,9 +295,9 @@ public static class DashboardView
 
     private static Border HomeCard(string id, Snapshot? data, IReadOnlyList<double?> cpu, IReadOnlyList<double?> ram, IReadOnlyList<double?> rx, IReadOnlyList<double?> tx, ExtrasSnapshot? extras, string error, Settings settings)
     {
-        var definition = DashboardLayout.Cards.First(c => c.Item1 == id);
+        var definition = DashboardLayout.Cards.First(c => c.Id == id);
         StackPanel stack = new();
-        WText heading = Theme.Label(definition.Item2, 14, Theme.Muted);
+        TextBlock heading = Theme.Label(definition.Title, 14, Theme.Muted);
         heading.Margin = new(0, 0, 0, 18);
         stack.Children.Add(heading);
         Brush accent = id == "memory" ? Theme.Secondary : id == "cpu" ? Theme.Accent : Theme.Success;
@@ -318,7 +317,7 @@ public static class DashboardView
             {
                 double? value = id == "cpu" ? data?.Cpu : data?.Memory;
                 IReadOnlyList<double?> history = id == "cpu" ? cpu : ram;
-                WText percent = Theme.Label(Display.Percent(value), 44);
+                TextBlock percent = Theme.Label(Display.Percent(value), 44);
                 percent.FontWeight = FontWeights.SemiBold;
                 stack.Children.Add(percent);
                 stack.Children.Add(Theme.Label(DesktopText.Get("DashboardHome.InUseNow"), 12, Theme.Muted));
@@ -478,7 +477,7 @@ public static class DashboardView
         if (settings.ShowCpu && settings.ShowMemory) meters.ColumnDefinitions.Add(new());
         Border cpuMetric = Metric(UiText.Get("ProcessorHeading"), data.Cpu, cpu, Theme.Accent);
         cpuMetric.Margin = new(0, 0, 6, 14);
-        Border memoryMetric = Metric(UiText.Get("MemoryHeading"), data.Memory, ram, Blue);
+        Border memoryMetric = Metric(UiText.Get("MemoryHeading"), data.Memory, ram, Secondary);
         memoryMetric.Margin = new(settings.ShowCpu ? 6 : 0, 0, 0, 14);
         Grid.SetColumn(memoryMetric, settings.ShowCpu ? 1 : 0);
         if (settings.ShowCpu)
@@ -559,7 +558,7 @@ public static class DashboardView
         WrapPanel badges = new() { Margin = new(0, 12, 0, 0) };
         string status = data is null ? MonitoringText.Get("Disconnected") : stale && data.PackageReading is not null ? UiText.Get("Telemetry.DsmUnavailable") : MonitoringText.Get(stale ? "StaleReadings" : "DsmConnected");
         badges.Children.Add(Badge("●  " + status, data is null ? Theme.Muted : stale ? Theme.Warning : Theme.Accent));
-        if (data is not null && showTemperature) badges.Children.Add(Badge(Display.Temperature(data.Temperature), Blue));
+        if (data is not null && showTemperature) badges.Children.Add(Badge(Display.Temperature(data.Temperature), Secondary));
         text.Children.Add(badges);
         grid.Children.Add(text);
         if (width >= 820 && showTemperature)
@@ -596,12 +595,12 @@ public static class DashboardView
         StackPanel stack = Section(MonitoringText.Get("Traffic"), MonitoringText.Get("TrafficAtNas"));
         Grid stats = new(); stats.ColumnDefinitions.Add(new()); stats.ColumnDefinitions.Add(new());
         StackPanel receive = new(); receive.Children.Add(Theme.Label(MonitoringText.Get("Receiving"), 10, Theme.Accent)); receive.Children.Add(Theme.Label(Display.Bytes(data.TotalNetwork?.Receive) + "/s", 22));
-        StackPanel send = new(); send.Children.Add(Theme.Label(MonitoringText.Get("Sending"), 10, Blue)); send.Children.Add(Theme.Label(Display.Bytes(data.TotalNetwork?.Send) + "/s", 22));
+        StackPanel send = new(); send.Children.Add(Theme.Label(MonitoringText.Get("Sending"), 10, Secondary)); send.Children.Add(Theme.Label(Display.Bytes(data.TotalNetwork?.Send) + "/s", 22));
         stats.Children.Add(receive); Grid.SetColumn(send, 1); stats.Children.Add(send); stack.Children.Add(stats);
         Grid graphGrid = new() { Height = 86, Margin = new(0, 16, 0, 10) };
         double scale = Math.Max(1024, rx.Concat(tx).Select(v => v ?? 0).DefaultIfEmpty(0).Max());
         graphGrid.Children.Add(new Sparkline { Values = [.. rx], Scale = scale, Stroke = Theme.Accent });
-        graphGrid.Children.Add(new Sparkline { Values = [.. tx], Scale = scale, Stroke = Blue });
+        graphGrid.Children.Add(new Sparkline { Values = [.. tx], Scale = scale, Stroke = Secondary });
         stack.Children.Add(graphGrid);
         if (data.TotalNetwork is null) stack.Children.Add(Theme.Label(MonitoringText.Get("NoTotalTraffic"), 11, Theme.Muted));
         StackPanel connections = new();
@@ -624,7 +623,7 @@ public static class DashboardView
         Grid grid = new() { Margin = new(0, 3, 0, 3) };
         grid.ColumnDefinitions.Add(new()); grid.ColumnDefinitions.Add(new() { Width = new(1.3, GridUnitType.Star) });
         grid.Children.Add(Theme.Label(label, 13, color ?? Theme.Muted));
-        WText text = Theme.Label(value, 13, color ?? Theme.Text); text.TextAlignment = TextAlignment.Right; text.Margin = new(10, 2, 0, 2);
+        TextBlock text = Theme.Label(value, 13, color ?? Theme.Text); text.TextAlignment = TextAlignment.Right; text.Margin = new(10, 2, 0, 2);
         Grid.SetColumn(text, 1); grid.Children.Add(text); return grid;
     }
 
@@ -703,10 +702,10 @@ public static class DashboardView
             instrument.Children.Add(new Ellipse { Stroke = Theme.Line, StrokeThickness = 1, Margin = new(10) });
             StackPanel central = new() { VerticalAlignment = VerticalAlignment.Center };
             central.Children.Add(new NasSculpture { Width = 62, Height = 67, HorizontalAlignment = HorizontalAlignment.Center });
-            WText modelLabel = Theme.Label(data?.Model is { Length: > 0 } model ? model : UiText.Get("YourSynology"), 15);
+            TextBlock modelLabel = Theme.Label(data?.Model is { Length: > 0 } model ? model : UiText.Get("YourSynology"), 15);
             modelLabel.TextAlignment = TextAlignment.Center;
             central.Children.Add(modelLabel);
-            WText statusLabel = Theme.Label(UiText.Get(data is null ? "WaitingForConnection" : stale && data.PackageReading is not null ? "Telemetry.DsmUnavailable" : stale ? "StaleData" : "ConnectedToDsm"), 11, stale && data is not null ? Theme.Warning : Theme.Muted);
+            TextBlock statusLabel = Theme.Label(UiText.Get(data is null ? "WaitingForConnection" : stale && data.PackageReading is not null ? "Telemetry.DsmUnavailable" : stale ? "StaleData" : "ConnectedToDsm"), 11, stale && data is not null ? Theme.Warning : Theme.Muted);
             statusLabel.TextAlignment = TextAlignment.Center;
             central.Children.Add(statusLabel);
             instrument.Children.Add(central);
@@ -786,7 +785,7 @@ public static class DashboardView
         StackPanel panel = Section(DesktopText.Get("StorageVisuals.Storage"), DesktopText.Get("StorageVisuals.YourVolumes"));
         int columns = width >= 700 ? 3 : width >= 480 ? 2 : 1;
         UniformGrid cards = new() { Columns = columns, Margin = new(-6, 4, -6, 0) };
-        bool horizontal = System.Math.Min(width, 1280) / columns - 12 >= 300;
+        bool horizontal = Math.Min(width, 1280) / columns - 12 >= 300;
         Brush[] accents = [Theme.Accent, Theme.Secondary, Theme.Success];
         int colorIndex = 0;
         foreach (Volume volume in data.Volumes.OrderBy(v => v.Name, StringComparer.OrdinalIgnoreCase))
@@ -797,7 +796,7 @@ public static class DashboardView
             Border badge = Badge(Display.State(volume.State), StateBrush(volume.State));
             badge.Margin = new(8, 0, 0, 0);
             DockPanel.SetDock(badge, Dock.Right); top.Children.Add(badge);
-            WText title = Theme.Label(FriendlyVolume(volume.Name), 18); title.FontWeight = FontWeights.SemiBold; top.Children.Add(title);
+            TextBlock title = Theme.Label(FriendlyVolume(volume.Name), 18); title.FontWeight = FontWeights.SemiBold; top.Children.Add(title);
             content.Children.Add(top);
             Grid visualization = new() { Margin = new(0, 12, 0, 0) };
             visualization.ColumnDefinitions.Add(new() { Width = horizontal ? new(122) : new GridLength(1, GridUnitType.Star) });
@@ -806,7 +805,7 @@ public static class DashboardView
             CapacityRing ring = new() { Percent = volume.Percent, Accent = accent, Width = 122, Height = 122, HorizontalAlignment = HorizontalAlignment.Center };
             AutomationProperties.SetName(ring, DesktopText.Format("StorageVisuals.VolumeUsed", FriendlyVolume(volume.Name), Display.Percent(volume.Percent)));
             visualization.Children.Add(ring);
-            double? free = volume.Total is { } total && volume.Used is { } used ? System.Math.Max(0, total - used) : null;
+            double? free = volume.Total is { } total && volume.Used is { } used ? Math.Max(0, total - used) : null;
             Grid legend = new() { VerticalAlignment = VerticalAlignment.Center, Margin = horizontal ? new(20, 0, 0, 0) : new(0, 10, 0, 0) };
             if (horizontal) { legend.RowDefinitions.Add(new()); legend.RowDefinitions.Add(new()); } else { legend.ColumnDefinitions.Add(new()); legend.ColumnDefinitions.Add(new()); }
             void Size(string label, double? bytes, Brush dot, int column)
@@ -816,7 +815,7 @@ public static class DashboardView
                 row.Children.Add(new Border { Background = dot, Width = 7, Height = 7, CornerRadius = new(3.5), Margin = new(0, 0, 6, 0) });
                 row.Children.Add(Theme.Label(label, 11, Theme.Muted));
                 item.Children.Add(row);
-                WText value = Theme.Label(StorageBytes(bytes), bytes is null ? 12 : 15);
+                TextBlock value = Theme.Label(StorageBytes(bytes), bytes is null ? 12 : 15);
                 value.TextAlignment = horizontal ? TextAlignment.Left : TextAlignment.Center;
                 item.Children.Add(value);
                 if (horizontal) Grid.SetRow(item, column); else Grid.SetColumn(item, column);
@@ -828,7 +827,7 @@ public static class DashboardView
             visualization.Children.Add(legend);
             content.Children.Add(visualization);
             content.Children.Add(new Border { Height = 1, Background = Theme.Line, Margin = new(0, 16, 0, 12) });
-            WText capacity = Theme.Label($"{FriendlyRaid(volume.Raid)}  ·  {StorageBytes(volume.Total)}", 11, Theme.Muted);
+            TextBlock capacity = Theme.Label($"{FriendlyRaid(volume.Raid)}  ·  {StorageBytes(volume.Total)}", 11, Theme.Muted);
             capacity.TextAlignment = TextAlignment.Center;
             content.Children.Add(capacity);
             string diagnoseText = SpaceDiagnosisText.Get("Title");
@@ -863,21 +862,21 @@ public static class DashboardView
             DockPanel header = new() { Margin = new(0, 10, 0, 10) };
             TextBlock count = Theme.Label(DesktopText.Format("StorageVisuals.DriveCount", group.Count()), 11, Theme.Muted); DockPanel.SetDock(count, Dock.Right);
             header.Children.Add(count);
-            WText name = Theme.Label(group.Key.Length > 0 ? group.Key : DesktopText.Get("StorageVisuals.NoEnclosure"), 14);
+            TextBlock name = Theme.Label(group.Key.Length > 0 ? group.Key : DesktopText.Get("StorageVisuals.NoEnclosure"), 14);
             name.FontWeight = FontWeights.SemiBold; header.Children.Add(name);
             panel.Children.Add(header);
             UniformGrid disks = new() { Columns = columns, Margin = new(-5, 0, -5, 0) };
             foreach (Disk disk in group.OrderBy(d => IsM2(d.Name)).ThenBy(d => NaturalNumber(d.Name)).ThenBy(d => d.Name))
             {
-                bool temperatureWarning = disk.Temperature >= settings.DiskTemperatureWarning || (disk.State.Length > 0 && !Display.Healthy(disk.State)) || (disk.Smart.Length > 0 && !Display.Healthy(disk.Smart));
+                bool needsAttention = disk.Temperature >= settings.DiskTemperatureWarning || (disk.State.Length > 0 && !Display.Healthy(disk.State)) || (disk.Smart.Length > 0 && !Display.Healthy(disk.Smart));
                 bool healthy = Display.Healthy(disk.State) && Display.Healthy(disk.Smart);
-                Brush accent = temperatureWarning ? Theme.Warning : healthy ? Theme.Success : Theme.Muted;
+                Brush accent = needsAttention ? Theme.Warning : healthy ? Theme.Success : Theme.Muted;
                 StackPanel content = new();
                 DockPanel healthHeader = new();
                 Border status = new() { Background = accent, Width = 6, Height = 6, CornerRadius = new(3), Margin = new(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
                 DockPanel.SetDock(status, Dock.Right);
                 healthHeader.Children.Add(status);
-                WText diskName = Theme.Label(disk.Name, 12);
+                TextBlock diskName = Theme.Label(disk.Name, 12);
                 diskName.FontWeight = FontWeights.SemiBold;
                 healthHeader.Children.Add(diskName);
                 content.Children.Add(healthHeader);
@@ -886,13 +885,13 @@ public static class DashboardView
                 body.ColumnDefinitions.Add(new());
                 body.Children.Add(new DriveIllustration { IsM2 = IsM2(disk.Name), Accent = accent, Width = 72, Height = 78, HorizontalAlignment = HorizontalAlignment.Left });
                 StackPanel readings = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new(4, 0, 0, 0) };
-                readings.Children.Add(Theme.Label(Display.Temperature(disk.Temperature), 23, temperatureWarning ? accent : Theme.Text));
+                readings.Children.Add(Theme.Label(Display.Temperature(disk.Temperature), 23, needsAttention ? accent : Theme.Text));
                 readings.Children.Add(Theme.Label(StorageBytes(disk.Capacity), 11, Theme.Muted));
                 Grid.SetColumn(readings, 1);
                 body.Children.Add(readings);
                 content.Children.Add(body);
                 content.Children.Add(new Border { Height = 1, Background = Theme.Line, Margin = new(0, 0, 0, 9) });
-                content.Children.Add(Theme.Label(temperatureWarning ? DesktopText.Get("StorageVisuals.NeedsAttention") : healthy ? DesktopText.Get("StorageVisuals.SmartNormal") : DesktopText.Get("StorageVisuals.PartiallyUnknown"), 10, accent));
+                content.Children.Add(Theme.Label(needsAttention ? DesktopText.Get("StorageVisuals.NeedsAttention") : healthy ? DesktopText.Get("StorageVisuals.SmartNormal") : DesktopText.Get("StorageVisuals.PartiallyUnknown"), 10, accent));
                 Border card = new()
                 {
                     Child = content,
@@ -900,8 +899,8 @@ public static class DashboardView
                     Margin = new(5, 0, 5, 10),
                     CornerRadius = new(13),
                     BorderThickness = new(1),
-                    BorderBrush = temperatureWarning ? Theme.Warning : Theme.Line,
-                    Background = temperatureWarning ? Theme.WarningSurface : Theme.Card,
+                    BorderBrush = needsAttention ? Theme.Warning : Theme.Line,
+                    Background = needsAttention ? Theme.WarningSurface : Theme.Card,
                     ToolTip = DesktopText.Format("StorageVisuals.DriveTooltip", disk.Name, disk.Model, Display.Bytes(disk.Capacity), Display.State(disk.State), Display.State(disk.Smart))
                 };
                 if (openDisk is not null)

@@ -305,10 +305,10 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
         using var requestLifetime = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         // The container list can be slow to assemble and gets a longer deadline than other replies.
-        var probeContainers = authenticated &&
+        var listsContainers = authenticated &&
             arguments.GetValueOrDefault("api") == "SYNO.Docker.Container" &&
             arguments.GetValueOrDefault("method") == "list";
-        requestLifetime.CancelAfter(longAction ? TimeSpan.FromMinutes(30) : TimeSpan.FromSeconds(probeContainers ? 45 : 12));
+        requestLifetime.CancelAfter(longAction ? TimeSpan.FromMinutes(30) : TimeSpan.FromSeconds(listsContainers ? 45 : 12));
         ct = requestLifetime.Token;
 
         // An explicit POST body keeps the password and session identifier out of the URL, where
@@ -328,7 +328,7 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
 
         // A redirect means the client was pointed somewhere unexpected; following it would re-send
         // the request, or the password, to a different place.
-        if (((int)response.StatusCode is >= 300 and < 400))
+        if ((int)response.StatusCode is >= 300 and < 400)
         {
             throw new DsmException(DesktopText.Get("DsmClient.Redirected"));
         }
@@ -359,7 +359,7 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
         {
             var code = (int?)Json.Number(Json.Child(root, "error"), "code") ?? 0;
             var first = Json.Array(Json.Child(root, "error"), "errors").Select(e => Json.Number(e, "code")).FirstOrDefault(c => c is not null);
-            throw new DsmException(ErrorText(code), code, first is null ? null : (int?)first.Value);
+            throw new DsmException(ErrorText(code), code, (int?)first);
         }
 
         var data = Json.Child(root, "data");
@@ -424,12 +424,11 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
         FileStation.ValidatePath(path, false);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(TimeSpan.FromSeconds(12));
-        var request = FileRequest("SYNO.FileStation.Thumb", "get", new()
+        using var request = FileRequest("SYNO.FileStation.Thumb", "get", new()
         {
             ["path"] = JsonSerializer.Serialize(path),
             ["size"] = "medium",
         }, out var all);
-        using var _ = request;
         request.Content = new FormUrlEncodedContent(all);
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
         response.EnsureSuccessStatusCode();
@@ -438,8 +437,7 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
             throw new InvalidDataException(FileToolsText.Get("ThumbnailFailed"));
         }
 
-        await using var rawStream = await response.Content.ReadAsStreamAsync(deadline.Token);
-        await using var input = rawStream;
+        await using var input = await response.Content.ReadAsStreamAsync(deadline.Token);
         using var bytes = new MemoryStream();
         byte[] chunk = new byte[8192];
         int received;
@@ -492,12 +490,11 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
         var temporary = target + ".nasdesk-" + Guid.NewGuid().ToString("N") + ".part";
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(TimeSpan.FromHours(2));
-        var request = FileRequest("SYNO.FileStation.Download", "download", new()
+        using var request = FileRequest("SYNO.FileStation.Download", "download", new()
         {
             ["path"] = JsonSerializer.Serialize(new[] { remotePath }),
             ["mode"] = "open",
         }, out var all);
-        using var _ = request;
         request.Content = new FormUrlEncodedContent(all);
         try
         {
@@ -542,12 +539,11 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
         var leaf = FileStation.ValidateName(Path.GetFileName(localPath));
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(TimeSpan.FromHours(2));
-        var request = FileRequest("SYNO.FileStation.Upload", "upload", new()
+        using var request = FileRequest("SYNO.FileStation.Upload", "upload", new()
         {
             ["path"] = remoteFolder,
             ["create_parents"] = "false",
         }, out var fields);
-        using var _ = request;
 
         // Call DSM's established multipart contract directly. Moving these parameters into a
         // different HTTP shape can make the WebAPI decoder stall until timeout.
@@ -565,8 +561,8 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
 
         // Part headers are written as UTF-8.
         multipart.HeaderEncodingSelector = (_, _) => Encoding.UTF8;
-        var containerIndex = multipart.Headers.ContentType!.Parameters.Single(p => p.Name == "boundary");
-        containerIndex.Value = containerIndex.Value!.Trim('"');
+        var boundary = multipart.Headers.ContentType!.Parameters.Single(p => p.Name == "boundary");
+        boundary.Value = boundary.Value!.Trim('"');
 
         foreach (var pair in fields)
         {
@@ -590,8 +586,7 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
             throw new IOException(DesktopText.Get("FileTransfer.UploadRedirect"));
         }
         response.EnsureSuccessStatusCode();
-        await using var rawStream = await response.Content.ReadAsStreamAsync(deadline.Token);
-        await using var input = rawStream;
+        await using var input = await response.Content.ReadAsStreamAsync(deadline.Token);
         using var body = new MemoryStream();
         var chunk = new byte[8192];
         int read;
@@ -642,18 +637,17 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
         {
             throw new InvalidOperationException(DesktopText.Get("ImagePreview.UnsupportedFormat"));
         }
-        if (declaredSize > 64L * 1024 * 1024)
+        if (declaredSize > ImagePreview.MaxBytes)
         {
             throw new InvalidDataException(DesktopText.Get("ImagePreview.FileTooLarge"));
         }
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(TimeSpan.FromSeconds(60));
-        var request = FileRequest("SYNO.FileStation.Download", "download", new()
+        using var request = FileRequest("SYNO.FileStation.Download", "download", new()
         {
             ["path"] = JsonSerializer.Serialize(new[] { path }),
             ["mode"] = "open",
         }, out var all);
-        using var _ = request;
         request.Content = new FormUrlEncodedContent(all);
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
         if ((int)response.StatusCode is >= 300 and < 400)
@@ -662,17 +656,16 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
         }
         response.EnsureSuccessStatusCode();
         var size = response.Content.Headers.ContentLength;
-        if (size > 64L * 1024 * 1024)
+        if (size > ImagePreview.MaxBytes)
         {
             throw new InvalidDataException(DesktopText.Get("ImagePreview.FileTooLarge"));
         }
-        await using var rawInput = await response.Content.ReadAsStreamAsync(deadline.Token);
-        await using var input = rawInput;
+        await using var input = await response.Content.ReadAsStreamAsync(deadline.Token);
         using var bytes = new MemoryStream();
         var buffer = new byte[65536]; int read;
         while ((read = await input.ReadAsync(buffer, deadline.Token)) > 0)
         {
-            if (bytes.Length + read > 64L * 1024 * 1024)
+            if (bytes.Length + read > ImagePreview.MaxBytes)
             {
                 throw new InvalidDataException(DesktopText.Get("ImagePreview.PreviewTooLarge"));
             }
@@ -726,8 +719,7 @@ public sealed partial class DsmClient : IDisposable, IAsyncDisposable, IDsmOpera
 
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
         response.EnsureSuccessStatusCode();
-        await using var rawInput = await response.Content.ReadAsStreamAsync(deadline.Token);
-        await using var input = rawInput;
+        await using var input = await response.Content.ReadAsStreamAsync(deadline.Token);
 
         // Require the MP4 signature before creating any user-visible destination file.
         var header = new byte[12];

@@ -58,14 +58,14 @@ public static class ExtrasReader
         {
             Services = snapshot.Services.Select(s =>
             {
-                var supported = s with { };
+                var service = s with { };
                 if (s.Enabled != null && s.Explanation.Length == 0)
                 {
                     var known = ServiceCatalog.Find(s.Name);
-                    supported.ControlSupported = known != null &&
+                    service.ControlSupported = known != null &&
                         client.Supports(known.Api, known.Version);
                 }
-                return supported;
+                return service;
             }).ToArray()
         };
     }
@@ -92,9 +92,9 @@ public static class ExtrasReader
         var upgradeError = upgradeResult.Error.Length > 0 ? upgradeResult.Error :
             availability == null ? DesktopText.Get("DsmExtras.UnrecognizedUpdateStatus") : "";
 
-        var installedWhole = Result("installed");
+        var installedResult = Result("installed");
         var catalogResult = Result("catalog");
-        var installed = Json.Array(installedWhole.Data, "packages").ToArray();
+        var installed = Json.Array(installedResult.Data, "packages").ToArray();
         var candidates = Json.Array(catalogResult.Data, "packages")
             .GroupBy(p => Json.Text(p, "id"))
             .ToDictionary(g => g.Key, g => g.First());
@@ -113,9 +113,9 @@ public static class ExtrasReader
                 Json.Text(pkg, "name") is { Length: > 0 } value ? value : id,
                 installedVersion, availableVersion));
         }
-        var problems = string.Join(" ", new[] { installedWhole.Error, catalogResult.Error }
+        var problems = string.Join(" ", new[] { installedResult.Error, catalogResult.Error }
             .Where(e => e.Length > 0));
-        if (problems.Length == 0 && (Json.Child(installedWhole.Data, "packages").ValueKind != JsonValueKind.Array ||
+        if (problems.Length == 0 && (Json.Child(installedResult.Data, "packages").ValueKind != JsonValueKind.Array ||
             Json.Child(catalogResult.Data, "packages").ValueKind != JsonValueKind.Array))
             problems = DesktopText.Get("DsmExtras.MissingPackageLists");
         var services = new List<ServiceState>
@@ -132,7 +132,7 @@ public static class ExtrasReader
             new("WebDAV", null, "",
                 DesktopText.Get("DsmExtras.WebDavUnsupported")),
         };
-        var snapshot = new ExtrasSnapshot(time, availability, Json.Text(upgrade, "version"),
+        return new ExtrasSnapshot(time, availability, Json.Text(upgrade, "version"),
             upgradeError, packages.OrderBy(p => p.Name).ToArray(), installed.Length, checkedPackages, problems,
             services.ToArray())
         {
@@ -148,7 +148,6 @@ public static class ExtrasReader
                     version, PackageState.Read(p), comparison > 0 ? available : "", comparison != null);
             }).OrderByDescending(p => p.Available.Length > 0).ThenBy(p => p.Name).ToArray()
         };
-        return snapshot;
     }
 
     public static bool? Boolean(JsonElement data, string key) =>

@@ -34,7 +34,6 @@ public static class Json
         return double.IsFinite(number) ? number : null;
     }
 
-    public static double? ChildNumber(JsonElement element, string key) => Number(element, key);
 
     public static IEnumerable<JsonElement> Array(JsonElement element, string key)
     {

@@ -50,8 +50,8 @@ public static class NasFleetMonitor
             JsonElement data = Json.Child(r.Root, "data");
             string? host = readHostname ? await ReadNetworkHostnameAsync(client, ct).ConfigureAwait(false) : null;
             return new FleetReading(FleetState.Measured, DateTimeOffset.UtcNow,
-                Display.ValidPercent(Json.ChildNumber(Json.Child(data, "cpu"), "user_load")),
-                Display.ValidPercent(Json.ChildNumber(Json.Child(data, "memory"), "real_usage")), host)
+                Display.ValidPercent(Json.Number(Json.Child(data, "cpu"), "user_load")),
+                Display.ValidPercent(Json.Number(Json.Child(data, "memory"), "real_usage")), host)
             {
                 TotalNetwork = Json.NetworkTotal(data)
             };

@@ -13,7 +13,7 @@ public sealed class PackageBrowserView : ContentControl
         if (showPackages && data is not null)
         {
             root.Children.Add(Studio.Heading(MonitoringText.Get("Packages")));
-            root.Children.Add(Studio.TileGrid(data.AllPackages.Select(package => (UIElement)Studio.Card(new StackPanel
+            root.Children.Add(Studio.TileGrid(data.AllPackages.Select(package => Studio.Card(new StackPanel
             {
                 Children =
                 {

@@ -40,7 +40,7 @@ internal static class RamView
         if(samples.Length!=0)summary.Children.Add(Theme.Label(MonitoringText.Format(samples.Length==1?"RamHistoryOne":"RamHistoryMany",samples.Length,Display.Percent(samples.Min()),Display.Percent(samples.Max())),12,Theme.Muted));
         if(!stale)
         {
-            var interval=snapshot.PackageReading is null?Math.Clamp(settings.Interval,10,300):15;
+            var interval=snapshot.PackageReading is null?Math.Clamp(settings.Interval,10,300):TelemetryDocument.SampleSeconds;
             summary.Children.Add(Theme.Label(MonitoringText.Format("RamInterval",interval),11,Theme.Muted));
         }
         page.Children.Add(Studio.Card(summary));

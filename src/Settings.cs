@@ -61,9 +61,9 @@ public sealed class Settings
     public double FileSidebarWidth { get; set; } = 190;
 
     public static string Folder =>
-        System.Environment.GetEnvironmentVariable("NASDESK_DATA_DIR") is { Length: > 0 } dataDirectory
+        Environment.GetEnvironmentVariable("NASDESK_DATA_DIR") is { Length: > 0 } dataDirectory
             ? dataDirectory
-            : Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "NasDesk");
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NasDesk");
     static string FilePath => Path.Combine(Folder, "settings.json");
 
     public static Settings Load()

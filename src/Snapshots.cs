@@ -13,24 +13,24 @@ public sealed record Snapshot(
     internal TelemetryPoint? PackageReading { get; init; }
     internal Volume[]? SupplementalVolumes { get; set; }
 
-    // null=DSMが値を返さない(データなし)。0.0=取れて0%。
+    // null = DSM returned no value (no data); 0.0 = read and 0%.
     public double? Cpu
     {
         get
         {
             if (PackageReading is { Cpu: var independent }) return independent;
             var cpu = Json.Child(Utilization, "cpu");
-            var u = Json.Number(cpu, "user_load");
-            var s = Json.Number(cpu, "system_load");
-            var o = Json.Number(cpu, "other_load");
-            return u is null || s is null || o is null
+            var userLoad = Json.Number(cpu, "user_load");
+            var systemLoad = Json.Number(cpu, "system_load");
+            var otherLoad = Json.Number(cpu, "other_load");
+            return userLoad is null || systemLoad is null || otherLoad is null
                 ? null
-                : Math.Clamp(u.Value + s.Value + o.Value, 0, 100);
+                : Math.Clamp(userLoad.Value + systemLoad.Value + otherLoad.Value, 0, 100);
         }
     }
     JsonElement MemoryFields => Json.Child(Utilization, "memory");
 
-    // real_usage=実効RAM使用率。範囲外はnull=データなし。
+    // real_usage = effective RAM use; out of range gives null = no data.
     public double? Memory
     {
         get
@@ -77,7 +77,7 @@ public sealed record Snapshot(
     ))];
     public Network[] Networks => [.. Json.Array(Utilization, "network").Select(n => new Network(
     Json.Text(n, "device"), Json.Number(n, "rx"), Json.Number(n, "tx")))];
-    // device=="total"の合算行。
+    // The summed row where device == "total".
     public Network? TotalNetwork => PackageReading is { } package
         ? new("total", package.Received, package.Sent)
         : Json.NetworkTotal(Utilization);

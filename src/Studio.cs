@@ -6,8 +6,8 @@ namespace NasDesk;
 
 public static class Studio
 {
-    public static Brush Blue => Theme.Secondary;
-    public static Brush Pink => Theme.Accent;
+    public static Brush Secondary => Theme.Secondary;
+    public static Brush Accent => Theme.Accent;
 
     public static Border Card(UIElement child, double padding = 22) => new()
     {
@@ -88,7 +88,7 @@ public static class Studio
             stack.Children.Add(Theme.Label(item.Label, 11, Theme.Muted));
             var card = Card(stack, 16);
             card.Background = Theme.Card;
-            return (UIElement)card;
+            return card;
         }), width, 115, items.Length);
     }
 
