@@ -4,8 +4,8 @@ internal static class AppLanguage
 {
   internal const string FollowWindows = "system";
 
-  // "da" og "en" er dagens redaktioner. Ukendte værdier behandles som Windows,
-  // så en gemt sprogkode fra en senere version ikke kan holde appen lukket.
+  // "da" and "en" are the editions there are today. Unknown values are treated as Windows,
+  // so a language code saved by a later version cannot keep the app closed.
   internal static void Apply(
     string choice,
     System.Globalization.CultureInfo windowsDisplayCulture = null
@@ -98,7 +98,7 @@ public static class AutoStartRegistration
       || (
         !string.Equals(
           System.IO.Path.GetFileName(executable),
-          "NasBox.exe",
+          ProductInfo.ExecutableName,
           System.StringComparison.OrdinalIgnoreCase
         )
         && !string.Equals(

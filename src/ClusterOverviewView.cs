@@ -77,7 +77,7 @@ internal static class ClusterOverviewView
         for (var column = 0; column < nodes.Count; column++)
         {
             var (node, active) = nodes[column];
-            var node_ = new StackPanel();
+            var nodePanel = new StackPanel();
             var cell = new Grid { Height = 53 };
             if (nodes.Count == 2)
             {
@@ -98,33 +98,33 @@ internal static class ClusterOverviewView
             Grid.SetColumn(icon, 1);
             iconCell.Children.Add(icon);
             var chassis = new Border { Width = 64, Height = 39, Background = active && !stale ? Theme.Selected : Theme.Background, BorderBrush = tint, BorderThickness = new Thickness(1.25), CornerRadius = new CornerRadius(4), Padding = new Thickness(2), Child = iconCell };
-            var cpu = new Grid { Width = 64, Height = 43 };
+            var device = new Grid { Width = 64, Height = 43 };
             foreach (var alignment in new[] { HorizontalAlignment.Left, HorizontalAlignment.Right })
-                cpu.Children.Add(new Border { Background = tint, Width = 9, Height = 3, Margin = new Thickness(7, 0, 7, 1), HorizontalAlignment = alignment, VerticalAlignment = VerticalAlignment.Bottom, CornerRadius = new CornerRadius(1) });
+                device.Children.Add(new Border { Background = tint, Width = 9, Height = 3, Margin = new Thickness(7, 0, 7, 1), HorizontalAlignment = alignment, VerticalAlignment = VerticalAlignment.Bottom, CornerRadius = new CornerRadius(1) });
             chassis.VerticalAlignment = VerticalAlignment.Top;
-            cpu.Children.Add(chassis);
-            Grid.SetColumnSpan(cpu, 2);
-            cell.Children.Add(cpu);
-            node_.Children.Add(cell);
+            device.Children.Add(chassis);
+            Grid.SetColumnSpan(device, 2);
+            cell.Children.Add(device);
+            nodePanel.Children.Add(cell);
             var role = Center(MonitoringText.Get(active ? "HaActive" : "HaPassive"), 11, tint);
-            node_.Children.Add(role);
+            nodePanel.Children.Add(role);
             if (!string.IsNullOrEmpty(node.Name))
             {
                 var name = Center(node.Name, 15, Theme.Text);
                 name.FontWeight = FontWeights.SemiBold;
-                node_.Children.Add(name);
+                nodePanel.Children.Add(name);
             }
             if (!string.IsNullOrEmpty(node.Address))
-                node_.Children.Add(Center(node.Address, 12, Theme.Muted));
+                nodePanel.Children.Add(Center(node.Address, 12, Theme.Muted));
             if (node.Cpu is not null || node.Memory is not null)
             {
                 var metrics = new List<string>();
                 if (node.Cpu is { } cpuUse) metrics.Add(MonitoringText.Format("HaNodeCpu", Display.Percent(cpuUse)));
                 if (node.Memory is { } memory) metrics.Add(MonitoringText.Format("HaNodeRam", Display.Percent(memory)));
-                node_.Children.Add(Center(string.Join("  ·  ", metrics), 11, Theme.Muted));
+                nodePanel.Children.Add(Center(string.Join("  ·  ", metrics), 11, Theme.Muted));
             }
-            Grid.SetColumn(node_, column);
-            grid.Children.Add(node_);
+            Grid.SetColumn(nodePanel, column);
+            grid.Children.Add(nodePanel);
         }
         if (nodes.Count == 2 && !stale && cluster.Heartbeat == HaHealth.Healthy)
         {
@@ -159,7 +159,7 @@ internal static class ClusterOverviewView
     private static (string, Brush) HealthValue(HaHealth health, bool stale)
     {
         if (stale) return (UiText.Get("StaleData"), Theme.Warning);
-        var key = health switch
+        var (key, brush) = health switch
         {
             HaHealth.Healthy => ("HaHealthy", Theme.Success),
             HaHealth.Warning => ("HaWarning", Theme.Warning),
@@ -170,6 +170,6 @@ internal static class ClusterOverviewView
             HaHealth.Disconnected => ("HaDisconnected", Theme.Danger),
             _ => ("", Theme.Muted),
         };
-        return (key.Item1.Length == 0 ? UiText.Get("Unknown") : MonitoringText.Get(key.Item1), key.Item2);
+        return (key.Length == 0 ? UiText.Get("Unknown") : MonitoringText.Get(key), brush);
     }
 }

@@ -112,13 +112,11 @@ internal sealed class FleetHealthReader
 
     private async Task<(FleetHealthState, JsonElement)> ReadLatestAsync(string endpoint, string method, Dictionary<string, string> arguments, CancellationToken deadline, CancellationToken ct)
     {
-        int? version = _latestVersion(endpoint);
-        if (version is not int latest || latest <= 0 || !_api.Supports(endpoint, latest))
+        if (_latestVersion(endpoint) is not int latest || latest <= 0 || !_api.Supports(endpoint, latest))
         {
             return (FleetHealthState.Unsupported, default);
         }
-        (FleetHealthState, JsonElement) result = await ReadAsync(() => _api.RequestAsync(endpoint, method, latest, arguments, deadline), deadline, ct);
-        return (result.Item1, result.Item2);
+        return await ReadAsync(() => _api.RequestAsync(endpoint, method, latest, arguments, deadline), deadline, ct);
     }
 
     private static async Task<(FleetHealthState, T)> ReadAsync<T>(Func<Task<T>> read, CancellationToken deadline, CancellationToken ct)

@@ -43,12 +43,12 @@ internal sealed class FleetOverview : ListBox
 
     private sealed record ProfileTab(
         NasAccount Account, string Authority, ListBoxItem Item,
-        TextBlock Name, TextBlock Address, TextBlock Reading);
+        TextBlock Name, TextBlock Subtitle, TextBlock Reading);
 
     private readonly Func<NasAccount, string> describe;
     private readonly Func<NasAccount, string> hostName;
     private readonly ListBoxItem activeTab;
-    private readonly List<ProfileTab> readings = new();
+    private readonly List<ProfileTab> tabs = new();
 
     private FleetOverview(
         NasAccount current, IReadOnlyList<NasAccount> others,
@@ -117,10 +117,10 @@ internal sealed class FleetOverview : ListBox
         var text = new StackPanel { Margin = new Thickness(10, 0, 0, 0) };
         var name = SingleLine(14, active ? Theme.Accent : Theme.Text);
         name.FontWeight = FontWeights.SemiBold;
-        var site = SingleLine(11, Theme.Muted);
+        var subtitle = SingleLine(11, Theme.Muted);
         var reading = SingleLine(11, Theme.Muted);
         text.Children.Add(name);
-        text.Children.Add(site);
+        text.Children.Add(subtitle);
         text.Children.Add(reading);
         Grid.SetColumn(text, 1);
         content.Children.Add(text);
@@ -134,7 +134,7 @@ internal sealed class FleetOverview : ListBox
             Margin = new Thickness(0, 0, 5, 4),
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
         };
-        readings.Add(new ProfileTab(account, new Uri(account.Address).Authority, item, name, site, reading));
+        tabs.Add(new ProfileTab(account, new Uri(account.Address).Authority, item, name, subtitle, reading));
         Items.Add(item);
         return item;
     }
@@ -145,7 +145,7 @@ internal sealed class FleetOverview : ListBox
     private void UpdateReadings(NasAccount? changed = null)
     {
         AutomationProperties.SetName(this, UiText.Get("Fleet.Title"));
-        foreach (var (account, authority, item, name, address, reading) in readings)
+        foreach (var (account, authority, item, name, subtitle, reading) in tabs)
         {
             if (changed is not null && !account.SameLogin(changed)) continue;
             var host = hostName?.Invoke(account);
@@ -157,10 +157,10 @@ internal sealed class FleetOverview : ListBox
                 : account.DisplayName;
             var announcement = item == activeTab ? UiText.Format("Fleet.Selected", windowTitle) : windowTitle;
             var state = describe(account);
-            if (name.Text != title || address.Text != second || reading.Text != state || AutomationProperties.GetName(item) != announcement)
+            if (name.Text != title || subtitle.Text != second || reading.Text != state || AutomationProperties.GetName(item) != announcement)
             {
                 name.Text = title;
-                address.Text = second;
+                subtitle.Text = second;
                 reading.Text = state;
                 item.ToolTip = announcement + Environment.NewLine + state;
                 AutomationProperties.SetName(item, announcement);

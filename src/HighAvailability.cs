@@ -58,8 +58,7 @@ public static class HighAvailabilityReader
             }
         }
         var heartbeat = Json.Child(ha, "heartbeat");
-        var heartbeatText = Text(heartbeat, "status");
-        var health = heartbeatText switch { "normal" => HaHealth.Healthy, "abnormal" => HaHealth.Abnormal, "disconnected" => HaHealth.Disconnected, _ => HaHealth.Unknown };
+        var health = Text(heartbeat, "status") switch { "normal" => HaHealth.Healthy, "abnormal" => HaHealth.Abnormal, "disconnected" => HaHealth.Disconnected, _ => HaHealth.Unknown };
         // A definitively offline passive member is the authoritative disconnected state.
         if (passive is { } passiveSide && Text(passiveSide ? left : right, "status") == "offline") health = HaHealth.Disconnected;
         return new HaCluster(name, address, clusterHealth, Node(active, left, right, loginNode, local, remote), Node(passive, left, right, loginNode, local, remote), health,

@@ -42,12 +42,12 @@ public static class NasFleetMonitor
         try
         {
             await using DsmClient client = new(account.Address, account.Fingerprint) { Session = account.GetSession() };
-            DsmClient.Result r = await client.GetAsync(
+            DsmClient.Result utilization = await client.GetAsync(
                 "SYNO.Core.System", 1, "utilization", false, ct).ConfigureAwait(false);
-            if (!r.Ok || !r.Success)
+            if (!utilization.Ok || !utilization.Success)
                 return new FleetReading(
-                    r.State is FleetState s && s != FleetState.Measured ? s : FleetState.NoResponse, DateTimeOffset.UtcNow);
-            JsonElement data = Json.Child(r.Root, "data");
+                    utilization.State is FleetState s && s != FleetState.Measured ? s : FleetState.NoResponse, DateTimeOffset.UtcNow);
+            JsonElement data = Json.Child(utilization.Root, "data");
             string? host = readHostname ? await ReadNetworkHostnameAsync(client, ct).ConfigureAwait(false) : null;
             return new FleetReading(FleetState.Measured, DateTimeOffset.UtcNow,
                 Display.ValidPercent(Json.Number(Json.Child(data, "cpu"), "user_load")),
@@ -150,7 +150,7 @@ public sealed class NasFleetWindow : Window
     {
         list.Items.Clear();
         if (current.IsValid()) Add(current, true);
-        foreach (NasAccount a in settings.OtherNas) Add(a, false);
+        foreach (NasAccount account in settings.OtherNas) Add(account, false);
         list.SelectedIndex = list.Items.Count == 0 ? -1 : 0;
         UpdateButtons();
     }
@@ -164,7 +164,7 @@ public sealed class NasFleetWindow : Window
         use.ToolTip = action;
         AutomationProperties.SetName(use, action);
         use.IsEnabled = Selected is not null;
-        forget.IsEnabled = Selected is { } a && !a.SameLogin(current);
+        forget.IsEnabled = Selected is { } account && !account.SameLogin(current);
     }
 
     private void Choose()
@@ -189,12 +189,12 @@ public sealed class NasFleetWindow : Window
         }
     }
 
-    private void Add(NasAccount a, bool active)
+    private void Add(NasAccount account, bool active)
     {
         StackPanel panel = new() { Margin = new Thickness(4) };
-        panel.Children.Add(Theme.Label(active ? UiText.Format("Fleet.Selected", a.DisplayName) : a.DisplayName, 14));
-        panel.Children.Add(Theme.Label(describe(a), 12, Theme.Muted));
-        list.Items.Add(new ListBoxItem { Content = panel, Tag = a });
+        panel.Children.Add(Theme.Label(active ? UiText.Format("Fleet.Selected", account.DisplayName) : account.DisplayName, 14));
+        panel.Children.Add(Theme.Label(describe(account), 12, Theme.Muted));
+        list.Items.Add(new ListBoxItem { Content = panel, Tag = account });
     }
 }
 
@@ -212,7 +212,7 @@ internal sealed class NasModulePlayer : Window
         MinHeight = 240;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
-        System.Windows.Controls.MediaElement media = new() { LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Close };
+        MediaElement media = new() { LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Close };
         DockPanel root = new() { Margin = new Thickness(16) };
         Content = root;
         WrapPanel controls = new();

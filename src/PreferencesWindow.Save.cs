@@ -24,7 +24,7 @@ public sealed partial class PreferencesWindow
         }
 
         bool autoStartChanged = settings.AutoStart != (startup.IsChecked == true);
-        settings.DisplayLanguage = (language.SelectedItem as ComboBoxItem)?.Tag as string ?? "system";
+        settings.DisplayLanguage = (language.SelectedItem as ComboBoxItem)?.Tag as string ?? AppLanguage.FollowWindows;
         settings.Appearance = themeChoices.First(choice => choice.Value.IsChecked == true).Key;
         settings.AutoStart = startup.IsChecked == true;
         settings.Notifications = notify.IsChecked == true;

@@ -49,7 +49,7 @@ public sealed partial class PreferencesWindow : Window
         AutomationProperties.SetHelpText(language, restartNote);
         foreach ((string code, string labelKey) in new[]
         {
-            ("system", "LanguageSystem"), ("da", "Danish"), ("en", "English")
+            (AppLanguage.FollowWindows, "LanguageSystem"), ("da", "Danish"), ("en", "English")
         })
         {
             ComboBoxItem item = new() { Content = PreferencesText.Get(labelKey), Tag = code };
@@ -121,16 +121,16 @@ public sealed partial class PreferencesWindow : Window
         root.Children.Add(Theme.Label(PreferencesText.Get("DetailPages"), 19, Theme.Accent));
         root.Children.Add(Theme.Label(UiText.Get("ModuleSettingsHint"), 12, Theme.Muted));
         moduleChoices = [];
-        TvPage("overview", PreferencesText.Get("OverviewModule"), settings.ShowOverview);
-        TvPage("cpu", "CPU", settings.ShowCpu);
-        TvPage("memory", PreferencesText.Get("MemoryModule"), settings.ShowMemory);
-        TvPage("storage", PreferencesText.Get("StorageModule"), settings.ShowStorage);
-        TvPage("disks", PreferencesText.Get("DisksModule"), settings.ShowDisks);
-        TvPage("network", PreferencesText.Get("NetworkModule"), settings.ShowNetwork);
-        TvPage("system", PreferencesText.Get("SystemModule"), settings.ShowSystem);
-        TvPage("updates", PreferencesText.Get("UpdatesModule"), settings.ShowUpdates);
-        TvPage("services", PreferencesText.Get("ServicesModule"), settings.ShowServices);
-        TvPage("packages", PreferencesText.Get("PackagesModule"), settings.ShowPackages);
+        AddModuleChoice("overview", PreferencesText.Get("OverviewModule"), settings.ShowOverview);
+        AddModuleChoice("cpu", "CPU", settings.ShowCpu);
+        AddModuleChoice("memory", PreferencesText.Get("MemoryModule"), settings.ShowMemory);
+        AddModuleChoice("storage", PreferencesText.Get("StorageModule"), settings.ShowStorage);
+        AddModuleChoice("disks", PreferencesText.Get("DisksModule"), settings.ShowDisks);
+        AddModuleChoice("network", PreferencesText.Get("NetworkModule"), settings.ShowNetwork);
+        AddModuleChoice("system", PreferencesText.Get("SystemModule"), settings.ShowSystem);
+        AddModuleChoice("updates", PreferencesText.Get("UpdatesModule"), settings.ShowUpdates);
+        AddModuleChoice("services", PreferencesText.Get("ServicesModule"), settings.ShowServices);
+        AddModuleChoice("packages", PreferencesText.Get("PackagesModule"), settings.ShowPackages);
 
         root.Children.Add(Theme.Label(PreferencesText.Get("Monitoring"), 19, Theme.Accent));
         root.Children.Add(Theme.Label(PreferencesText.Get("Interval"), 13));
@@ -164,7 +164,7 @@ public sealed partial class PreferencesWindow : Window
         Content = layout;
     }
 
-    private void TvPage(string key, string label, bool selected)
+    private void AddModuleChoice(string key, string label, bool selected)
     {
         CheckBox checkBox = new() { Content = label, IsChecked = selected };
         moduleChoices.Add(key, checkBox);

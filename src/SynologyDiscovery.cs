@@ -266,8 +266,8 @@ public static class SynologyDiscovery
       var identified = found.Select(d => IPAddress.Parse(new Uri(d.Address).Host)).ToHashSet();
       var nearby = SynologyDiscoveryNeighbors.Candidates(subnets);
       var bonjourAddresses = bonjour.SelectMany(b => b.FactoryNameAnswered);
-      var confirmed = await factoryQuery.ConfigureAwait(false);
-      IEnumerable<IPAddress> targets = [.. bonjourAddresses, .. confirmed, .. nearby];
+      var factoryNameAddresses = await factoryQuery.ConfigureAwait(false);
+      IEnumerable<IPAddress> targets = [.. bonjourAddresses, .. factoryNameAddresses, .. nearby];
       IPAddress[] neighbours = [.. targets.Distinct().Where(ip => !identified.Contains(ip)).Take(64)];
 
       var working = new HashSet<int>();

@@ -183,23 +183,23 @@ public static class SynologyDiscoveryBonjour
             using UdpClient socket = udp = new(new IPEndPoint(local.Address, 0));
             udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, local.Address.GetAddressBytes());
             udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
-            await udp.SendAsync(Query(id, Service, 12), Group, deadline.Token).ConfigureAwait(false);
+            await udp.SendAsync(Query(id, Service, Ptr), Group, deadline.Token).ConfigureAwait(false);
             sent = true;
-            await udp.SendAsync(Query(id, FactoryName, 1), Group, deadline.Token).ConfigureAwait(false);
+            await udp.SendAsync(Query(id, FactoryName, A), Group, deadline.Token).ConfigureAwait(false);
             for (int packets = 0; packets < 128; packets++)
             {
                 var received = await udp.ReceiveAsync(deadline.Token).ConfigureAwait(false);
                 var sender = received.RemoteEndPoint.Address;
-                if (received.RemoteEndPoint.Port != 5353 || !SynologyDiscovery.SameSubnet(sender, local.Address, local.PrefixLength)
+                if (received.RemoteEndPoint.Port != Group.Port || !SynologyDiscovery.SameSubnet(sender, local.Address, local.PrefixLength)
                     || (!answers.TryGetValue(sender, out Records? data) && answers.Count >= 32)) continue;
                 answers[sender] = data ??= new();
                 if (!ReadPacket(received.Buffer, id, data))
                     continue;
                 foreach (string instance in data.Services.Take(16))
                 {
-                    if (!data.Metadata.ContainsKey(instance)) await Ask(instance, 16);
-                    if (!data.Targets.TryGetValue(instance, out string? target)) await Ask(instance, 33);
-                    else if (!data.Addresses.ContainsKey(target)) await Ask(target, 1);
+                    if (!data.Metadata.ContainsKey(instance)) await Ask(instance, Txt);
+                    if (!data.Targets.TryGetValue(instance, out string? target)) await Ask(instance, Srv);
+                    else if (!data.Addresses.ContainsKey(target)) await Ask(target, A);
                 }
             }
         }

@@ -106,9 +106,9 @@ internal sealed class WidgetShortcutPicker : StackPanel
         this.client = client;
         var label = UiText.Get("Ops.WidgetShortcut");
         Children.Add(Theme.Label(label, 16));
-        if (settings.OtherNas.Length != 0 && NasAccount.Capture(settings) is { } name && name.IsValid())
+        if (settings.OtherNas.Length != 0 && NasAccount.Capture(settings) is { } account && account.IsValid())
         {
-            Children.Add(Theme.Label(name.DisplayName, 12, Theme.Muted));
+            Children.Add(Theme.Label(account.DisplayName, 12, Theme.Muted));
         }
         Children.Add(Theme.Label(UiText.Get("Ops.WidgetShortcutHelp"), 12, Theme.Muted));
         AutomationProperties.SetName(choices, label);

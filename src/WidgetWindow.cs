@@ -225,12 +225,12 @@ public sealed class WidgetWindow : Window
         try
         {
             var system = MonitorReader.ReadAsync(owner, lifetime.Token, snapshot?.HighAvailability is not null);
-            var more = ExtrasReader.ReadAsync(owner, lifetime.Token);
+            var extrasRead = ExtrasReader.ReadAsync(owner, lifetime.Token);
             Exception? failure = null;
             Snapshot? read = null;
             ExtrasSnapshot? readExtras = null;
             try { read = await system; } catch (Exception ex) { failure = ex; }
-            try { readExtras = await more; } catch (Exception ex) { failure ??= ex; extrasError = ConnectionWindow.Friendly(ex); }
+            try { readExtras = await extrasRead; } catch (Exception ex) { failure ??= ex; extrasError = ConnectionWindow.Friendly(ex); }
             if (client != owner || lifetime.IsCancellationRequested) return;
             if (failure is DsmException { SessionExpired: true })
             {
