@@ -1391,14 +1391,6 @@ public sealed partial class FileBrowserView : UserControl, IDisposable
             message.Text = error.Message;
             message.Foreground = Theme.Warning;
         }
-        catch (OperationCanceledException error)
-        {
-            ShowWindowsOpenError(error, target);
-        }
-        catch (System.ComponentModel.Win32Exception error)
-        {
-            ShowWindowsOpenError(error, target);
-        }
         catch (Exception error)
         {
             ShowWindowsOpenError(error, target);
