@@ -167,7 +167,7 @@ public sealed class ConnectionWindow : Window
 
     private void ShowFailure(Exception error)
     {
-        status.Text = Friendly(error);
+        status.Text = ConnectionErrors.Friendly(error);
         if (error is AuthenticationException or HttpRequestException
             { StatusCode: null, HttpRequestError: HttpRequestError.SecureConnectionError })
         {
@@ -175,6 +175,4 @@ public sealed class ConnectionWindow : Window
             troubleshooting.BringIntoView();
         }
     }
-
-    public static string Friendly(Exception e) => ConnectionErrors.Friendly(e);
 }

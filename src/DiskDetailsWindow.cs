@@ -37,7 +37,7 @@ public sealed class DiskDetailsWindow : Window
             }
             catch (Exception ex) when (!closing.IsCancellationRequested)
             {
-                status.Text = ConnectionWindow.Friendly(ex);
+                status.Text = ConnectionErrors.Friendly(ex);
                 status.Foreground = Theme.Warning;
             }
             catch (OperationCanceledException) when (closing.IsCancellationRequested) { }

@@ -159,7 +159,7 @@ public sealed class WidgetWindow : Window
             catch (Exception ex) when (ex is not OperationCanceledException || !lifetime.IsCancellationRequested)
             {
                 resumed.Dispose();
-                notice.Text = ConnectionWindow.Friendly(ex);
+                notice.Text = ConnectionErrors.Friendly(ex);
             }
             finally { signingIn = false; }
         }
@@ -195,7 +195,7 @@ public sealed class WidgetWindow : Window
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            notice.Text = ConnectionWindow.Friendly(ex);
+            notice.Text = ConnectionErrors.Friendly(ex);
         }
         finally { leaving.Dispose(); }
         if (forget) Save(() => settings.StoreSession(null));
@@ -230,7 +230,7 @@ public sealed class WidgetWindow : Window
             Snapshot? read = null;
             ExtrasSnapshot? readExtras = null;
             try { read = await system; } catch (Exception ex) { failure = ex; }
-            try { readExtras = await extrasRead; } catch (Exception ex) { failure ??= ex; extrasError = ConnectionWindow.Friendly(ex); }
+            try { readExtras = await extrasRead; } catch (Exception ex) { failure ??= ex; extrasError = ConnectionErrors.Friendly(ex); }
             if (client != owner || lifetime.IsCancellationRequested) return;
             if (failure is DsmException { SessionExpired: true })
             {
@@ -242,7 +242,7 @@ public sealed class WidgetWindow : Window
                 expired = true;
                 return;
             }
-            if (failure is not null) notice.Text = readFailure = ConnectionWindow.Friendly(failure);
+            if (failure is not null) notice.Text = readFailure = ConnectionErrors.Friendly(failure);
             else if (notice.Text == readFailure) notice.Text = "";
             stale = read is null;
             var now = DateTimeOffset.UtcNow;
@@ -321,7 +321,7 @@ public sealed class WidgetWindow : Window
         }
         catch (Exception ex) when (!lifetime.IsCancellationRequested)
         {
-            notice.Text = ConnectionWindow.Friendly(ex);
+            notice.Text = ConnectionErrors.Friendly(ex);
         }
         await ReadAsync();
     }
@@ -361,7 +361,7 @@ public sealed class WidgetWindow : Window
         }
         catch (Exception ex) when (!lifetime.IsCancellationRequested)
         {
-            notice.Text = ConnectionWindow.Friendly(ex);
+            notice.Text = ConnectionErrors.Friendly(ex);
         }
         finally { updating = false; }
         await ReadAsync();
