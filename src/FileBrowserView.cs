@@ -571,8 +571,8 @@ public sealed partial class FileBrowserView : UserControl, IDisposable
         var hosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var path in mapped)
             hosts.Add(path[2..path.IndexOf('\\', 2)]);
-        foreach (var host in hosts)
-            await LocalFileAccess.EnsurePrivateHostAsync(host, ct);
+        foreach (var mappedHost in hosts)
+            await LocalFileAccess.EnsurePrivateHostAsync(mappedHost, ct);
         return mapped;
     }
 

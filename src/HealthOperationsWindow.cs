@@ -24,7 +24,7 @@ public sealed class HealthOperationsWindow : Window
     private const int ForecastPage = (int)HealthPage.Forecast;
     private int? selectedJobId;
     private bool closed;
-    private bool UsesLocalHistory => page is 0 or ForecastPage;
+    private bool UsesLocalHistory => page is (int)HealthPage.History or ForecastPage;
 
     public HealthOperationsWindow(DsmClient client, Settings settings, Func<bool>? networkAvailable = null)
     {
@@ -44,7 +44,7 @@ public sealed class HealthOperationsWindow : Window
         DockPanel.SetDock(title, Dock.Top);
         root.Children.Add(title);
         var nav = new WrapPanel { Margin = new(0, 12, 0, 12) };
-        foreach (var item in new[] { ("History", 0), ("Backup", 1), ("Ups", 2), ("Forecast", ForecastPage) })
+        foreach (var item in new[] { ("History", (int)HealthPage.History), ("Backup", (int)HealthPage.Backup), ("Ups", (int)HealthPage.Ups), ("Forecast", ForecastPage) })
         {
             var (key, index) = item;
             var button = Theme.Button(T(key), T(key), async (_, _) =>
@@ -110,7 +110,7 @@ public sealed class HealthOperationsWindow : Window
             }
             switch (page)
             {
-                case 0:
+                case (int)HealthPage.History:
                 case ForecastPage:
                 {
                     var historyFile = StorageHistory.ProfileFile(client, settings);
@@ -131,7 +131,7 @@ public sealed class HealthOperationsWindow : Window
                     }
                     break;
                 }
-                case 1:
+                case (int)HealthPage.Backup:
                     var jobs = await BackupStatusReader.ListAsync(client, request.Token);
                     if (Valid(request)) { ShowJobs(jobs); }
                     break;
