@@ -11,7 +11,6 @@ namespace NasDesk;
 
 public static class DashboardView
 {
-    private static readonly Brush Secondary = Theme.Secondary;
     private static readonly HashSet<string> ExpandedSections = [];
 
     private static UIElement DsmPage(Snapshot? data, Settings settings, ExtrasSnapshot? extras, string error, bool stale, double width, bool canUpdate, Action? updateDsm)
@@ -25,12 +24,12 @@ public static class DashboardView
             header.ColumnDefinitions.Add(new());
             if (width >= 500) header.ColumnDefinitions.Add(new ColumnDefinition { Width = new(155) });
             StackPanel text = new();
-            text.Children.Add(Theme.Label("D I S K S T A T I O N   M A N A G E R", 10, Studio.Secondary));
+            text.Children.Add(Theme.Label("D I S K S T A T I O N   M A N A G E R", 10, Theme.Secondary));
             text.Children.Add(Theme.Label(data?.Model is { Length: > 0 } model ? model : DesktopText.Get("AdministrationVisuals.YourDiskStation"), width < 450 ? 30 : 40));
             text.Children.Add(Theme.Label(Value("firmware_ver"), 15, Theme.Text));
             WrapPanel badges = new() { Margin = new(0, 15, 0, 0) };
             badges.Children.Add(Studio.Pill(data is null ? DesktopText.Get("AdministrationVisuals.WaitingForConnection") : stale ? DesktopText.Get("AdministrationVisuals.StaleReadings") : DesktopText.Get("AdministrationVisuals.ConnectedToDsm"), data is null ? Theme.Muted : stale ? Theme.Warning : Theme.Success));
-            if (address is not null) badges.Children.Add(Studio.Pill(address, Studio.Secondary));
+            if (address is not null) badges.Children.Add(Studio.Pill(address, Theme.Secondary));
             text.Children.Add(badges);
             header.Children.Add(text);
             if (width >= 500)
@@ -43,7 +42,7 @@ public static class DashboardView
             heroSurface.Background = Theme.Card;
             heroSurface.BorderBrush = Theme.Line;
             root.Children.Add(heroSurface);
-            root.Children.Add(Studio.Stats(width, (Display.Temperature(data?.Temperature), DesktopText.Get("AdministrationVisuals.SystemTemperature"), Theme.Warning), (Value("cpu_cores"), DesktopText.Get("AdministrationVisuals.CpuCores"), Theme.Accent), (Value("ram_size", " MB"), DesktopText.Get("AdministrationVisuals.InstalledMemory"), Studio.Secondary)));
+            root.Children.Add(Studio.Stats(width, (Display.Temperature(data?.Temperature), DesktopText.Get("AdministrationVisuals.SystemTemperature"), Theme.Warning), (Value("cpu_cores"), DesktopText.Get("AdministrationVisuals.CpuCores"), Theme.Accent), (Value("ram_size", " MB"), DesktopText.Get("AdministrationVisuals.InstalledMemory"), Theme.Secondary)));
         }
         Grid split = new();
         split.ColumnDefinitions.Add(new() { Width = new(1.1, GridUnitType.Star) });
@@ -111,7 +110,7 @@ public static class DashboardView
     {
         StackPanel root = new();
         StackPanel header = new();
-        header.Children.Add(Theme.Label(width < 450 ? DesktopText.Get("AdministrationVisuals.DsmServices") : DesktopText.Get("AdministrationVisuals.ConnectionsProtocols"), 10, Studio.Secondary));
+        header.Children.Add(Theme.Label(width < 450 ? DesktopText.Get("AdministrationVisuals.DsmServices") : DesktopText.Get("AdministrationVisuals.ConnectionsProtocols"), 10, Theme.Secondary));
         header.Children.Add(Theme.Label(DesktopText.Get("AdministrationVisuals.NasConnections"), width < 450 ? 25 : 31));
         header.Children.Add(Theme.Label(DesktopText.Get("AdministrationVisuals.ManageServicesHint"), 12, Theme.Muted));
         Border hero = Studio.Card(header, 24);
@@ -146,7 +145,7 @@ public static class DashboardView
         content.RowDefinitions.Add(new() { Height = GridLength.Auto }); content.RowDefinitions.Add(new()); content.RowDefinitions.Add(new() { Height = GridLength.Auto });
         DockPanel identity = new();
         string glyph = service.Name is "SSH" or "Telnet" ? "\uE756" : service.Name.StartsWith("DSM") ? "\uE774" : service.Name == "SNMP" ? "\uE9D9" : "\uE8B7";
-        Border icon = Studio.IconTile(glyph, service.Enabled == true ? Theme.Success : Studio.Secondary, 42);
+        Border icon = Studio.IconTile(glyph, service.Enabled == true ? Theme.Success : Theme.Secondary, 42);
         icon.Margin = new(0, 0, 12, 0);
         DockPanel.SetDock(icon, Dock.Left);
         identity.Children.Add(icon);
@@ -477,7 +476,7 @@ public static class DashboardView
         if (settings.ShowCpu && settings.ShowMemory) meters.ColumnDefinitions.Add(new());
         Border cpuMetric = Metric(UiText.Get("ProcessorHeading"), data.Cpu, cpu, Theme.Accent);
         cpuMetric.Margin = new(0, 0, 6, 14);
-        Border memoryMetric = Metric(UiText.Get("MemoryHeading"), data.Memory, ram, Secondary);
+        Border memoryMetric = Metric(UiText.Get("MemoryHeading"), data.Memory, ram, Theme.Secondary);
         memoryMetric.Margin = new(settings.ShowCpu ? 6 : 0, 0, 0, 14);
         Grid.SetColumn(memoryMetric, settings.ShowCpu ? 1 : 0);
         if (settings.ShowCpu)
@@ -558,7 +557,7 @@ public static class DashboardView
         WrapPanel badges = new() { Margin = new(0, 12, 0, 0) };
         string status = data is null ? MonitoringText.Get("Disconnected") : stale && data.PackageReading is not null ? UiText.Get("Telemetry.DsmUnavailable") : MonitoringText.Get(stale ? "StaleReadings" : "DsmConnected");
         badges.Children.Add(Badge("●  " + status, data is null ? Theme.Muted : stale ? Theme.Warning : Theme.Accent));
-        if (data is not null && showTemperature) badges.Children.Add(Badge(Display.Temperature(data.Temperature), Secondary));
+        if (data is not null && showTemperature) badges.Children.Add(Badge(Display.Temperature(data.Temperature), Theme.Secondary));
         text.Children.Add(badges);
         grid.Children.Add(text);
         if (width >= 820 && showTemperature)
@@ -595,12 +594,12 @@ public static class DashboardView
         StackPanel stack = Section(MonitoringText.Get("Traffic"), MonitoringText.Get("TrafficAtNas"));
         Grid stats = new(); stats.ColumnDefinitions.Add(new()); stats.ColumnDefinitions.Add(new());
         StackPanel receive = new(); receive.Children.Add(Theme.Label(MonitoringText.Get("Receiving"), 10, Theme.Accent)); receive.Children.Add(Theme.Label(Display.Bytes(data.TotalNetwork?.Receive) + "/s", 22));
-        StackPanel send = new(); send.Children.Add(Theme.Label(MonitoringText.Get("Sending"), 10, Secondary)); send.Children.Add(Theme.Label(Display.Bytes(data.TotalNetwork?.Send) + "/s", 22));
+        StackPanel send = new(); send.Children.Add(Theme.Label(MonitoringText.Get("Sending"), 10, Theme.Secondary)); send.Children.Add(Theme.Label(Display.Bytes(data.TotalNetwork?.Send) + "/s", 22));
         stats.Children.Add(receive); Grid.SetColumn(send, 1); stats.Children.Add(send); stack.Children.Add(stats);
         Grid graphGrid = new() { Height = 86, Margin = new(0, 16, 0, 10) };
         double scale = Math.Max(1024, rx.Concat(tx).Select(v => v ?? 0).DefaultIfEmpty(0).Max());
         graphGrid.Children.Add(new Sparkline { Values = [.. rx], Scale = scale, Stroke = Theme.Accent });
-        graphGrid.Children.Add(new Sparkline { Values = [.. tx], Scale = scale, Stroke = Secondary });
+        graphGrid.Children.Add(new Sparkline { Values = [.. tx], Scale = scale, Stroke = Theme.Secondary });
         stack.Children.Add(graphGrid);
         if (data.TotalNetwork is null) stack.Children.Add(Theme.Label(MonitoringText.Get("NoTotalTraffic"), 11, Theme.Muted));
         StackPanel connections = new();

@@ -6,9 +6,6 @@ namespace NasDesk;
 
 public static class Studio
 {
-    public static Brush Secondary => Theme.Secondary;
-    public static Brush Accent => Theme.Accent;
-
     public static Border Card(UIElement child, double padding = 22) => new()
     {
         Child = child, Padding = new Thickness(padding), CornerRadius = new CornerRadius(19),
