@@ -26,19 +26,12 @@ public sealed class BackupRun(IDsmOperations api, string profileFile)
       job.Result == "none" && job.LastFinish == null
       || (
         job.LastFinish != null
-        && job.Result
-          is "done"
-            or "fail"
-            or "success"
-            or "partial"
-            or "failed"
-            or "cancel"
-            or "interrupt"
-            or "cksum_failed"
-            or "dest_missing"
-            or "failed_checking"
+        && (job.Result is "done" or "success" || IsFailure(job.Result))
       )
     );
+  static bool IsFailure(string result) =>
+    result is "fail" or "failed" or "cancel" or "interrupt"
+      or "partial" or "cksum_failed" or "dest_missing" or "failed_checking";
   public async System.Threading.Tasks.Task<PendingBackup> ReadPendingAsync(
     int jobId,
     System.Threading.CancellationToken ct
@@ -170,8 +163,7 @@ public sealed class BackupRun(IDsmOperations api, string profileFile)
       && (before.PreviousSuccess == null || newSuccess > before.PreviousSuccess)
     )
       return BackupRunState.Successful;
-    return job.Result is "fail" or "failed" or "cancel" or "interrupt"
-      or "partial" or "cksum_failed" or "dest_missing" or "failed_checking"
+    return IsFailure(job.Result)
       ? BackupRunState.Failed
       : BackupRunState.Unknown;
   }
